@@ -1,4 +1,3 @@
-using Splatform;
 using UnityEngine;
 
 namespace Birdheim;

@@ -1,0 +1,4 @@
+// Stand-in for the game's TextReceiver: a plain replacement written for the Birdheim example and tests.
+public interface TextReceiver
+{
+}

@@ -1,0 +1,4 @@
+// Stand-in for the game's Vector2s: a plain replacement written for the Birdheim example and tests.
+public struct Vector2s
+{
+}
