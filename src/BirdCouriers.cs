@@ -22,6 +22,11 @@ namespace Birdheim;
 
 // Flaps at low volume, footsteps, leaves, thuds and splashes - all from the
 // vanilla prefabs that already carry them.
+/// <summary>
+/// The voices of the bird in flight.
+///
+/// Everything is echoed to the other machines and remembered in Recent for the dump.
+/// </summary>
 internal sealed class BirdSounds {
     /// <summary>
     /// Clip sets shared by every instance: null until Load has run, and null again after Unload, so
@@ -122,6 +127,8 @@ internal sealed class BirdSounds {
         if (contact.Into > CrashInto) {
             Crash(contact.Collider);
         } else if (!(contact.Normal.y > 0.7f && contact.Speed < 6f) && contact.Into >= Louder) {
+            // A slow settle - onto a branch or the ground - makes no bump; the
+            // rustling is for going through, and a hard one is the crash's thud.
             Bump(contact.Collider, contact.Into);
         }
     }
@@ -381,6 +388,8 @@ internal sealed class BirdSounds {
         s_bigSplash = Clips("sfx_land_water");
         s_thud      = Clips("fx_sw_addflax", "Bodyfall");
         s_wood      = Clips("sfx_gui_repairitem_workbench", "Hit_ImpactWood");
+        BirdheimPlugin.Log.LogInfo($"bird sounds: flaps {s_flaps.Length}, flurry {s_flurry.Length}, steps {s_steps.Length}, leaves {s_leaves.Length}, " +
+            $"splash {s_splash.Length}+{s_bigSplash.Length}, thud {s_thud.Length}, wood {s_wood.Length}, mixer {(s_mixer != null ? s_mixer.name : "none")}");
     }
 
     private static AudioClip[] Clips(string prefab, string startsWith = null) {
@@ -537,7 +546,8 @@ internal static class BodyAboard {
 
         // The ship's view went away: let go of it.
         if (s_ship != null && (s_ship.m_nview == null || !s_ship.m_nview.IsValid())) {
-            if (s_shipZdo != ZDOID.None) ZDOMan.instance?.GetZDO(s_shipZdo);
+            ZDO lost = s_shipZdo != ZDOID.None ? ZDOMan.instance?.GetZDO(s_shipZdo) : null;
+            BirdheimPlugin.Log.LogInfo($"the ship under the body is gone: its object {(lost != null ? $"still known at {lost.GetPosition():F0} (zone {ZoneSystem.GetZone(lost.GetPosition())}), {Vector3.Distance(lost.GetPosition(), me.transform.position):F0} m from the body" : "no longer known")}; body zone {ZoneSystem.GetZone(me.transform.position)}, second area {TwoAreas.Local}");
             s_ship = null;
         }
 
@@ -557,6 +567,7 @@ internal static class BodyAboard {
             } else if (s_lastDeck != null && s_lastDeck.m_nview != null && s_lastDeck.m_nview.IsValid() && Time.time - s_lastDeckAt < DeckMemory) {
                 s_ship = s_lastDeck;
                 s_spot = s_lastSpot;
+                BirdheimPlugin.Log.LogInfo($"body kept aboard {s_ship.name}: off its deck {Time.time - s_lastDeckAt:F1} s as the mind went out");
             } else return;
 
             // Noting the hull's position now makes the next step's moved check compare against
@@ -593,6 +604,7 @@ internal static class BodyAboard {
             return;
         }
 
+        BirdheimPlugin.Log.LogInfo($"body put back aboard {s_ship.name}: {Vector3.Distance(body.position, stands):F1} m off{(moved ? ", the deck jumped" : "")}{(flying ? "" : ", after the flight")}");
         // Set 5 cm above the spot, given the hull's own velocity at that point so it rides along,
         // and with the fall height reset there.
         Vector3 at = stands + Vector3.up * 0.05f;

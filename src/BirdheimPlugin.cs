@@ -39,7 +39,7 @@ namespace Birdheim
         {
             PerformanceOptimizationsCompat.Uninstall();
             Runtime.Uninstall();
-            s_harmony?.UnpatchSelf();
+            s_harmony?.UnpatchAll(Guid);
             s_harmony = null;
         }
     }

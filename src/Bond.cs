@@ -574,8 +574,9 @@ internal static class Bond
             }
 
             // Otherwise a far house with room may take the old bird.
+            Vector3 home = default;
             bool onward = myName != null && pair && Flock.FarHouseWithRoom(player,
-                old != null ? old.transform.position : player.transform.position, out Vector3 home);
+                old != null ? old.transform.position : player.transform.position, out home);
             fresh_.Set(WelcomedKey, true); // the encounter is done whatever happens to it now
 
             if (onward)

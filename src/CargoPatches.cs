@@ -167,7 +167,7 @@ namespace Birdheim
                 {
                     return true;
                 }
-                if (Gear.Is(to) && Gear.KindOf(item) == BindingRunes.Kind.Plain)
+                if (Gear.Is(to) && Gear.KindOf(item) == GearKind.None)
                 {
                     return Stop(ref result, Loc.L("common.not_for_birds"));
                 }
@@ -324,7 +324,7 @@ namespace Birdheim
                 // A bird gear item in the player's grid is put on the bird with one click.
                 Player player = Player.m_localPlayer;
                 if (grid == __instance.m_playerGrid && item != null && player != null
-                    && Gear.KindOf(item) != BindingRunes.Kind.Plain
+                    && Gear.KindOf(item) != GearKind.None
                     && Gear.Inventory != null && BirdPanel.GearGrid != null)
                 {
                     BirdPanel.GearFromBag(player, item);

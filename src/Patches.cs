@@ -214,7 +214,7 @@ namespace Birdheim
           if (alight.IsControlled)
             BirdFlight.Stop(BirdFlight.End.Crash);
 
-          else if (alight.State == Companion.Stay.Away)
+          else if (alight.State == Companion.Mode.Perched)
             alight.TakeOff(alight.GoingHome ? Companion.Goal.ToRoost: Companion.Goal.Escape, true);
         }
 

@@ -92,6 +92,10 @@ internal static class Settings
 
   public static ConfigEntry<float> MoveSounds;
 
+  // The bird panel: folded to its tab, and where the tab was dragged to (shares of the screen, "x,y").
+  public static ConfigEntry<bool> PanelMinimized;
+  public static ConfigEntry<string> PanelTabPlace;
+
   public static ConfigEntry<bool> BirdLight;
 
   public static ConfigEntry<bool> Watch,
@@ -321,6 +325,8 @@ internal static class Settings
       Loc.N("setting.Bird.ReachOnLargeMap.description")
     );
     Speedometer = Bind(config, "Bird", "Speedometer", false, Loc.N("setting.Bird.Speedometer.description"));
+    PanelMinimized = Bind(config, "Panel", "Minimized", false, Loc.N("config.Panel.Minimized"));
+    PanelTabPlace = Bind(config, "Panel", "TabPlace", "", Loc.N("config.Panel.TabPlace"));
     SpeedUnit = Bind(
       config,
       "Bird",
@@ -986,7 +992,7 @@ internal static class Settings
 
   // Settings that stay each player's own and are not synced.
   private static bool Local(string section, string key) =>
-    section is "Controls" or "Debug" || (section == "Bird" && key is "MapMarker" or "ReachOnLargeMap" or "MoveSounds" or "Speedometer" or "SpeedUnit");
+    section is "Controls" or "Debug" or "Panel" || (section == "Bird" && key is "MapMarker" or "ReachOnLargeMap" or "MoveSounds" or "Speedometer" or "SpeedUnit");
 
   // Puts the shown settings' category, name and description in the current language.
   public static void Translate()

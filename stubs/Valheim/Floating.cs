@@ -3,4 +3,26 @@ using UnityEngine;
 
 public class Floating : MonoBehaviour
 {
+    public float m_waterLevelOffset;
+    public float m_force = 0.5f;
+    public float m_damping = 0.05f;
+    public Rigidbody m_body;
+
+    public void Awake() => m_body = GetComponent<Rigidbody>();
+
+    // The sea is flat: its level everywhere is the world's water level.
+    public static float GetLiquidLevel(Vector3 p, float waveFactor = 1f, LiquidType type = LiquidType.All) =>
+        ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : -10000f;
+
+    // Below the surface the body is pushed up, the deeper the more.
+    public void FixedUpdate()
+    {
+        if (m_body == null) return;
+        float depth = GetLiquidLevel(transform.position) + m_waterLevelOffset - transform.position.y;
+        if (depth <= 0f) return;
+        Vector3 velocity = m_body.linearVelocity;
+        velocity += Vector3.up * (Mathf.Clamp01(depth) * m_force * 9.81f * Time.fixedDeltaTime);
+        velocity -= velocity * Mathf.Clamp01(m_damping);
+        m_body.linearVelocity = velocity;
+    }
 }

@@ -1,0 +1,385 @@
+// Stand-in for the game's prefab assets (items, pieces, creatures, birds, effects, the player): a plain stand-in that builds them as plain objects with the components the game gives them.
+using System.Collections.Generic;
+using UnityEngine;
+
+public static class PrefabCatalog
+{
+    // Prefabs live under an inactive holder, like assets: never awake, only copied by Instantiate.
+    public static GameObject s_holder;
+    public static readonly List<GameObject> s_items = new List<GameObject>();
+    public static readonly List<GameObject> s_prefabs = new List<GameObject>();
+    public static readonly List<StatusEffect> s_statusEffects = new List<StatusEffect>();
+    public static GameObject s_playerPrefab;
+    public static Mesh s_box;
+    // The game's English words for the things built here.
+    public static readonly Dictionary<string, string> s_words = new Dictionary<string, string>
+    {
+        ["piece_workbench"] = "Workbench", ["piece_forge"] = "Forge", ["piece_chestwood"] = "Chest", ["piece_use"] = "Use",
+        ["enemy_crow"] = "Crow", ["enemy_seagal"] = "Seagull", ["enemy_boar"] = "Boar", ["enemy_deer"] = "Deer", ["enemy_neck"] = "Neck",
+        ["enemy_greydwarf"] = "Greydwarf", ["enemy_wolf"] = "Wolf", ["prop_beech"] = "Beech", ["prop_pinetree"] = "Pine", ["player"] = "Player",
+        ["biome_meadows"] = "Meadows", ["biome_blackforest"] = "Black Forest", ["biome_swamp"] = "Swamp", ["biome_mountain"] = "Mountain",
+        ["biome_plains"] = "Plains", ["biome_ocean"] = "Ocean", ["biome_mistlands"] = "Mistlands", ["biome_ashlands"] = "Ashlands", ["biome_deepnorth"] = "Deep North",
+        ["inventory_pickup"] = "Pick up", ["hud_health"] = "health", ["se_cold_name"] = "Cold", ["se_freezing_name"] = "Freezing", ["se_wet_name"] = "Wet",
+        ["se_rested_name"] = "Rested", ["se_resting_name"] = "Resting", ["button_mouse0"] = "Left mouse", ["button_mouse1"] = "Right mouse", ["button_mouse2"] = "Middle mouse",
+    };
+
+    static readonly (string name, ItemDrop.ItemData.ItemType type, int stack, float weight)[] s_itemList =
+    {
+        ("Feathers", ItemDrop.ItemData.ItemType.Material, 50, 0.1f),
+        ("LeatherScraps", ItemDrop.ItemData.ItemType.Material, 50, 0.5f),
+        ("Wood", ItemDrop.ItemData.ItemType.Material, 50, 2f),
+        ("FineWood", ItemDrop.ItemData.ItemType.Material, 50, 2f),
+        ("Stone", ItemDrop.ItemData.ItemType.Material, 50, 2f),
+        ("Resin", ItemDrop.ItemData.ItemType.Material, 50, 0.3f),
+        ("Iron", ItemDrop.ItemData.ItemType.Material, 30, 1f),
+        ("Bronze", ItemDrop.ItemData.ItemType.Material, 30, 1f),
+        ("Copper", ItemDrop.ItemData.ItemType.Material, 30, 1f),
+        ("TrollHide", ItemDrop.ItemData.ItemType.Material, 50, 2f),
+        ("BoneFragments", ItemDrop.ItemData.ItemType.Material, 50, 0.5f),
+        ("Thistle", ItemDrop.ItemData.ItemType.Material, 50, 0.1f),
+        ("Dandelion", ItemDrop.ItemData.ItemType.Material, 50, 0.1f),
+        ("Honey", ItemDrop.ItemData.ItemType.Consumable, 50, 0.2f),
+        ("Amber", ItemDrop.ItemData.ItemType.Material, 20, 0.1f),
+        ("AmberPearl", ItemDrop.ItemData.ItemType.Material, 20, 0.1f),
+        ("Ruby", ItemDrop.ItemData.ItemType.Material, 20, 0.1f),
+        ("Coins", ItemDrop.ItemData.ItemType.Material, 999, 0.01f),
+        ("CarrotSeeds", ItemDrop.ItemData.ItemType.Material, 100, 0.1f),
+        ("TurnipSeeds", ItemDrop.ItemData.ItemType.Material, 100, 0.1f),
+        ("OnionSeeds", ItemDrop.ItemData.ItemType.Material, 100, 0.1f),
+        ("BeechSeeds", ItemDrop.ItemData.ItemType.Material, 100, 0.1f),
+        ("BirchSeeds", ItemDrop.ItemData.ItemType.Material, 100, 0.1f),
+        ("Acorn", ItemDrop.ItemData.ItemType.Material, 100, 0.1f),
+        ("FirCone", ItemDrop.ItemData.ItemType.Material, 100, 0.1f),
+        ("PineCone", ItemDrop.ItemData.ItemType.Material, 100, 0.1f),
+        ("Barley", ItemDrop.ItemData.ItemType.Material, 50, 0.2f),
+        ("BarleyFlour", ItemDrop.ItemData.ItemType.Material, 20, 0.5f),
+        ("Flax", ItemDrop.ItemData.ItemType.Material, 50, 0.2f),
+        ("VineberrySeeds", ItemDrop.ItemData.ItemType.Material, 100, 0.1f),
+        ("Vineberry", ItemDrop.ItemData.ItemType.Consumable, 50, 0.1f),
+        ("Raspberry", ItemDrop.ItemData.ItemType.Consumable, 50, 0.1f),
+        ("Blueberries", ItemDrop.ItemData.ItemType.Consumable, 50, 0.1f),
+        ("Cloudberry", ItemDrop.ItemData.ItemType.Consumable, 50, 0.1f),
+        ("Bread", ItemDrop.ItemData.ItemType.Consumable, 10, 0.5f),
+        ("FishRaw", ItemDrop.ItemData.ItemType.Material, 20, 1f),
+        ("FishAnglerRaw", ItemDrop.ItemData.ItemType.Material, 20, 1f),
+        ("NeckTail", ItemDrop.ItemData.ItemType.Material, 20, 0.5f),
+        ("FishingBait", ItemDrop.ItemData.ItemType.Ammo, 100, 0.1f),
+        ("ShieldBronzeBuckler", ItemDrop.ItemData.ItemType.Shield, 1, 3f),
+        ("KnifeCopper", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 0.3f),
+        ("Hammer", ItemDrop.ItemData.ItemType.Tool, 1, 2f),
+    };
+
+    static readonly string[] s_fishes = { "Fish1", "Fish2", "Fish3", "Fish4_cave", "Fish5", "Fish6", "Fish7", "Fish8", "Fish9", "Fish10", "Fish11", "Fish12" };
+    static readonly string[] s_effects =
+    {
+        "vfx_Potion_health_medium", "sfx_Potion_health_minor", "fx_creature_tamed", "fx_chicken_pet", "fx_boar_pet", "fx_wolf_pet",
+        "sfx_chicken_idle_wingflap", "sfx_chicken_footstep", "sfx_barley_hit", "sfx_bush_hit", "fx_float_hitwater", "sfx_land_water",
+        "fx_sw_addflax", "sfx_gui_repairitem_workbench", "sfx_crow_idle", "sfx_seagal_idle",
+    };
+
+    public static void Build()
+    {
+        if (s_holder != null) return;
+        s_holder = new GameObject("_Prefabs");
+        s_holder.SetActive(false);
+        Object.DontDestroyOnLoad(s_holder);
+        s_box = Box();
+
+        foreach (string fx in s_effects) s_prefabs.Add(Effect(fx));
+
+        // Items: each an ItemDrop that the world can hold and the inventory can carry.
+        foreach (var (name, type, stack, weight) in s_itemList) AddItem(Item(name, type, stack, weight));
+        foreach (string fish in s_fishes) AddItem(Fish(fish));
+
+        // Pieces: the wood chest, the workbench and the forge, all in the hammer's table.
+        GameObject tableGo = Child(s_holder.transform, "_HammerPieceTable");
+        PieceTable table = tableGo.AddComponent<PieceTable>();
+        GameObject hammer = s_items.Find(i => i.name == "Hammer");
+        hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table;
+        GameObject workbench = Station("piece_workbench", "$piece_workbench", new Vector3(2f, 1f, 2f));
+        GameObject forge = Station("forge", "$piece_forge", new Vector3(2f, 1.5f, 2f));
+        GameObject chest = Chest();
+        foreach (GameObject piece in new[] { workbench, forge, chest })
+        {
+            s_prefabs.Add(piece);
+            table.m_pieces.Add(piece);
+        }
+
+        // Birds: the crow, the ashlands crow and the gull.
+        s_prefabs.Add(Bird("Crow", "$enemy_crow"));
+        s_prefabs.Add(Bird("Crow_Ashlands", "$enemy_crow"));
+        s_prefabs.Add(Bird("Seagal", "$enemy_seagal"));
+
+        // Creatures, the world's trees and rocks, fireflies.
+        s_prefabs.Add(Creature("Boar", "$enemy_boar", 10f, 0.6f));
+        s_prefabs.Add(Creature("Deer", "$enemy_deer", 10f, 0.7f));
+        s_prefabs.Add(Creature("Neck", "$enemy_neck", 5f, 0.4f));
+        s_prefabs.Add(Creature("Greydwarf", "$enemy_greydwarf", 40f, 0.5f));
+        s_prefabs.Add(Creature("Wolf", "$enemy_wolf", 80f, 0.6f));
+        s_prefabs.Add(Tree("Beech1", "$prop_beech"));
+        s_prefabs.Add(Tree("Pinetree_01", "$prop_pinetree"));
+        s_prefabs.Add(Rock("rock1", 2.5f));
+        s_prefabs.Add(Rock("Rock_3", 1.5f));
+        s_prefabs.Add(FireFlies());
+
+        foreach (string se in new[] { "Cold", "Freezing", "Wet", "Rested", "Resting" })
+        {
+            StatusEffect effect = ScriptableObject.CreateInstance<StatusEffect>();
+            effect.name = se;
+            effect.m_name = "$se_" + se.ToLowerInvariant() + "_name";
+            s_statusEffects.Add(effect);
+        }
+
+        s_playerPrefab = PlayerPrefab();
+    }
+
+    static void AddItem(GameObject item)
+    {
+        s_items.Add(item);
+        s_prefabs.Add(item);
+    }
+
+    // --- parts
+    public static GameObject Child(Transform parent, string name, Vector3 localPosition = default)
+    {
+        GameObject go = new GameObject(name);
+        go.transform.SetParent(parent, false);
+        go.transform.localPosition = localPosition;
+        return go;
+    }
+
+    static Mesh Box()
+    {
+        Mesh mesh = new Mesh { name = "box" };
+        mesh.vertices = new[]
+        {
+            new Vector3(-0.5f, -0.5f, -0.5f), new Vector3(0.5f, -0.5f, -0.5f), new Vector3(0.5f, 0.5f, -0.5f), new Vector3(-0.5f, 0.5f, -0.5f),
+            new Vector3(-0.5f, -0.5f, 0.5f), new Vector3(0.5f, -0.5f, 0.5f), new Vector3(0.5f, 0.5f, 0.5f), new Vector3(-0.5f, 0.5f, 0.5f),
+        };
+        mesh.triangles = new[] { 0, 2, 1, 0, 3, 2, 4, 5, 6, 4, 6, 7, 0, 1, 5, 0, 5, 4, 3, 7, 6, 3, 6, 2, 0, 4, 7, 0, 7, 3, 1, 2, 6, 1, 6, 5 };
+        return mesh;
+    }
+
+    // A visible box: a mesh filter and renderer with its own material.
+    public static GameObject Model(Transform parent, string name, Vector3 size, Vector3 localPosition, Color color, bool skinned = false)
+    {
+        GameObject go = Child(parent, name, localPosition);
+        go.transform.localScale = size;
+        Material material = new Material(Shader.Find("Standard")) { name = name + "_mat", color = color };
+        if (skinned)
+        {
+            SkinnedMeshRenderer skin = go.AddComponent<SkinnedMeshRenderer>();
+            skin.sharedMesh = s_box;
+            skin.sharedMaterial = material;
+        }
+        else
+        {
+            go.AddComponent<MeshFilter>().sharedMesh = s_box;
+            go.AddComponent<MeshRenderer>().sharedMaterial = material;
+        }
+        return go;
+    }
+
+    static GameObject Root(string name)
+    {
+        GameObject go = new GameObject(name);
+        go.transform.SetParent(s_holder.transform, false);
+        return go;
+    }
+
+    static GameObject Effect(string name)
+    {
+        GameObject go = Root(name);
+        if (name.StartsWith("sfx_"))
+        {
+            go.AddComponent<AudioSource>();
+            go.AddComponent<ZSFX>();
+        }
+        else
+        {
+            Child(go.transform, "particles").AddComponent<ParticleSystem>();
+        }
+        return go;
+    }
+
+    static GameObject Item(string name, ItemDrop.ItemData.ItemType type, int stack, float weight)
+    {
+        GameObject go = Root(name);
+        go.AddComponent<ZNetView>();
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<BoxCollider>().size = new Vector3(0.3f, 0.2f, 0.3f);
+        Model(go.transform, "model", new Vector3(0.3f, 0.2f, 0.3f), Vector3.zero, Color.gray);
+        ItemDrop drop = go.AddComponent<ItemDrop>();
+        ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
+        shared.m_name = "$item_" + name.ToLowerInvariant();
+        s_words["item_" + name.ToLowerInvariant()] = System.Text.RegularExpressions.Regex.Replace(name.Replace("_", " "), "([a-z])([A-Z0-9])", "$1 $2");
+        shared.m_description = "$item_" + name.ToLowerInvariant() + "_description";
+        shared.m_itemType = type;
+        shared.m_maxStackSize = stack;
+        shared.m_weight = weight;
+        shared.m_icons = new[] { Icon(name) };
+        if (type == ItemDrop.ItemData.ItemType.Shield || type == ItemDrop.ItemData.ItemType.OneHandedWeapon || type == ItemDrop.ItemData.ItemType.Tool)
+        {
+            shared.m_maxQuality = 4;
+            shared.m_useDurability = true;
+        }
+        if (type == ItemDrop.ItemData.ItemType.OneHandedWeapon) shared.m_damages = new HitData.DamageTypes { m_slash = 8f };
+        if (type == ItemDrop.ItemData.ItemType.Consumable) shared.m_food = 10f;
+        return go;
+    }
+
+    static GameObject Fish(string name)
+    {
+        GameObject go = Item(name, ItemDrop.ItemData.ItemType.Fish, 1, 1f);
+        go.AddComponent<Fish>();
+        return go;
+    }
+
+    public static Sprite Icon(string name)
+    {
+        Texture2D texture = new Texture2D(32, 32) { name = name + "_icon" };
+        Sprite sprite = Sprite.Create(texture, new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f));
+        sprite.name = name;
+        return sprite;
+    }
+
+    static GameObject PieceRoot(string name, string label, Vector3 size)
+    {
+        GameObject go = Root(name);
+        go.AddComponent<ZNetView>();
+        go.AddComponent<BoxCollider>().size = size;
+        Model(go.transform, "New", size, new Vector3(0f, size.y / 2f, 0f), new Color(0.55f, 0.4f, 0.25f));
+        Piece piece = go.AddComponent<Piece>();
+        piece.m_name = label;
+        piece.m_icon = Icon(name);
+        go.AddComponent<WearNTear>();
+        return go;
+    }
+
+    static GameObject Station(string name, string label, Vector3 size)
+    {
+        GameObject go = PieceRoot(name, label, size);
+        CraftingStation station = go.AddComponent<CraftingStation>();
+        station.m_name = label;
+        station.m_icon = Icon(name);
+        go.GetComponent<Piece>().m_craftingStation = station;
+        return go;
+    }
+
+    static GameObject Chest()
+    {
+        GameObject go = PieceRoot("piece_chest_wood", "$piece_chestwood", new Vector3(1.4f, 0.8f, 0.8f));
+        Container container = go.AddComponent<Container>();
+        container.m_name = "$piece_chestwood";
+        return go;
+    }
+
+    // A bird: flying and landed models as children, wandering about its spawn point.
+    static GameObject Bird(string name, string label)
+    {
+        GameObject go = Root(name);
+        go.AddComponent<ZNetView>().m_persistent = false;
+        go.AddComponent<SphereCollider>().radius = 0.3f;
+        Color color = name == "Seagal" ? Color.white : name == "Crow_Ashlands" ? new Color(0.3f, 0.1f, 0.1f) : Color.black;
+        GameObject flying = Model(go.transform, "flying", new Vector3(0.8f, 0.1f, 0.4f), Vector3.zero, color, true);
+        GameObject landed = Model(go.transform, "landed", new Vector3(0.2f, 0.3f, 0.4f), Vector3.zero, color);
+        RandomFlyingBird bird = go.AddComponent<RandomFlyingBird>();
+        bird.m_flyingModel = flying;
+        bird.m_landedModel = landed;
+        bird.m_singleModel = false;
+        go.AddComponent<ZSyncTransform>();
+        Destructible body = go.AddComponent<Destructible>();
+        body.m_health = 1f;
+        go.AddComponent<DropOnDestroyed>();
+        return go;
+    }
+
+    static GameObject Creature(string name, string label, float health, float radius)
+    {
+        GameObject go = Root(name);
+        go.AddComponent<ZNetView>();
+        go.AddComponent<Rigidbody>();
+        CapsuleCollider collider = go.AddComponent<CapsuleCollider>();
+        collider.radius = radius;
+        collider.height = radius * 3f;
+        collider.center = new Vector3(0f, radius * 1.5f, 0f);
+        GameObject visual = Model(go.transform, "Visual", new Vector3(radius * 2f, radius * 2f, radius * 3f), new Vector3(0f, radius, 0f), new Color(0.45f, 0.35f, 0.3f));
+        visual.AddComponent<Animator>();
+        Character character = go.AddComponent<Character>();
+        character.m_name = label;
+        character.m_health = health;
+        character.m_eye = Child(go.transform, "EyePos", new Vector3(0f, radius * 2f, radius)).transform;
+        character.m_head = character.m_eye;
+        go.AddComponent<MonsterAI>();
+        go.AddComponent<ZSyncTransform>();
+        go.AddComponent<CharacterDrop>();
+        return go;
+    }
+
+    static GameObject Tree(string name, string label)
+    {
+        GameObject go = Root(name);
+        go.AddComponent<ZNetView>();
+        CapsuleCollider trunk = go.AddComponent<CapsuleCollider>();
+        trunk.radius = 0.4f;
+        trunk.height = 10f;
+        trunk.center = new Vector3(0f, 5f, 0f);
+        Model(go.transform, "trunk", new Vector3(0.6f, 10f, 0.6f), new Vector3(0f, 5f, 0f), new Color(0.4f, 0.3f, 0.2f));
+        Model(go.transform, "leaves", new Vector3(4f, 4f, 4f), new Vector3(0f, 9f, 0f), new Color(0.2f, 0.5f, 0.2f));
+        TreeBase tree = go.AddComponent<TreeBase>();
+        tree.m_health = 100f;
+        return go;
+    }
+
+    static GameObject Rock(string name, float size)
+    {
+        GameObject go = Root(name);
+        go.AddComponent<ZNetView>();
+        go.AddComponent<BoxCollider>().size = new Vector3(size, size, size);
+        go.GetComponent<BoxCollider>().center = new Vector3(0f, size / 2f, 0f);
+        Model(go.transform, "rock", new Vector3(size, size, size), new Vector3(0f, size / 2f, 0f), Color.gray);
+        Destructible rock = go.AddComponent<Destructible>();
+        rock.m_health = 200f;
+        return go;
+    }
+
+    static GameObject FireFlies()
+    {
+        GameObject go = Root("FireFlies");
+        go.AddComponent<ZNetView>();
+        GameObject flies = Child(go.transform, "fireflies");
+        flies.AddComponent<ParticleSystem>();
+        flies.AddComponent<ParticleSystemRenderer>();
+        Light light = Child(go.transform, "Point light").AddComponent<Light>();
+        light.range = 4f;
+        light.color = new Color(1f, 0.9f, 0.5f);
+        return go;
+    }
+
+    // The local player's body: eyes, head, a visual, an inventory, skills and the controller that takes the input.
+    static GameObject PlayerPrefab()
+    {
+        GameObject go = Root("Player");
+        go.AddComponent<ZNetView>().m_persistent = false;
+        go.AddComponent<Rigidbody>();
+        CapsuleCollider collider = go.AddComponent<CapsuleCollider>();
+        collider.radius = 0.4f;
+        collider.height = 1.85f;
+        collider.center = new Vector3(0f, 0.925f, 0f);
+        GameObject visual = Child(go.transform, "Visual");
+        visual.AddComponent<Animator>();
+        Model(visual.transform, "body", new Vector3(0.6f, 1.8f, 0.4f), new Vector3(0f, 0.9f, 0f), new Color(0.8f, 0.6f, 0.5f), true);
+        Transform head = Child(visual.transform, "Head", new Vector3(0f, 1.6f, 0f)).transform;
+        Transform eye = Child(go.transform, "EyePos", new Vector3(0f, 1.6f, 0.1f)).transform;
+        go.AddComponent<VisEquipment>();
+        go.AddComponent<Skills>();
+        Player player = go.AddComponent<Player>();
+        player.m_name = "$player";
+        player.m_health = 25f;
+        player.m_eye = eye;
+        player.m_head = head;
+        player.m_buildPieces = s_items.Find(i => i.name == "Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
+        go.AddComponent<PlayerController>();
+        return go;
+    }
+}
