@@ -58,7 +58,7 @@ namespace Birdheim
     {
       if (bird.Vanilla == null || bird.Vanilla.m_landedModel == null) return null;
       ShoulderFeet feet = bird.GetComponent<ShoulderFeet>() ?? bird.gameObject.AddComponent<ShoulderFeet>();
-      if (!feet.Prepare(bird))
+      if (!feet.Ready(bird))
       {
         Destroy(feet);
         return null;
@@ -66,7 +66,7 @@ namespace Birdheim
       return feet;
     }
 
-    private bool Prepare(Companion bird)
+    private bool Ready(Companion bird)
     {
       m_filter = bird.Vanilla.m_landedModel.GetComponentInChildren<MeshFilter>(true);
       if (m_filter == null) return false;

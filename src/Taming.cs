@@ -520,11 +520,13 @@ internal static class Taming
         return best;
     }
 
+    // One bird to a ring: food near what another bird eats is its.
     private static bool Taken(ItemDrop drop, RandomFlyingBird by)
     {
         foreach (KeyValuePair<RandomFlyingBird, Held> pair in s_held)
         {
-            if (pair.Key != by && pair.Value.Food == drop)
+            if (pair.Key != by && Fresh(pair.Value.Food)
+                && Vector3.Distance(pair.Value.Food.transform.position, drop.transform.position) < RingRadius * 2.5f)
             {
                 return true;
             }

@@ -861,7 +861,6 @@ namespace UnityEngine
     public class Animator : Behaviour
     {
         private readonly Dictionary<int, object> m_params = new Dictionary<int, object>();
-        private readonly Dictionary<HumanBodyBones, Transform> m_bones = new Dictionary<HumanBodyBones, Transform>();
         public Avatar avatar { get; set; }
         public float speed { get; set; } = 1f;
         public bool isHuman => avatar != null && avatar.isHuman;
@@ -880,17 +879,14 @@ namespace UnityEngine
         public void SetBool(string name, bool value) => m_params[StringToHash(name)] = value;
         public bool GetBool(string name) => m_params.TryGetValue(StringToHash(name), out object v) && v is bool b && b;
 
-        /// <summary>The bone transform: one set with SetBoneTransform, else a child named after the bone.</summary>
+        /// <summary>The bone transform: the child named after the bone.</summary>
         public Transform GetBoneTransform(HumanBodyBones humanBoneId)
         {
             if (!isHuman) return null;
-            if (m_bones.TryGetValue(humanBoneId, out Transform t) && t != null) return t;
             string n = humanBoneId.ToString();
             foreach (Transform c in GetComponentsInChildren<Transform>(true)) if (c.name == n) return c;
             return null;
         }
-        /// <summary>Stand-in only: ties a humanoid bone to a transform.</summary>
-        public void SetBoneTransform(HumanBodyBones humanBoneId, Transform bone) => m_bones[humanBoneId] = bone;
     }
 
     // ---------- audio ----------

@@ -68,6 +68,9 @@ public class Player : Humanoid
         float dt = Time.deltaTime;
         if (this == m_localPlayer && TakeInput()) FindHoverObject(out m_hovering, out m_hoveringCreature);
         else { m_hovering = null; m_hoveringCreature = null; }
+        // The use button interacts with what the player is hovering (with the alternative button held: the other use).
+        if (this == m_localPlayer && TakeInput() && !InventoryGui.IsVisible() && m_hovering != null && ZInput.GetButtonDown("Use"))
+            Interact(m_hovering, false, ZInput.GetButton("AltPlace"));
         if (WorldGenerator.instance != null)
         {
             m_currentBiomeData = WorldGenerator.instance.GetBiomeSector(transform.position, false);

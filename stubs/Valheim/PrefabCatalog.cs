@@ -16,7 +16,7 @@ public static class PrefabCatalog
     {
         ["piece_workbench"] = "Workbench", ["piece_forge"] = "Forge", ["piece_chestwood"] = "Chest", ["piece_use"] = "Use",
         ["enemy_crow"] = "Crow", ["enemy_seagal"] = "Seagull", ["enemy_boar"] = "Boar", ["enemy_deer"] = "Deer", ["enemy_neck"] = "Neck",
-        ["enemy_greydwarf"] = "Greydwarf", ["enemy_wolf"] = "Wolf", ["prop_beech"] = "Beech", ["prop_pinetree"] = "Pine", ["player"] = "Player",
+        ["enemy_greydwarf"] = "Greydwarf", ["enemy_wolf"] = "Wolf", ["enemy_bat"] = "Bat", ["prop_beech"] = "Beech", ["prop_pinetree"] = "Pine", ["player"] = "Player",
         ["biome_meadows"] = "Meadows", ["biome_blackforest"] = "Black Forest", ["biome_swamp"] = "Swamp", ["biome_mountain"] = "Mountain",
         ["biome_plains"] = "Plains", ["biome_ocean"] = "Ocean", ["biome_mistlands"] = "Mistlands", ["biome_ashlands"] = "Ashlands", ["biome_deepnorth"] = "Deep North",
         ["inventory_pickup"] = "Pick up", ["hud_health"] = "health", ["se_cold_name"] = "Cold", ["se_freezing_name"] = "Freezing", ["se_wet_name"] = "Wet",
@@ -84,6 +84,7 @@ public static class PrefabCatalog
         s_holder.SetActive(false);
         Object.DontDestroyOnLoad(s_holder);
         s_box = Box();
+        s_sfxMixer = new UnityEngine.Audio.AudioMixerGroup { name = "SFX" };
 
         foreach (string fx in s_effects) s_prefabs.Add(Effect(fx));
 
@@ -116,6 +117,9 @@ public static class PrefabCatalog
         s_prefabs.Add(Creature("Neck", "$enemy_neck", 5f, 0.4f));
         s_prefabs.Add(Creature("Greydwarf", "$enemy_greydwarf", 40f, 0.5f));
         s_prefabs.Add(Creature("Wolf", "$enemy_wolf", 80f, 0.6f));
+        GameObject bat = Creature("Bat", "$enemy_bat", 5f, 0.2f);
+        Sound(bat.transform, "sfx_bat_wings", "Flap_Wing");
+        s_prefabs.Add(bat);
         s_prefabs.Add(Tree("Beech1", "$prop_beech"));
         s_prefabs.Add(Tree("Pinetree_01", "$prop_pinetree"));
         s_prefabs.Add(Rock("rock1", 2.5f));
@@ -130,6 +134,8 @@ public static class PrefabCatalog
             s_statusEffects.Add(effect);
         }
 
+        foreach (Skills.SkillType skill in System.Enum.GetValues(typeof(Skills.SkillType)))
+            s_words["skill_" + skill.ToString().ToLowerInvariant()] = System.Text.RegularExpressions.Regex.Replace(skill.ToString(), "([a-z])([A-Z])", "$1 $2");
         s_playerPrefab = PlayerPrefab();
     }
 
@@ -187,17 +193,43 @@ public static class PrefabCatalog
         return go;
     }
 
+    // The clips an effect's sound plays, by the effect's name (a few takes each).
+    static readonly Dictionary<string, string> s_clipNames = new Dictionary<string, string>
+    {
+        ["sfx_chicken_idle_wingflap"] = "Chicken_wingflap", ["sfx_chicken_footstep"] = "Chicken_step", ["sfx_barley_hit"] = "Barley_hit",
+        ["sfx_bush_hit"] = "Bush_hit", ["fx_float_hitwater"] = "Water_splash_small", ["sfx_land_water"] = "Water_land",
+        ["fx_sw_addflax"] = "Bodyfall", ["sfx_gui_repairitem_workbench"] = "Hit_ImpactWood",
+    };
+    public static UnityEngine.Audio.AudioMixerGroup s_sfxMixer;
+
+    // A sound: a ZSFX with its clips on an audio source that goes to the effects mixer.
+    public static GameObject Sound(Transform parent, string name, string clipName)
+    {
+        GameObject go = Child(parent, name);
+        AudioSource source = go.AddComponent<AudioSource>();
+        source.outputAudioMixerGroup = s_sfxMixer;
+        ZSFX sfx = go.AddComponent<ZSFX>();
+        sfx.m_audioClips = new AudioClip[3];
+        for (int i = 0; i < 3; i++) sfx.m_audioClips[i] = AudioClip.Create(clipName + (i + 1), 22050, 1, 44100, false);
+        return go;
+    }
+
     static GameObject Effect(string name)
     {
         GameObject go = Root(name);
+        string clip = s_clipNames.TryGetValue(name, out string known) ? known : name.Replace("sfx_", "").Replace("fx_", "").Replace("vfx_", "");
         if (name.StartsWith("sfx_"))
         {
-            go.AddComponent<AudioSource>();
-            go.AddComponent<ZSFX>();
+            AudioSource source = go.AddComponent<AudioSource>();
+            source.outputAudioMixerGroup = s_sfxMixer;
+            ZSFX sfx = go.AddComponent<ZSFX>();
+            sfx.m_audioClips = new AudioClip[3];
+            for (int i = 0; i < 3; i++) sfx.m_audioClips[i] = AudioClip.Create(clip + (i + 1), 22050, 1, 44100, false);
         }
         else
         {
             Child(go.transform, "particles").AddComponent<ParticleSystem>();
+            if (s_clipNames.ContainsKey(name)) Sound(go.transform, "sfx", clip);
         }
         return go;
     }

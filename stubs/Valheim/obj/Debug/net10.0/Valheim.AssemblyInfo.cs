@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("assembly_valheim")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+d70a6bf6905dfa3cf143f5d841885cfbbef6e6b0")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+e3f08057764d57785af7d19b35060e327c2a34d0")]
 [assembly: System.Reflection.AssemblyProductAttribute("assembly_valheim")]
 [assembly: System.Reflection.AssemblyTitleAttribute("assembly_valheim")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]

@@ -1,0 +1,39 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace Birdheim.Tests
+{
+    // Plays the example as a player would: a fresh game folder, the commands on its input, its screen back.
+    public static class Play
+    {
+        public static string FreshRoot()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "birdheim-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(root);
+            return root;
+        }
+
+        public static string Run(string commands, string root = null)
+        {
+            root ??= FreshRoot();
+            string example = Path.Combine(AppContext.BaseDirectory, "example.dll");
+            ProcessStartInfo start = new ProcessStartInfo("dotnet")
+            {
+                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+                UseShellExecute = false, WorkingDirectory = root,
+            };
+            start.ArgumentList.Add("exec");
+            start.ArgumentList.Add(example);
+            start.ArgumentList.Add("--root");
+            start.ArgumentList.Add(root);
+            using Process process = Process.Start(start);
+            var error = process.StandardError.ReadToEndAsync();
+            process.StandardInput.Write(commands.Replace("\r", ""));
+            process.StandardInput.Close();
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return output + error.Result;
+        }
+    }
+}
