@@ -41,6 +41,8 @@ namespace Example
             UnityEngine.Object.DontDestroyOnLoad(Manager);
             Plugin = (BaseUnityPlugin)Manager.AddComponent(type);
 
+            // A fixed seed: the same commands play out the same way every run.
+            UnityEngine.Random.InitState(1);
             WorldStart.Start();
             for (int i = 0; i < 100 && Player.m_localPlayer == null; i++) Frame();
             Frame();
@@ -52,10 +54,28 @@ namespace Example
             if (m_stopped) return;
             m_stopped = true;
             if (Game.instance != null) Game.instance.Shutdown();
+            // Leaving a shared world: the session goes as the game's scene unloads.
+            if (ZNet.instance != null && ZNet.instance.IsNetworked())
+            {
+                UnityEngine.Object.Destroy(ZNet.instance);
+                Frame();
+            }
             System.Console.Out.Flush();
         }
 
-        public static void Frame() => EngineLoop.RunFrame(FrameTime);
+        static readonly System.Diagnostics.Stopwatch s_clock = System.Diagnostics.Stopwatch.StartNew();
+
+        // Frames run as fast as they can; with others over the network, in real time.
+        public static void Frame()
+        {
+            if (ZNet.instance != null && ZNet.instance.IsNetworked())
+            {
+                double wait = FrameTime - s_clock.Elapsed.TotalSeconds;
+                if (wait > 0) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(wait));
+                s_clock.Restart();
+            }
+            EngineLoop.RunFrame(FrameTime);
+        }
 
         public static void Wait(float seconds)
         {
@@ -101,6 +121,15 @@ namespace Example
                         return Click(rest, false);
                     case "rightclick":
                         return Click(rest, true);
+                    case "drag":
+                        if (parts.Length < 4) return Fail("usage: drag <UI element> <dx> <dy>");
+                        return Drag(string.Join(" ", parts.Skip(1).Take(parts.Length - 3)), Number(parts, parts.Length - 2), Number(parts, parts.Length - 1));
+                    case "type":
+                        return TypeText(rest);
+                    case "settings":
+                        System.Console.Out.Write(Settings(rest));
+                        System.Console.Out.Flush();
+                        return true;
                     case "show":
                         System.Console.Out.Write(Show());
                         System.Console.Out.Flush();
@@ -288,6 +317,9 @@ namespace Example
         static GameObject FindUi(string what)
         {
             List<GameObject> all = UiObjects();
+            // "parent/child" names an element by the end of its path (e.g. cargo/Element 0,0).
+            if (what.Contains('/'))
+                return all.FirstOrDefault(go => ("/" + PathOf(go.transform, null)).EndsWith("/" + what, StringComparison.OrdinalIgnoreCase));
             GameObject found = all.FirstOrDefault(go => string.Equals(go.name, what, StringComparison.OrdinalIgnoreCase));
             if (found != null) return found;
             foreach (GameObject go in all)
@@ -301,6 +333,44 @@ namespace Example
                 if (text != null && text.enabled && Plain(text.text).IndexOf(what, StringComparison.OrdinalIgnoreCase) >= 0) return go;
             }
             return null;
+        }
+
+        // Presses on a UI element, moves the pointer by dx, dy screen units over a few frames and lets go.
+        static bool Drag(string what, float dx, float dy)
+        {
+            GameObject target = FindUi(what);
+            if (target == null) return Fail("no UI element " + what);
+            RectTransform rect = target.transform as RectTransform;
+            Vector2 start = rect != null ? (Vector2)rect.TransformPoint(rect.rect.center) : (Vector2)target.transform.position;
+            var data = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, position = start, eligibleForClick = true };
+            GameObject down = ExecuteEvents.ExecuteHierarchy(target, data, ExecuteEvents.pointerDownHandler);
+            data.pointerPress = down ?? ExecuteEvents.GetEventHandler<IPointerClickHandler>(target);
+            GameObject dragged = ExecuteEvents.GetEventHandler<IDragHandler>(target);
+            if (dragged == null) return Fail("nothing to drag on " + what);
+            data.dragging = true;
+            ExecuteEvents.Execute(dragged, data, ExecuteEvents.beginDragHandler);
+            const int Steps = 5;
+            for (int i = 1; i <= Steps; i++)
+            {
+                data.position = start + new Vector2(dx, dy) * i / Steps;
+                ExecuteEvents.Execute(dragged, data, ExecuteEvents.dragHandler);
+                Frame();
+            }
+            ExecuteEvents.ExecuteHierarchy(target, data, ExecuteEvents.pointerUpHandler);
+            data.dragging = false;
+            ExecuteEvents.Execute(dragged, data, ExecuteEvents.endDragHandler);
+            if (data.eligibleForClick && data.pointerPress != null) ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerClickHandler);
+            Frame();
+            return true;
+        }
+
+        // Types a text into the open text box and confirms it with Enter.
+        static bool TypeText(string text)
+        {
+            if (!TextInput.IsVisible()) return Fail("no text box open");
+            TextInput.instance.SetText(text);
+            Frame();
+            return true;
         }
 
         static bool Click(string what, bool right)
@@ -364,6 +434,7 @@ namespace Example
                 if (hoverable != null) hoverText = Plain(Localize(hoverable.GetHoverText()));
             }
             if (hoverText.Length > 0) sb.AppendLine("hover: " + hoverText.Replace("\n", " | "));
+            if (TextInput.IsVisible()) sb.AppendLine("text box: " + Plain(Localize(TextInput.instance.m_topic)));
 
             ShowPanels(sb);
 
@@ -384,6 +455,19 @@ namespace Example
             if (player != null)
             {
                 sb.AppendLine(string.Format(Inv, "player: at {0} facing {1}, health {2:0}/{3:0}", V(player.transform.position), V(player.transform.forward), player.GetHealth(), player.GetMaxHealth()));
+                // The body's pose (the muscles away from rest) and the lights it carries.
+                Animator animator = player.GetComponentInChildren<Animator>();
+                if (animator != null && animator.isHuman)
+                {
+                    HumanPose pose = new HumanPose();
+                    new HumanPoseHandler(animator.avatar, animator.transform).GetHumanPose(ref pose);
+                    string[] names = HumanTrait.MuscleName;
+                    var moved = Enumerable.Range(0, pose.muscles.Length).Where(i => Mathf.Abs(pose.muscles[i]) > 0.01f)
+                        .Select(i => string.Format(Inv, "{0} {1:0.00}", names[i], pose.muscles[i])).ToList();
+                    if (moved.Count > 0) sb.AppendLine("player pose: " + string.Join(", ", moved));
+                }
+                foreach (Light light in player.GetComponentsInChildren<Light>())
+                    if (light.enabled && light.gameObject.activeInHierarchy && light.intensity > 0f) sb.AppendLine(string.Format(Inv, "player light: {0} {1:0.00}", light.name, light.intensity));
                 if (InventoryGui.IsVisible())
                     foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems())
                         sb.AppendLine(string.Format(Inv, "inventory: {0} x{1} at {2},{3}{4}", Plain(Localize(item.m_shared.m_name)), item.m_stack, item.m_gridPos.x, item.m_gridPos.y, item.m_equipped ? " (equipped)" : ""));
@@ -401,8 +485,27 @@ namespace Example
                     Vector3 s = camera.WorldToScreenPoint(at);
                     if (s.z <= 0f || s.x < 0f || s.y < 0f || s.x > camera.pixelWidth || s.y > camera.pixelHeight) continue;
                     seen.Add((d, string.Format(Inv, "in view: {0} at {1}, {2:0.0} m", Name(go), V(go.transform.position), d)));
+                    // The lights it carries (a glow), with how bright they are.
+                    foreach (Light light in go.GetComponentsInChildren<Light>())
+                        if (light.enabled && light.intensity > 0f) seen.Add((d, string.Format(Inv, "light: {0} {1} {2:0.00}", Name(go), light.name, light.intensity)));
                 }
                 foreach (var (_, text) in seen.OrderBy(s => s.d)) sb.AppendLine(text);
+            }
+            return sb.ToString();
+        }
+
+        // The plug-in's settings as a settings window lists them (those whose "Section.Key" holds the filter), greyed out where read-only.
+        string Settings(string filter)
+        {
+            var sb = new StringBuilder();
+            foreach (BepInEx.Configuration.ConfigDefinition key in Plugin.Config.Keys)
+            {
+                string name = key.Section + "." + key.Key;
+                if (name.IndexOf(filter, StringComparison.OrdinalIgnoreCase) < 0) continue;
+                BepInEx.Configuration.ConfigEntryBase entry = Plugin.Config[key];
+                bool readOnly = (entry.Description.Tags ?? Array.Empty<object>())
+                    .Any(tag => tag?.GetType().GetField("ReadOnly")?.GetValue(tag) is true);
+                sb.AppendLine("setting: " + name + " = " + entry.GetSerializedValue() + (readOnly ? " (read-only)" : ""));
             }
             return sb.ToString();
         }
@@ -427,6 +530,10 @@ namespace Example
                         string shown = Plain(text.text).Replace("\n", " | ");
                         if (shown.Length > 0) texts.Add(PathOf(text.transform, panel) + ": " + shown);
                     }
+                    // Pictures drawn from a texture (overlays, vignettes, map layers), with how opaque they are.
+                    foreach (UnityEngine.UI.RawImage image in panel.GetComponentsInChildren<UnityEngine.UI.RawImage>())
+                        if (image.enabled && image.texture != null && image.color.a > 0.01f)
+                            texts.Add(string.Format(Inv, "{0}: picture {1} {2}x{3}, alpha {4:0.00}", PathOf(image.transform, panel), image.texture.name, image.texture.width, image.texture.height, image.color.a));
                     if (texts.Count == 0) continue;
                     sb.AppendLine("panel " + panel.name + ":");
                     foreach (string t in texts) sb.AppendLine("  " + t);

@@ -1223,7 +1223,7 @@ namespace Birdheim
             rect.sizeDelta = element.sizeDelta;
             // Moved last so it draws above the grid's elements.
             cover.transform.SetAsLastSibling();
-            cover.GetComponentInChildren<TMP_Text>().text = level.ToString();
+            cover.GetComponentInChildren<TMP_Text>(true).text = level.ToString();
             // The tooltip title names the skill and level, and its body says what the slot allows.
             cover.GetComponent<UITooltip>()?.Set(string.Format("{0} {1}", Loc.L(Birdsight.DisplayName), level), opens, null, default(Vector2));
             if (!cover.activeSelf) cover.SetActive(true);

@@ -119,6 +119,7 @@ internal sealed class Companion : MonoBehaviour
         m_sounds = new BirdSounds(this);
         m_rest = new RestMoves(Kind);
         m_feet = ShoulderFeet.Attach(this);
+        CompanionHover.Attach(gameObject); // its owner is set after the bird's Awake, and Refresh leaves companions alone
         if (NView == null || !NView.IsValid()) return;
         ZDO zdo = NView.GetZDO();
         if (zdo.GetBool("Birdheim_leaving", false))
@@ -458,6 +459,7 @@ internal sealed class Companion : MonoBehaviour
         if (CurrentGoal == Goal.Mob && m_foe == null) CurrentGoal = Goal.Wait;
         Lonely(dt);
         m_lastPosition = Flight.Position;
+        if (!NView.IsValid()) return; // put away in this step (into a house): its ZDO is gone
         Publish();
     }
 

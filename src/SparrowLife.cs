@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using System.Reflection;
-using HarmonyLib;
 using UnityEngine;
 
 namespace Birdheim
@@ -28,11 +26,6 @@ namespace Birdheim
             public BirdSounds Voice;
         }
 
-        // A wild bird's voice is made from its body alone, the way BirdSounds makes one for a sound heard
-        // from another machine.
-        private static readonly ConstructorInfo s_voice =
-            AccessTools.Constructor(typeof(BirdSounds), new[] { typeof(RandomFlyingBird) });
-
         private static readonly Dictionary<RandomFlyingBird, Life> s_lives = new Dictionary<RandomFlyingBird, Life>();
         private static float s_alarmAt = -99f;
         private static Vector3 s_alarmWhere;
@@ -59,16 +52,19 @@ namespace Birdheim
                 KeepTogether(bird);
             }
 
-            if (!landed || !bird.m_nview.GetZDO().GetBool(ZDOVars.s_landed))
-            {
-                Settle(bird, life);
-                return;
-            }
-
-            Player player = Nearest(bird.transform.position, out float away);
+            // A player near one that was down: up with the alarm, whether or not the game's update
+            // already put it up.
+            float away = float.MaxValue;
+            Player player = landed ? Nearest(bird.transform.position, out away) : null;
             if (player != null && (away < Startle || (away < RunStartle && player.IsRunning())))
             {
                 Startled(bird, player);
+                return;
+            }
+
+            if (!landed || !bird.m_nview.GetZDO().GetBool(ZDOVars.s_landed))
+            {
+                Settle(bird, life);
                 return;
             }
 
@@ -151,9 +147,9 @@ namespace Birdheim
             life.To = end;
             life.Hop = 0f;
             bird.transform.rotation = Quaternion.LookRotation(way);
-            if (life.Voice == null && s_voice != null)
-                life.Voice = s_voice.Invoke(new object[] { bird }) as BirdSounds;
-            life.Voice?.Hop();
+            // A wild bird's voice is made from its body alone.
+            life.Voice ??= new BirdSounds(bird);
+            life.Voice.Hop();
             return true;
         }
 
@@ -170,7 +166,7 @@ namespace Birdheim
 
             foreach (IMonoUpdater updater in RandomFlyingBird.Instances)
             {
-                if (updater is RandomFlyingBird other && Wild(other) && other.m_nview.GetZDO().GetBool(ZDOVars.s_landed)
+                if (updater is RandomFlyingBird other && Wild(other) && (other == bird || other.m_nview.GetZDO().GetBool(ZDOVars.s_landed))
                     && (other.transform.position - at).sqrMagnitude < 100f && !Taming.Holds(other))
                     FlyOff(other, player.transform.position);
             }

@@ -41,6 +41,7 @@ namespace UnityEngine
             Engine.FlushStarts();
             Engine.RunMessage(Engine.Msg.Update);
             Engine.FlushStarts();
+            HumanPoseHandler.Animate();
             Hook(MagicaCloth2.MagicaManager.beforeLateUpdateDelegate);
             Engine.RunMessage(Engine.Msg.LateUpdate);
             Engine.EndOfFrame();

@@ -819,16 +819,28 @@ namespace UnityEngine
     public static class HumanTrait
     {
         private static string[] s_muscles;
-        /// <summary>Muscle names: for each bone of a humanoid, its three rotation axes.</summary>
+        /// <summary>The humanoid's muscle names, as the engine names them: body, head, legs, arms, then fingers.</summary>
         public static string[] MuscleName
         {
             get
             {
                 if (s_muscles != null) return s_muscles;
                 var l = new List<string>();
-                string[] axes = { "Front-Back", "Left-Right", "Twist Left-Right" };
-                for (int b = 0; b < (int)HumanBodyBones.LastBone; b++)
-                    foreach (string a in axes) l.Add(((HumanBodyBones)b).ToString() + " " + a);
+                foreach (string part in new[] { "Spine", "Chest", "UpperChest" })
+                    foreach (string a in new[] { "Front-Back", "Left-Right", "Twist Left-Right" }) l.Add(part + " " + a);
+                l.AddRange(new[] { "Neck Nod Down-Up", "Neck Tilt Left-Right", "Neck Turn Left-Right",
+                    "Head Nod Down-Up", "Head Tilt Left-Right", "Head Turn Left-Right",
+                    "Left Eye Down-Up", "Left Eye In-Out", "Right Eye Down-Up", "Right Eye In-Out", "Jaw Close", "Jaw Left-Right" });
+                foreach (string side in new[] { "Left", "Right" })
+                    l.AddRange(new[] { side + " Upper Leg Front-Back", side + " Upper Leg In-Out", side + " Upper Leg Twist In-Out",
+                        side + " Lower Leg Stretch", side + " Lower Leg Twist In-Out", side + " Foot Up-Down", side + " Foot Twist In-Out", side + " Toes Up-Down" });
+                foreach (string side in new[] { "Left", "Right" })
+                    l.AddRange(new[] { side + " Shoulder Down-Up", side + " Shoulder Front-Back", side + " Arm Down-Up", side + " Arm Front-Back",
+                        side + " Arm Twist In-Out", side + " Forearm Stretch", side + " Forearm Twist In-Out", side + " Hand Down-Up", side + " Hand In-Out" });
+                foreach (string side in new[] { "Left", "Right" })
+                    foreach (string finger in new[] { "Thumb", "Index", "Middle", "Ring", "Little" })
+                        l.AddRange(new[] { side + "Hand." + finger + ".1 Stretched", side + "Hand." + finger + ".Spread",
+                            side + "Hand." + finger + ".2 Stretched", side + "Hand." + finger + ".3 Stretched" });
                 return s_muscles = l.ToArray();
             }
         }
@@ -856,6 +868,8 @@ namespace UnityEngine
             if (humanPose.muscles != null) Array.Copy(humanPose.muscles, m, Math.Min(m.Length, humanPose.muscles.Length));
         }
         public void Dispose() { }
+        // Each frame the animators write their own pose (here: the rest pose) before anything else sets one.
+        internal static void Animate() => s_muscles.Clear();
     }
 
     public class Animator : Behaviour

@@ -182,20 +182,31 @@ namespace UnityEngine
             if (useGravity) linearVelocity += Physics.gravity * dt;
             Vector3 move = linearVelocity * dt;
             Transform t = transform;
+            float before = Lowest(t);
             t.position += move;
             if (angularVelocity.sqrMagnitude > 0f)
                 t.rotation = Quaternion.AngleAxis(angularVelocity.magnitude * Mathf.Rad2Deg * dt, angularVelocity) * t.rotation;
-            // rest on the ground
-            float lowest = float.PositiveInfinity;
-            foreach (Collider c in m_gameObject.GetComponentsInChildren<Collider>())
-                if (!c.isTrigger && c.m_enabled && !(c is TerrainCollider)) lowest = Mathf.Min(lowest, c.bounds.min.y);
-            if (float.IsInfinity(lowest)) lowest = t.position.y;
+            // rest on the ground, or on a solid unmoving thing (a floor, a rock, a piece) it came down onto
+            float lowest = Lowest(t);
             float ground = Physics.GroundBelow(t.position);
+            if (before > ground + 0.01f) ground = Mathf.Max(ground, Physics.SupportBelow(t.position, before + 0.01f));
             if (lowest < ground)
             {
                 t.position += new Vector3(0f, ground - lowest, 0f);
                 if (linearVelocity.y < 0f) linearVelocity.y = 0f;
+                // friction on what it rests on: sliding slows by about 6 m/s each second
+                Vector3 slide = new Vector3(linearVelocity.x, 0f, linearVelocity.z);
+                float speed = slide.magnitude, slowed = Mathf.Max(0f, speed - 6f * dt);
+                if (speed > 0f) { linearVelocity.x *= slowed / speed; linearVelocity.z *= slowed / speed; }
             }
+        }
+
+        private float Lowest(Transform t)
+        {
+            float lowest = float.PositiveInfinity;
+            foreach (Collider c in m_gameObject.GetComponentsInChildren<Collider>())
+                if (!c.isTrigger && c.m_enabled && !(c is TerrainCollider)) lowest = Mathf.Min(lowest, c.bounds.min.y);
+            return float.IsInfinity(lowest) ? t.position.y : lowest;
         }
     }
 
@@ -217,6 +228,20 @@ namespace UnityEngine
             float best = float.NegativeInfinity;
             foreach (Collider c in s_colliders)
                 if (c is TerrainCollider tc && c.m_enabled && c.m_gameObject.activeInHierarchy) best = Mathf.Max(best, tc.Height);
+            return best;
+        }
+
+        // The highest top, at or under the height given, of a solid collider with no body that lies under the point.
+        internal static float SupportBelow(Vector3 p, float under)
+        {
+            float best = float.NegativeInfinity;
+            foreach (Collider c in s_colliders)
+            {
+                if (c is TerrainCollider || c.isTrigger || !c.m_enabled || c.m_destroyed || c.m_gameObject == null || !c.m_gameObject.activeInHierarchy || c.attachedRigidbody != null) continue;
+                Bounds b = c.bounds;
+                if (p.x < b.min.x || p.x > b.max.x || p.z < b.min.z || p.z > b.max.z || b.max.y > under) continue;
+                best = Mathf.Max(best, b.max.y);
+            }
             return best;
         }
 

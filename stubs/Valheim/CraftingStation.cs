@@ -27,6 +27,7 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
         if (repeat || !(user is Player player)) return false;
         if (Vector3.Distance(user.transform.position, transform.position) > m_useDistance + 3f) return false;
         player.SetCraftingStation(this);
+        if (InventoryGui.instance != null) InventoryGui.instance.Show(null);
         return true;
     }
 

@@ -16,6 +16,10 @@ public class Hud : MonoBehaviour
     public GuiBar m_staminaSlow;
     public TMP_Text m_staminaText;
     public bool m_userHidden;
+    // The build hud (the chosen piece and its cost) and the build menu (one button per piece the player can make).
+    public GameObject m_buildHud;
+    public TMP_Text m_buildSelection;
+    public GameObject m_pieceSelectionWindow;
 
     public void Awake()
     {
@@ -34,6 +38,48 @@ public class Hud : MonoBehaviour
     {
         Player player = Player.m_localPlayer;
         if (player != null) UpdateCrosshair(player);
+        if (player != null) UpdateBuild(player);
+    }
+
+    public bool IsPieceSelectionVisible() => m_pieceSelectionWindow != null && m_pieceSelectionWindow.activeSelf;
+
+    // With a build tool in hand: the build button opens or closes the piece list; the chosen piece and its cost are shown.
+    public void UpdateBuild(Player player)
+    {
+        bool placing = player.InPlaceMode() && player.m_buildPieces != null;
+        if (!placing) m_pieceSelectionWindow.SetActive(false);
+        else if (ZInput.GetButtonDown("BuildMenu") && !InventoryGui.IsVisible())
+        {
+            if (!m_pieceSelectionWindow.activeSelf) FillPieceList(player);
+            m_pieceSelectionWindow.SetActive(!m_pieceSelectionWindow.activeSelf);
+        }
+        m_buildHud.SetActive(placing);
+        Piece piece = player.GetSelectedPiece();
+        if (!placing || piece == null) { m_buildSelection.text = ""; return; }
+        var text = new System.Text.StringBuilder(Localization.instance.Localize(piece.m_name));
+        foreach (Piece.Requirement requirement in piece.m_resources)
+            if (requirement.m_resItem != null)
+                text.Append(" | ").Append(Localization.instance.Localize(requirement.m_resItem.m_itemData.m_shared.m_name)).Append(' ')
+                    .Append(player.GetInventory().CountItems(requirement.m_resItem.m_itemData.m_shared.m_name)).Append('/').Append(requirement.m_amount);
+        m_buildSelection.text = text.ToString();
+    }
+
+    void FillPieceList(Player player)
+    {
+        foreach (Transform old in m_pieceSelectionWindow.transform) Destroy(old.gameObject);
+        player.UpdateAvailablePiecesList();
+        foreach (Piece piece in player.m_buildPieces.m_availablePieces)
+        {
+            RectTransform element = Child(piece.gameObject.name, m_pieceSelectionWindow.transform, new Vector2(64f, 64f));
+            element.gameObject.AddComponent<Image>().sprite = piece.m_icon;
+            Piece chosen = piece;
+            element.gameObject.AddComponent<Button>().onClick.AddListener(() =>
+            {
+                player.SetSelectedPiece(chosen);
+                m_pieceSelectionWindow.SetActive(false);
+            });
+            Child("name", element, new Vector2(64f, 20f)).gameObject.AddComponent<TextMeshProUGUI>().text = Localization.instance.Localize(piece.m_name);
+        }
     }
 
     // The crosshair names what the player is hovering.
@@ -56,6 +102,11 @@ public class Hud : MonoBehaviour
         m_staminaText = Child("StaminaText", stamina, new Vector2(60f, 20f)).gameObject.AddComponent<TextMeshProUGUI>();
         m_crosshair = Child("crosshair", m_rootObject.transform, new Vector2(8f, 8f)).gameObject.AddComponent<Image>();
         m_hoverName = Child("HoverName", m_rootObject.transform, new Vector2(400f, 60f)).gameObject.AddComponent<TextMeshProUGUI>();
+        m_buildHud = Child("BuildHud", m_rootObject.transform, new Vector2(400f, 60f)).gameObject;
+        m_buildSelection = Child("SelectedInfo", m_buildHud.transform, new Vector2(400f, 60f)).gameObject.AddComponent<TextMeshProUGUI>();
+        m_pieceSelectionWindow = Child("PieceSelection", m_rootObject.transform, new Vector2(600f, 400f)).gameObject;
+        m_buildHud.SetActive(false);
+        m_pieceSelectionWindow.SetActive(false);
     }
 
     static RectTransform Child(string name, Transform parent, Vector2 size)

@@ -11,10 +11,44 @@ public class Humanoid : Character
     public EffectList m_dropEffects = new EffectList();
     public EffectList m_consumeItemEffects = new EffectList();
 
+    public GameObject[] m_defaultItems = new GameObject[0];
+    public ItemDrop m_unarmedWeapon;
+    public ItemDrop.ItemData m_rightItem;
+
     public override void Awake()
     {
         base.Awake();
         m_visEquipment = GetComponent<VisEquipment>();
+        foreach (GameObject prefab in m_defaultItems)
+            if (m_rightItem == null && prefab != null && prefab.GetComponent<ItemDrop>() != null) m_rightItem = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+    }
+
+    // The weapon in hand: the one held, else an equipped weapon from the bag, else the bare hands.
+    public ItemDrop.ItemData GetCurrentWeapon()
+    {
+        if (m_rightItem != null) return m_rightItem;
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems())
+            if (item.m_equipped && (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.OneHandedWeapon || item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow)) return item;
+        return m_unarmedWeapon != null ? m_unarmedWeapon.m_itemData : null;
+    }
+
+    public bool InAttack() => m_currentAttack != null;
+
+    // Starts the weapon's attack on the target (or on what stands before it); false while one is under way.
+    public bool StartAttack(Character target, bool secondaryAttack)
+    {
+        ItemDrop.ItemData weapon = GetCurrentWeapon();
+        if (m_currentAttack != null || IsDead() || weapon == null || weapon.m_shared.m_attack == null) return false;
+        Attack attack = weapon.m_shared.m_attack.Clone();
+        attack.Start(this, weapon, target);
+        m_currentAttack = attack;
+        return true;
+    }
+
+    public override void FixedUpdate()
+    {
+        base.FixedUpdate();
+        if (m_currentAttack != null && m_currentAttack.Update(Time.fixedDeltaTime)) m_currentAttack = null;
     }
 
     public Inventory GetInventory() => m_inventory;

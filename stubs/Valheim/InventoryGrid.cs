@@ -104,6 +104,9 @@ public class InventoryGrid : MonoBehaviour
     public void OnLeftClick(Element element, Modifier mod)
     {
         if (m_inventory == null) return;
+        // A plain click with Ctrl held moves the stack across, with Shift held splits it.
+        if (mod == Modifier.Select && (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl))) mod = Modifier.Move;
+        else if (mod == Modifier.Select && (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift))) mod = Modifier.Split;
         m_onSelected?.Invoke(this, m_inventory.GetItemAt(element.m_pos.x, element.m_pos.y), element.m_pos, mod);
     }
 

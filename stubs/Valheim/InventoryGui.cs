@@ -53,6 +53,8 @@ public class InventoryGui : MonoBehaviour
     public Recipe m_craftRecipe;
     public ItemDrop.ItemData m_craftUpgradeItem;
     public bool m_inCraftTab = true;
+    public RecipeDataPair m_selectedRecipe;
+    public TMP_Text m_recipeDecription;
 
     public void Awake()
     {
@@ -89,6 +91,7 @@ public class InventoryGui : MonoBehaviour
         OnSplitCancel();
         UITooltip.HideTooltip();
         m_skillsDialog.gameObject.SetActive(false);
+        if (Player.m_localPlayer != null) Player.m_localPlayer.SetCraftingStation(null);
     }
 
     public void Update()
@@ -108,6 +111,8 @@ public class InventoryGui : MonoBehaviour
             Hide();
             return;
         }
+        // A click on nothing (not on a pane) while holding a stack lets it go outside the panes.
+        if (m_dragGo != null && Input.GetKeyDown(KeyCode.Mouse0)) OnDropOutside();
         m_playerGrid.UpdateInventory(player.GetInventory(), player, m_dragItem);
         UpdateContainer(player);
     }
@@ -282,14 +287,55 @@ public class InventoryGui : MonoBehaviour
 
     public bool InCraftTab() => m_inCraftTab;
 
-    // The recipe list: every enabled recipe in the craft tab, every upgradable item of the bag in the upgrade tab.
+    // The recipe list: every enabled recipe of the station at hand (or of none) in the craft tab, every upgradable item of the bag in the upgrade tab.
     public void UpdateCraftingPanel(bool focusView = false)
     {
         List<Recipe> recipes = new List<Recipe>();
+        CraftingStation station = Player.m_localPlayer != null ? Player.m_localPlayer.GetCurrentCraftingStation() : null;
         if (ObjectDB.instance != null)
             foreach (Recipe recipe in ObjectDB.instance.m_recipes)
-                if (recipe != null && recipe.m_enabled && recipe.m_item != null) recipes.Add(recipe);
+                if (recipe != null && recipe.m_enabled && recipe.m_item != null
+                    && (recipe.m_craftingStation == null ? true : station != null && station.m_name == recipe.m_craftingStation.m_name)) recipes.Add(recipe);
+        Recipe selected = m_selectedRecipe?.Recipe;
+        ItemDrop.ItemData selectedItem = m_selectedRecipe?.ItemData;
         UpdateRecipeList(recipes);
+        m_selectedRecipe = m_availableRecipes.Find(r => r.Recipe == selected && r.ItemData == selectedItem);
+        UpdateRecipe();
+    }
+
+    public void OnTabCraftPressed() { m_inCraftTab = true; m_selectedRecipe = null; UpdateCraftingPanel(); }
+    public void OnTabUpgradePressed() { m_inCraftTab = false; m_selectedRecipe = null; UpdateCraftingPanel(); }
+
+    public void OnSelectedRecipe(GameObject button)
+    {
+        m_selectedRecipe = m_availableRecipes.Find(r => r.InterfaceElement == button);
+        UpdateRecipe();
+    }
+
+    // The chosen recipe's item as its tooltip tells it at the level it would have, and what it costs.
+    public void UpdateRecipe()
+    {
+        if (m_recipeDecription == null) return;
+        if (m_selectedRecipe == null) { m_recipeDecription.text = ""; return; }
+        Recipe recipe = m_selectedRecipe.Recipe;
+        int quality = m_selectedRecipe.ItemData != null ? m_selectedRecipe.ItemData.m_quality + 1 : 1;
+        ItemDrop.ItemData item = m_selectedRecipe.ItemData ?? recipe.m_item.m_itemData;
+        string text = ItemDrop.ItemData.GetTooltip(item, quality, true, item.m_worldLevel);
+        foreach (Piece.Requirement need in recipe.m_resources)
+            if (need.m_resItem != null && need.GetAmount(quality) > 0)
+                text += "\n" + need.m_resItem.m_itemData.m_shared.m_name + " " + need.GetAmount(quality);
+        m_recipeDecription.text = Localization.instance.Localize(text);
+    }
+
+    // The craft button crafts (or upgrades) the chosen recipe at once.
+    public void OnCraftPressed()
+    {
+        if (m_selectedRecipe == null || Player.m_localPlayer == null) return;
+        m_craftRecipe = m_selectedRecipe.Recipe;
+        m_craftUpgradeItem = m_selectedRecipe.ItemData;
+        DoCrafting(Player.m_localPlayer);
+        m_craftRecipe = null;
+        m_craftUpgradeItem = null;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -322,6 +368,7 @@ public class InventoryGui : MonoBehaviour
         string name = Localization.instance.Localize(recipe.m_item.m_itemData.m_shared.m_name);
         if (item != null) name += " +" + (item.m_quality + 1);
         element.transform.Find("name").GetComponent<TMP_Text>().text = name;
+        element.GetComponent<Button>().onClick.AddListener(() => OnSelectedRecipe(element));
         m_availableRecipes.Add(new RecipeDataPair { Recipe = recipe, ItemData = item, InterfaceElement = element, CanCraft = canCraft });
     }
 
@@ -420,6 +467,14 @@ public class InventoryGui : MonoBehaviour
 
         RectTransform crafting = Child("Crafting", root, new Vector2(40f, -100f), new Vector2(500f, 440f));
         m_recipeListRoot = Child("RecipeList", crafting, Vector2.zero, new Vector2(500f, 440f));
+        foreach (var (tab, label, press) in new (string, string, UnityEngine.Events.UnityAction)[] { ("TabCraft", "Craft", OnTabCraftPressed), ("TabUpgrade", "Upgrade", OnTabUpgradePressed), ("CraftButton", "Craft", OnCraftPressed) })
+        {
+            RectTransform button = Child(tab, crafting, new Vector2(tab == "TabCraft" ? 0f : tab == "TabUpgrade" ? 120f : 380f, 40f), new Vector2(110f, 36f));
+            button.gameObject.AddComponent<Image>();
+            button.gameObject.AddComponent<Button>().onClick.AddListener(press);
+            Text("label", button, Vector2.zero, new Vector2(110f, 36f)).text = label;
+        }
+        m_recipeDecription = Text("RecipeDescription", crafting, new Vector2(260f, -40f), new Vector2(240f, 400f));
         UIGroupHandler craftingGroup = crafting.gameObject.AddComponent<UIGroupHandler>();
 
         m_uiGroups = new[] { m_containerGrid.m_uiGroup, m_playerGrid.m_uiGroup, craftingGroup };

@@ -41,6 +41,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public HitData.DamageTypes m_damages;
             public HitData.DamageTypes m_damagesPerLevel;
             public EffectList m_blockEffect = new EffectList();
+            public Attack m_attack = new Attack();
             public StatusEffect m_equipStatusEffect;
             public StatusEffect m_setStatusEffect;
             public Skills.SkillType m_skillType = Skills.SkillType.None;
@@ -124,7 +125,9 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 
     public void Awake()
     {
-        if (m_itemData.m_dropPrefab == null && ObjectDB.instance != null) m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject));
+        // The item drops as the database's prefab of its name (a reference to itself in the prefab became this copy).
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject)) : null;
+        if (prefab != null || m_itemData.m_dropPrefab == gameObject) m_itemData.m_dropPrefab = prefab;
         m_nview = GetComponent<ZNetView>();
         m_body = GetComponent<Rigidbody>();
         m_spawnTime = Time.time;

@@ -59,6 +59,8 @@ public class Minimap : MonoBehaviour
 
     public readonly List<PinData> m_pins = new List<PinData>();
     public readonly List<PinData> m_playerPins = new List<PinData>();
+    public readonly List<PinData> m_pingPins = new List<PinData>();
+    public float m_pingShownFor = 8f;
     public bool m_pinUpdateRequired;
     readonly List<ZNet.PlayerInfo> m_tempPlayerInfo = new List<ZNet.PlayerInfo>();
 
@@ -85,6 +87,18 @@ public class Minimap : MonoBehaviour
         UpdatePlayerMarker(player, player.transform.rotation);
         UpdateBiome(player);
         UpdatePlayerPins(Time.deltaTime);
+        UpdatePingPins();
+    }
+
+    // One pin for each ping the chat heard in the last seconds.
+    public void UpdatePingPins()
+    {
+        List<Chat.Line> fresh = Chat.instance == null ? new List<Chat.Line>()
+            : Chat.instance.m_lines.FindAll(l => l.m_type == Chat.Type.Ping && Time.time - l.m_time < m_pingShownFor);
+        if (fresh.Count == m_pingPins.Count) return;
+        foreach (PinData pin in m_pingPins) RemovePin(pin);
+        m_pingPins.Clear();
+        foreach (Chat.Line line in fresh) m_pingPins.Add(AddPin(line.m_position, PinType.Ping, line.m_user, false, false));
     }
 
     public static bool IsOpen() => instance != null && instance.m_mode == MapMode.Large;

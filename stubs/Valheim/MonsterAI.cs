@@ -21,5 +21,30 @@ public class MonsterAI : BaseAI
             if (player != null && !player.IsDead()) m_targetCreature = player;
         }
         if (m_targetCreature != null) SetAlerted(true);
+        if (m_targetCreature != null) Hunt(m_targetCreature, Time.deltaTime);
+    }
+
+    public float m_moveSpeed = 3f;
+    public float m_minAttackInterval = 2f;
+    public float m_lastAttackTime = -99f;
+
+    // An armed monster closes on its target to its weapon's range, faces it and attacks every interval.
+    public void Hunt(Character target, float dt)
+    {
+        Humanoid humanoid = m_character as Humanoid;
+        ItemDrop.ItemData weapon = humanoid != null ? humanoid.GetCurrentWeapon() : null;
+        if (weapon == null || weapon.m_shared.m_attack == null || humanoid.InAttack()) return;
+        Vector3 to = target.transform.position - transform.position;
+        to.y = 0f;
+        float distance = to.magnitude;
+        if (distance > 0.01f) transform.rotation = Quaternion.LookRotation(to / distance);
+        float range = weapon.m_shared.m_attack.m_attackRange + target.GetRadius() + m_character.GetRadius();
+        if (distance > range * 0.9f)
+        {
+            transform.position += to / distance * Mathf.Min(m_moveSpeed * dt, distance - range * 0.8f);
+            return;
+        }
+        if (Time.time - m_lastAttackTime < m_minAttackInterval) return;
+        if (humanoid.StartAttack(target, false)) m_lastAttackTime = Time.time;
     }
 }

@@ -71,6 +71,16 @@ public class Player : Humanoid
         // The use button interacts with what the player is hovering (with the alternative button held: the other use).
         if (this == m_localPlayer && TakeInput() && !InventoryGui.IsVisible() && m_hovering != null && ZInput.GetButtonDown("Use"))
             Interact(m_hovering, false, ZInput.GetButton("AltPlace"));
+        // The attack button swings the weapon in hand at what stands before the player.
+        if (this == m_localPlayer && TakeInput() && !InventoryGui.IsVisible() && !InPlaceMode() && ZInput.GetButtonDown("Attack")) StartAttack(null, false);
+        if (this == m_localPlayer && TakeInput())
+        {
+            for (int i = 1; i <= 8; i++)
+                if (ZInput.GetKeyDown(KeyCode.Alpha0 + i)) UseHotbarItem(i);
+            AutoPickup();
+            UpdateKnownRecipesList();
+            if (!InventoryGui.IsVisible()) UpdatePlacement();
+        }
         if (WorldGenerator.instance != null)
         {
             m_currentBiomeData = WorldGenerator.instance.GetBiomeSector(transform.position, false);
@@ -185,6 +195,106 @@ public class Player : Humanoid
             foreach (MonoBehaviour part in at.GetComponents<MonoBehaviour>())
                 if (part is Interactable target) return target.Interact(this, hold, alt);
         return false;
+    }
+
+    // The number keys use the items in the first row of the inventory (on what is hovered, if it takes them).
+    public void UseHotbarItem(int index)
+    {
+        ItemDrop.ItemData item = m_inventory.GetItemAt(index - 1, 0);
+        if (item != null) UseItem(null, item, false);
+    }
+
+    // Items that may be picked up are taken when the player comes near them.
+    public float m_autoPickupRange = 2f;
+
+    public void AutoPickup()
+    {
+        Vector3 center = transform.position + Vector3.up;
+        foreach (ItemDrop item in ItemDrop.s_instances.ToArray())
+            if (item != null && item.m_autoPickup && Vector3.Distance(item.transform.position, center) < m_autoPickupRange) item.Pickup(this);
+    }
+
+    // The materials the player has held are known; the build menu offers what they can make.
+    public void UpdateKnownRecipesList()
+    {
+        bool added = false;
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems()) added |= m_knownMaterial.Add(item.m_shared.m_name);
+        if (added) UpdateAvailablePiecesList();
+    }
+
+    // --- building: with a build tool in hand, Attack places the piece chosen in the build menu at the aimed point, Remove takes the aimed piece down.
+    public Piece m_selectedPiece;
+    public float m_maxPlaceDistance = 8f;
+
+    public bool InPlaceMode() => m_inventory.GetAllItems().Exists(item => item.m_equipped && item.m_shared.m_buildPieces != null);
+    public void SetSelectedPiece(Piece piece) => m_selectedPiece = piece;
+    public Piece GetSelectedPiece() => m_selectedPiece;
+
+    public void UpdatePlacement()
+    {
+        if (!InPlaceMode() || (Hud.instance != null && Hud.instance.IsPieceSelectionVisible())) return;
+        if (ZInput.GetButtonDown("Attack") && m_selectedPiece != null) PlacePiece(m_selectedPiece);
+        else if (ZInput.GetButtonDown("Remove")) RemovePiece();
+    }
+
+    // The nearest solid thing the crosshair points at within building reach.
+    public bool AimedPoint(out RaycastHit aimed)
+    {
+        aimed = default;
+        Camera camera = GameCamera.instance != null ? GameCamera.instance.GetComponent<Camera>() : null;
+        Vector3 from = camera != null ? camera.transform.position : m_eye.position;
+        Vector3 dir = camera != null ? camera.transform.forward : m_eye.forward;
+        int count = Physics.RaycastNonAlloc(from, dir, s_hoverHits, 50f, ~0, QueryTriggerInteraction.Ignore);
+        float best = float.MaxValue;
+        for (int i = 0; i < count; i++)
+        {
+            RaycastHit hit = s_hoverHits[i];
+            if (hit.collider == null || hit.collider.attachedRigidbody == m_body || hit.distance >= best) continue;
+            if (Vector3.Distance(hit.point, transform.position) > m_maxPlaceDistance) continue;
+            best = hit.distance;
+            aimed = hit;
+        }
+        return best < float.MaxValue;
+    }
+
+    public bool PlacePiece(Piece piece)
+    {
+        if (!AimedPoint(out RaycastHit aimed)) return false;
+        if (!m_noPlacementCost && !HaveRequirements(piece, RequirementMode.CanBuild))
+        {
+            Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
+            return false;
+        }
+        Vector3 face = new Vector3(transform.position.x - aimed.point.x, 0f, transform.position.z - aimed.point.z);
+        Quaternion rotation = face.sqrMagnitude > 1e-6f ? Quaternion.LookRotation(face.normalized, Vector3.up) : Quaternion.identity;
+        GameObject placed = Instantiate(piece.gameObject, aimed.point, rotation);
+        ZNetView view = placed.GetComponent<ZNetView>();
+        if (view != null && view.IsValid()) view.GetZDO().Set("creator", GetPlayerID());
+        Piece made = placed.GetComponent<Piece>();
+        if (made != null) made.m_creator = GetPlayerID();
+        if (!m_noPlacementCost) ConsumeResources(piece.m_resources, 0);
+        piece.m_placeEffect.Create(aimed.point, rotation, placed.transform);
+        return true;
+    }
+
+    public bool RemovePiece()
+    {
+        if (!AimedPoint(out RaycastHit aimed)) return false;
+        Piece piece = aimed.collider.GetComponentInParent<Piece>();
+        if (piece == null) return false;
+        if (!piece.CanBeRemoved())
+        {
+            Message(MessageHud.MessageType.Center, "$msg_cantremovenow");
+            return false;
+        }
+        WearNTear wear = piece.GetComponent<WearNTear>();
+        if (wear != null) wear.Remove();
+        else
+        {
+            piece.DropResources();
+            ZNetScene.instance.Destroy(piece.gameObject);
+        }
+        return true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -15,12 +15,15 @@ public static class PrefabCatalog
     public static readonly Dictionary<string, string> s_words = new Dictionary<string, string>
     {
         ["piece_workbench"] = "Workbench", ["piece_forge"] = "Forge", ["piece_chestwood"] = "Chest", ["piece_use"] = "Use",
+        ["piece_container_open"] = "Open", ["piece_portal"] = "Portal", ["piece_itemstandh"] = "Item stand", ["piece_itemstand_take"] = "Take", ["piece_itemstand_attach"] = "Attach", ["msg_noteleport"] = "You can't teleport with what you carry",
         ["enemy_crow"] = "Crow", ["enemy_seagal"] = "Seagull", ["enemy_boar"] = "Boar", ["enemy_deer"] = "Deer", ["enemy_neck"] = "Neck",
-        ["enemy_greydwarf"] = "Greydwarf", ["enemy_wolf"] = "Wolf", ["enemy_bat"] = "Bat", ["prop_beech"] = "Beech", ["prop_pinetree"] = "Pine", ["player"] = "Player",
+        ["enemy_greydwarf"] = "Greydwarf", ["enemy_wolf"] = "Wolf", ["enemy_bat"] = "Bat", ["enemy_skeleton"] = "Skeleton", ["enemy_draugr"] = "Draugr", ["prop_beech"] = "Beech", ["prop_pinetree"] = "Pine", ["player"] = "Player",
         ["biome_meadows"] = "Meadows", ["biome_blackforest"] = "Black Forest", ["biome_swamp"] = "Swamp", ["biome_mountain"] = "Mountain",
         ["biome_plains"] = "Plains", ["biome_ocean"] = "Ocean", ["biome_mistlands"] = "Mistlands", ["biome_ashlands"] = "Ashlands", ["biome_deepnorth"] = "Deep North",
         ["inventory_pickup"] = "Pick up", ["hud_health"] = "health", ["se_cold_name"] = "Cold", ["se_freezing_name"] = "Freezing", ["se_wet_name"] = "Wet",
-        ["se_rested_name"] = "Rested", ["se_resting_name"] = "Resting", ["button_mouse0"] = "Left mouse", ["button_mouse1"] = "Right mouse", ["button_mouse2"] = "Middle mouse",
+        ["se_rested_name"] = "Rested", ["se_resting_name"] = "Resting", ["msg_skillup"] = "Skill improved", ["button_mouse0"] = "Left mouse", ["button_mouse1"] = "Right mouse", ["button_mouse2"] = "Middle mouse",
+        ["hud_pet"] = "Pet", ["hud_tamelove"] = "is pleased", ["hud_rename"] = "Rename",
+        ["item_weight"] = "Weight", ["item_quality"] = "Quality", ["item_stack"] = "Stack", ["item_durability"] = "Durability", ["inventory_damage"] = "Damage", ["inventory_pierce"] = "Pierce",
     };
 
     static readonly (string name, ItemDrop.ItemData.ItemType type, int stack, float weight)[] s_itemList =
@@ -67,6 +70,7 @@ public static class PrefabCatalog
         ("ShieldBronzeBuckler", ItemDrop.ItemData.ItemType.Shield, 1, 3f),
         ("KnifeCopper", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 0.3f),
         ("Hammer", ItemDrop.ItemData.ItemType.Tool, 1, 2f),
+        ("CopperOre", ItemDrop.ItemData.ItemType.Material, 30, 10f),
     };
 
     static readonly string[] s_fishes = { "Fish1", "Fish2", "Fish3", "Fish4_cave", "Fish5", "Fish6", "Fish7", "Fish8", "Fish9", "Fish10", "Fish11", "Fish12" };
@@ -91,6 +95,8 @@ public static class PrefabCatalog
         // Items: each an ItemDrop that the world can hold and the inventory can carry.
         foreach (var (name, type, stack, weight) in s_itemList) AddItem(Item(name, type, stack, weight));
         foreach (string fish in s_fishes) AddItem(Fish(fish));
+        // Ore may not go through a portal.
+        s_items.Find(i => i.name == "CopperOre").GetComponent<ItemDrop>().m_itemData.m_shared.m_teleportable = false;
 
         // Pieces: the wood chest, the workbench and the forge, all in the hammer's table.
         GameObject tableGo = Child(s_holder.transform, "_HammerPieceTable");
@@ -124,6 +130,22 @@ public static class PrefabCatalog
         s_prefabs.Add(Tree("Pinetree_01", "$prop_pinetree"));
         s_prefabs.Add(Rock("rock1", 2.5f));
         s_prefabs.Add(Rock("Rock_3", 1.5f));
+
+        // Armed monsters that hunt the player: an archer that shoots arrows and a fighter that fights close; a berry bush.
+        GameObject arrow = Projectile("bow_projectile");
+        s_prefabs.Add(arrow);
+        GameObject bow = Weapon("SkeletonBow", ItemDrop.ItemData.ItemType.Bow, new HitData.DamageTypes { m_pierce = 6f },
+            new Attack { m_attackType = Attack.AttackType.Projectile, m_attackRange = 20f, m_attackDelay = 1f, m_attackProjectile = arrow, m_projectileVel = 25f });
+        GameObject axe = Weapon("DraugrAxe", ItemDrop.ItemData.ItemType.OneHandedWeapon, new HitData.DamageTypes { m_slash = 8f }, new Attack { m_attackRange = 1.5f });
+        GameObject skeleton = Creature("Skeleton", "$enemy_skeleton", 40f, 0.4f, true);
+        skeleton.GetComponent<Humanoid>().m_defaultItems = new[] { bow };
+        s_prefabs.Add(skeleton);
+        GameObject draugr = Creature("Draugr", "$enemy_draugr", 60f, 0.5f, true);
+        draugr.GetComponent<Humanoid>().m_defaultItems = new[] { axe };
+        s_prefabs.Add(draugr);
+        s_prefabs.Add(Bush("RaspberryBush", "Raspberry"));
+        s_prefabs.Add(Portal());
+        s_prefabs.Add(Stand());
         s_prefabs.Add(FireFlies());
 
         foreach (string se in new[] { "Cold", "Freezing", "Wet", "Rested", "Resting" })
@@ -186,6 +208,43 @@ public static class PrefabCatalog
         return go;
     }
 
+    // A weapon held by a creature (not in the world's item lists): its damage and its attack.
+    static GameObject Weapon(string name, ItemDrop.ItemData.ItemType type, HitData.DamageTypes damage, Attack attack)
+    {
+        GameObject go = Root(name);
+        ItemDrop drop = go.AddComponent<ItemDrop>();
+        drop.m_itemData.m_shared.m_name = name;
+        drop.m_itemData.m_shared.m_itemType = type;
+        drop.m_itemData.m_shared.m_damages = damage;
+        drop.m_itemData.m_shared.m_attack = attack;
+        return go;
+    }
+
+    static GameObject Projectile(string name)
+    {
+        GameObject go = Root(name);
+        go.AddComponent<ZNetView>();
+        Model(go.transform, "model", new Vector3(0.05f, 0.05f, 0.6f), Vector3.zero, Color.gray);
+        go.AddComponent<Projectile>().m_ttl = 4f;
+        return go;
+    }
+
+    // A bush that gives berries when picked and grows them again.
+    static GameObject Bush(string name, string berry)
+    {
+        GameObject go = Root(name);
+        go.AddComponent<ZNetView>();
+        BoxCollider collider = go.AddComponent<BoxCollider>();
+        collider.size = new Vector3(0.6f, 0.8f, 0.6f);
+        collider.center = new Vector3(0f, 0.4f, 0f);
+        Model(go.transform, "bush", new Vector3(0.8f, 0.8f, 0.8f), new Vector3(0f, 0.4f, 0f), new Color(0.2f, 0.45f, 0.2f));
+        Pickable pickable = go.AddComponent<Pickable>();
+        pickable.m_itemPrefab = s_items.Find(i => i.name == berry);
+        pickable.m_amount = 3;
+        pickable.m_respawnTimeMinutes = 300f;
+        return go;
+    }
+
     static GameObject Root(string name)
     {
         GameObject go = new GameObject(name);
@@ -237,6 +296,7 @@ public static class PrefabCatalog
     static GameObject Item(string name, ItemDrop.ItemData.ItemType type, int stack, float weight)
     {
         GameObject go = Root(name);
+        go.layer = LayerMask.NameToLayer("item");
         go.AddComponent<ZNetView>();
         go.AddComponent<Rigidbody>();
         go.AddComponent<BoxCollider>().size = new Vector3(0.3f, 0.2f, 0.3f);
@@ -306,6 +366,26 @@ public static class PrefabCatalog
         return go;
     }
 
+    // A portal walked through (its frame is not solid here) to the other portal of the same tag; ore may not pass.
+    static GameObject Portal()
+    {
+        GameObject go = PieceRoot("portal_wood", "$piece_portal", new Vector3(2f, 3f, 0.4f));
+        go.GetComponent<BoxCollider>().isTrigger = true;
+        go.AddComponent<TeleportWorld>();
+        return go;
+    }
+
+    // A stand that holds one item.
+    static GameObject Stand()
+    {
+        GameObject go = PieceRoot("itemstandh", "$piece_itemstandh", new Vector3(0.6f, 0.3f, 0.6f));
+        ItemStand stand = go.AddComponent<ItemStand>();
+        stand.m_name = "$piece_itemstandh";
+        stand.m_attachOther = Child(go.transform, "attach", new Vector3(0f, 0.35f, 0f)).transform;
+        stand.m_dropSpawnPoint = Child(go.transform, "drop", new Vector3(0f, 0.6f, 0f)).transform;
+        return go;
+    }
+
     // A bird: flying and landed models as children, wandering about its spawn point.
     static GameObject Bird(string name, string label)
     {
@@ -326,9 +406,10 @@ public static class PrefabCatalog
         return go;
     }
 
-    static GameObject Creature(string name, string label, float health, float radius)
+    static GameObject Creature(string name, string label, float health, float radius, bool humanoid = false)
     {
         GameObject go = Root(name);
+        go.layer = LayerMask.NameToLayer("character");
         go.AddComponent<ZNetView>();
         go.AddComponent<Rigidbody>();
         CapsuleCollider collider = go.AddComponent<CapsuleCollider>();
@@ -337,7 +418,7 @@ public static class PrefabCatalog
         collider.center = new Vector3(0f, radius * 1.5f, 0f);
         GameObject visual = Model(go.transform, "Visual", new Vector3(radius * 2f, radius * 2f, radius * 3f), new Vector3(0f, radius, 0f), new Color(0.45f, 0.35f, 0.3f));
         visual.AddComponent<Animator>();
-        Character character = go.AddComponent<Character>();
+        Character character = humanoid ? go.AddComponent<Humanoid>() : go.AddComponent<Character>();
         character.m_name = label;
         character.m_health = health;
         character.m_eye = Child(go.transform, "EyePos", new Vector3(0f, radius * 2f, radius)).transform;
@@ -358,6 +439,10 @@ public static class PrefabCatalog
         trunk.center = new Vector3(0f, 5f, 0f);
         Model(go.transform, "trunk", new Vector3(0.6f, 10f, 0.6f), new Vector3(0f, 5f, 0f), new Color(0.4f, 0.3f, 0.2f));
         Model(go.transform, "leaves", new Vector3(4f, 4f, 4f), new Vector3(0f, 9f, 0f), new Color(0.2f, 0.5f, 0.2f));
+        // Two boughs crossing inside the crown, solid enough to stand on.
+        GameObject boughs = Child(go.transform, "branches", new Vector3(0f, 8f, 0f));
+        boughs.AddComponent<BoxCollider>().size = new Vector3(3.6f, 0.3f, 0.5f);
+        boughs.AddComponent<BoxCollider>().size = new Vector3(0.5f, 0.3f, 3.6f);
         TreeBase tree = go.AddComponent<TreeBase>();
         tree.m_health = 100f;
         return go;
@@ -382,9 +467,10 @@ public static class PrefabCatalog
         GameObject flies = Child(go.transform, "fireflies");
         flies.AddComponent<ParticleSystem>();
         flies.AddComponent<ParticleSystemRenderer>();
-        Light light = Child(go.transform, "Point light").AddComponent<Light>();
+        Light light = flies.AddComponent<Light>();
         light.range = 4f;
         light.color = new Color(1f, 0.9f, 0.5f);
+        flies.AddComponent<LightLod>();
         return go;
     }
 
@@ -399,11 +485,20 @@ public static class PrefabCatalog
         collider.height = 1.85f;
         collider.center = new Vector3(0f, 0.925f, 0f);
         GameObject visual = Child(go.transform, "Visual");
-        visual.AddComponent<Animator>();
-        Model(visual.transform, "body", new Vector3(0.6f, 1.8f, 0.4f), new Vector3(0f, 0.9f, 0f), new Color(0.8f, 0.6f, 0.5f), true);
+        visual.AddComponent<Animator>().avatar = new Avatar { isHuman = true };
+        visual.AddComponent<CharacterAnimEvent>();
+        // The body up to the shoulders (a skinned mesh at its own size, as the game's is) and a head above it.
+        GameObject body = Model(visual.transform, "body", Vector3.one, new Vector3(0f, 0.75f, 0f), new Color(0.8f, 0.6f, 0.5f), true);
+        Mesh torso = new Mesh { name = "body" };
+        torso.vertices = System.Array.ConvertAll(s_box.vertices, v => Vector3.Scale(v, new Vector3(0.6f, 1.5f, 0.4f)));
+        torso.triangles = s_box.triangles;
+        body.GetComponent<SkinnedMeshRenderer>().sharedMesh = torso;
+        Child(visual.transform, "Chest", new Vector3(0f, 1.2f, 0f));
+        Child(visual.transform, "Neck", new Vector3(0f, 1.5f, 0f));
         Transform head = Child(visual.transform, "Head", new Vector3(0f, 1.6f, 0f)).transform;
+        Model(head, "face", new Vector3(0.25f, 0.3f, 0.25f), new Vector3(0f, 0.05f, 0f), new Color(0.8f, 0.6f, 0.5f));
         Transform eye = Child(go.transform, "EyePos", new Vector3(0f, 1.6f, 0.1f)).transform;
-        go.AddComponent<VisEquipment>();
+        go.AddComponent<VisEquipment>().m_bodyModel = body.GetComponent<SkinnedMeshRenderer>();
         go.AddComponent<Skills>();
         Player player = go.AddComponent<Player>();
         player.m_name = "$player";
@@ -411,7 +506,9 @@ public static class PrefabCatalog
         player.m_eye = eye;
         player.m_head = head;
         player.m_buildPieces = s_items.Find(i => i.name == "Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
+        player.m_unarmedWeapon = Weapon("PlayerUnarmed", ItemDrop.ItemData.ItemType.OneHandedWeapon, new HitData.DamageTypes { m_blunt = 5f }, new Attack { m_attackRange = 1.5f }).GetComponent<ItemDrop>();
         go.AddComponent<PlayerController>();
+        go.AddComponent<ZSyncTransform>(); // its ZDO goes along, so its zone stays loaded around it
         return go;
     }
 }

@@ -61,6 +61,16 @@ public class RandomFlyingBird : MonoBehaviour, IMonoUpdater
             UpdateVisual(zdo.GetBool(ZDOVars.s_landed, false));
             return;
         }
+        // The landed flag on the ZDO is the bird's state: set there by others, the owner follows it.
+        bool landed = zdo.GetBool(ZDOVars.s_landed, false);
+        if (landed != m_landed)
+        {
+            m_landed = landed;
+            m_landing = false;
+            m_timer = 0f;
+            UpdateVisual(landed);
+            if (!landed) NextWaypoint(false);
+        }
         m_randomNoiseTimer -= dt;
         if (m_randomNoiseTimer <= 0f)
         {
@@ -98,7 +108,9 @@ public class RandomFlyingBird : MonoBehaviour, IMonoUpdater
             if (forward.sqrMagnitude > 0f) transform.rotation = Quaternion.LookRotation(forward);
             Vector3 next = transform.position + forward * Mathf.Min(m_speed * dt, distance);
             float ground = GroundHeight(next);
-            if (!m_landing && next.y < ground + 0.5f) next.y = ground + 0.5f;
+            // Never into the ground: half a metre above it in flight, on it when coming down to land.
+            float floor = ground + (m_landing ? 0f : 0.5f);
+            if (next.y < floor) next.y = floor;
             transform.position = next;
         }
     }
@@ -127,10 +139,9 @@ public class RandomFlyingBird : MonoBehaviour, IMonoUpdater
 
     private float GroundHeight(Vector3 point)
     {
-        float water = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : float.MinValue;
-        if (Physics.Raycast(point + Vector3.up * 500f, Vector3.down, out RaycastHit hit, 1000f, ~0, QueryTriggerInteraction.Ignore))
-            return Mathf.Max(hit.point.y, water);
-        return water > float.MinValue ? water : 0f;
+        // The terrain (or the water over it): the bird's own body and the other birds are no ground.
+        if (ZoneSystem.instance == null) return 0f;
+        return Mathf.Max(ZoneSystem.instance.GetGroundHeight(point), ZoneSystem.instance.m_waterLevel);
     }
 
     private void UpdateVisual(bool landed)

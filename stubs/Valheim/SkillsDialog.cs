@@ -23,10 +23,11 @@ public class SkillsDialog : MonoBehaviour
             var skill = pair.Value;
             GameObject element = Instantiate(m_elementPrefab, m_listRoot != null ? (Transform)m_listRoot : transform, false);
             element.SetActive(true);
-            element.transform.Find("name").GetComponent<TMP_Text>().text = pair.Key.ToString();
+            string name = Localization.instance != null ? Localization.instance.Localize("$skill_" + pair.Key.ToString().ToLowerInvariant()) : pair.Key.ToString();
+            element.transform.Find("name").GetComponent<TMP_Text>().text = name;
             element.transform.Find("level").GetComponent<TMP_Text>().text = ((int)skill.m_level).ToString();
             UITooltip tip = element.GetComponentInChildren<UITooltip>(true);
-            if (tip != null && skill.m_info != null) tip.Set(pair.Key.ToString(), skill.m_info.m_description);
+            if (tip != null && skill.m_info != null) tip.Set(name, skill.m_info.m_description);
             m_elements.Add(element);
         }
     }

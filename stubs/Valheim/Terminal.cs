@@ -72,9 +72,18 @@ public class Terminal : MonoBehaviour
             for (int i = 0; i < Mathf.Max(1, amount); i++)
             {
                 Vector3 at = player.transform.position + player.transform.forward * 2f + Vector3.up + UnityEngine.Random.insideUnitSphere * (amount > 1 ? 0.5f : 0f);
+                // What has no body to fall with (a bush, a chest) is set down on the ground.
+                if (prefab.GetComponent<Rigidbody>() == null && ZoneSystem.instance != null) at.y = ZoneSystem.instance.GetGroundHeight(at);
                 Instantiate(prefab, at, Quaternion.identity);
             }
             args.Context.AddString("spawned " + Mathf.Max(1, amount) + " " + prefab.name);
+        }, true);
+        new ConsoleCommand("skiptime", "skiptime [gameseconds]: skips ahead in game time (240 s if not given)", args =>
+        {
+            if (ZNet.instance == null) return;
+            double seconds = args.Length > 1 && double.TryParse(args[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double given) ? given : 240.0;
+            ZNet.instance.m_netTime += seconds;
+            args.Context.AddString("skipped " + seconds + " s of game time");
         }, true);
         new ConsoleCommand("raiseskill", "raiseskill <skill> <amount>: raises a skill of the local player", args =>
         {

@@ -52,7 +52,8 @@ public static class WorldStart
         sun.transform.rotation = Quaternion.Euler(50f, -30f, 0f);
         sun.AddComponent<Light>().type = LightType.Directional;
 
-        foreach (var (prefab, x, z, yaw) in s_scenery)
+        // A client's world comes from the server's ZDOs.
+        foreach (var (prefab, x, z, yaw) in ZNet.instance.IsServer() ? s_scenery : System.Array.Empty<(string, float, float, float)>())
         {
             GameObject source = scene.GetPrefab(prefab);
             if (source != null) Object.Instantiate(source, new Vector3(x, 0f, z), Quaternion.Euler(0f, yaw, 0f));
@@ -70,6 +71,7 @@ public static class WorldStart
         UiPart<MessageHud>("MessageHud");
         UiPart<EnemyHud>("EnemyHud");
         UiPart<Console>("Console");
+        UiPart<Chat>("Chat");
 
         // The camera behind the player.
         s_camera = new GameObject("Main Camera");

@@ -20,6 +20,8 @@ public class ZInput
         ["Attack"] = KeyCode.Mouse0,
         ["SecondaryAttack"] = KeyCode.Mouse2,
         ["Block"] = KeyCode.Mouse1,
+        ["Remove"] = KeyCode.Mouse2,
+        ["BuildMenu"] = KeyCode.Mouse1,
         ["AltPlace"] = KeyCode.LeftShift,
         ["Hide"] = KeyCode.R,
         ["Sit"] = KeyCode.X,

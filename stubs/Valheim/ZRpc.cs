@@ -1,4 +1,4 @@
-// Stand-in for the game's ZRpc: a plain stand-in (named calls to one peer, arguments serialised in a ZPackage; no socket here).
+// Stand-in for the game's ZRpc: a plain stand-in (named calls to one peer, arguments serialised in a ZPackage, sent through its socket).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -40,6 +40,21 @@ public class ZRpc
 
     // The other end, when two ends are joined in this process; null: nothing is sent anywhere.
     public ZRpc m_remote;
+    // The connection to another game, when there is one: calls go out through it.
+    public ZSocket m_socket;
+
+    public ZRpc() { }
+    public ZRpc(ZSocket socket) => m_socket = socket;
+
+    public bool IsConnected() => m_socket == null || m_socket.IsConnected();
+
+    // Each frame: the calls that came are handled.
+    public void Update()
+    {
+        ZPackage pkg;
+        while (m_socket != null && (pkg = m_socket.Recv()) != null) Receive(pkg.GetArray());
+        m_socket?.Flush();
+    }
 
     public void Register(string name, Action<ZRpc> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
     public void Register<T>(string name, Action<ZRpc, T> f) => m_functions[name.GetStableHashCode()] = new RpcMethod<T>(f);
@@ -51,7 +66,8 @@ public class ZRpc
         ZPackage pkg = new ZPackage();
         pkg.Write(method.GetStableHashCode());
         Serialize(parameters, pkg);
-        m_remote?.Receive(pkg.GetArray());
+        if (m_socket != null) m_socket.Send(pkg);
+        else m_remote?.Receive(pkg.GetArray());
     }
 
     public void Receive(byte[] data)

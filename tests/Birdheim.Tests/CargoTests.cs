@@ -1,0 +1,152 @@
+using System.IO;
+using Xunit;
+
+namespace Birdheim.Tests
+{
+    // The bird's pack (issue 10), played in the example as a player would.
+    public class CargoTests
+    {
+        const string Pack = "cargo/grid/Root/Element ";
+        const string Bag = "PlayerGrid/Root/Element 0,0";
+
+        static string Run(string commands)
+        {
+            string root = Play.FreshRoot();
+            string config = Path.Combine(root, "BepInEx", "config");
+            Directory.CreateDirectory(config);
+            File.WriteAllText(Path.Combine(config, "welmedex.birdheim.cfg"), "[Bird]\nStarterBird = true\n");
+            return Play.Run(commands, root);
+        }
+
+        // Skill raised, `n` of a prefab picked up, the bird called to the shoulder (and rested when `rest`).
+        static string Start(int skill, string prefab, int n, bool rest = false)
+        {
+            string s = $"wait 3\n/raiseskill birdbond {skill}\n/spawn {prefab} {n}\nwait 2\n";
+            for (int i = 0; i < n; i++) s += $"look {prefab}\npress E\n";
+            return s + "press B\nwait 0.3\npress B\n" + (rest ? "wait 30\n" : "wait 5\n");
+        }
+
+        // With the inventory open: the bag's first stack dragged into a pack slot.
+        static string IntoPack(int slot) => $"click {Bag}\nclick {Pack}{slot},0\n";
+
+        [Fact]
+        public void DragInIsCappedByWeightAndCtrlClickTakesItOut()
+        {
+            string output = Run(Start(80, "Wood", 8) + "press Tab\n" + IntoPack(0) + "show\n"
+                + $"down Ctrl\nclick {Pack}0,0\nup Ctrl\nshow\n");
+            string[] shows = output.Split("=== screen");
+            // 8 wood of 2 kg: 5 fit under the 10 kg of two slots, 3 stay in the bag.
+            Assert.Contains("cargo/grid/Root/Element 0,0/amount: 5/50", shows[^2]);
+            Assert.Contains("cargo/weight: 10/10", shows[^2]);
+            Assert.Contains("inventory: Wood x3", shows[^2]);
+            Assert.Contains("inventory: Wood x8", shows[^1]);
+            Assert.Contains("cargo/weight: 0/10", shows[^1]);
+        }
+
+        [Theory]
+        [InlineData(20, 0, "Not yet")]
+        [InlineData(40, 1, "Locked")]
+        public void SlotsOpenBySkill(int skill, int slot, string refused)
+        {
+            string output = Run(Start(skill, "Wood", 1) + "press Tab\n" + IntoPack(slot) + "show\n");
+            Assert.Contains("message (TopLeft): " + refused, output);
+            Assert.Contains("inventory: Wood x1", output);
+        }
+
+        [Fact]
+        public void RightClickAndDropOutsidePutItDownAtTheBird()
+        {
+            string output = Run(Start(80, "Wood", 2) + "press Tab\n" + IntoPack(0)
+                + $"rightclick {Pack}0,0\nwait 1\nshow\n");
+            Assert.Contains("cargo: Hrafn drops $item_wood x2", output);
+            Assert.Contains("in view: Wood", output.Split("=== screen")[^1]);
+
+            output = Run(Start(80, "Wood", 1) + "press Tab\n" + IntoPack(0)
+                + $"click {Pack}0,0\npress lmb\nwait 1\nshow\n");
+            Assert.Contains("cargo: Hrafn drops $item_wood x1", output);
+            Assert.Contains("cargo/weight: 0/10", output.Split("=== screen")[^1]);
+        }
+
+        [Fact]
+        public void MovesNeedTheBirdNear()
+        {
+            string output = Run(Start(80, "Wood", 1, rest: true) + "press Tab\n" + IntoPack(0) + "press Tab\n"
+                + "press B\nwait 3\ndown Shift\npress B\nup Shift\nwait 1\nlook 0 0 -40\nhold Forward 5\n"
+                + $"press Tab\ndown Ctrl\nclick {Pack}0,0\nup Ctrl\nshow\n");
+            string last = output.Split("=== screen")[^1];
+            Assert.Contains("state: Staying here", last);
+            Assert.Contains("message (TopLeft): Too far away", last);
+            Assert.Contains("cargo/grid/Root/Element 0,0/amount: 1/50", last);
+        }
+
+        // Flown and perched by what lies 2 m before the player, looking down past the bird.
+        const string FlyAndPerch = "press B\nwait 3\nmouse 0 -500\nwait 1\nshow\npress E\nwait 4\npress Tab\nshow\n";
+
+        [Fact]
+        public void FlownBirdTakesAnItemFromTheGround()
+        {
+            // The wood is put down before the perched bird, then taken back with Use.
+            string output = Run(Start(80, "Wood", 2, rest: true) + "press Tab\n" + IntoPack(0) + "press Tab\n"
+                + $"press B\nwait 3\npress Tab\nrightclick {Pack}0,0\npress Tab\nwait 1\nmouse 0 -500\nwait 1\nshow\npress E\nwait 4\npress Tab\nshow\n");
+            string[] shows = output.Split("=== screen");
+            Assert.Contains("hover: Wood x2 | [E] Pick up", shows[^2]);
+            Assert.Contains("message (TopLeft): Hrafn: Wood x2", shows[^1]);
+            Assert.Contains("cargo/grid/Root/Element 0,0/amount: 2/50", shows[^1]);
+        }
+
+        [Fact]
+        public void FlownBirdPicksARipeBush()
+        {
+            string output = Run("wait 3\n/raiseskill birdbond 80\npress B\nwait 0.3\npress B\nwait 30\n/spawn RaspberryBush\nwait 1\n" + FlyAndPerch);
+            string last = output.Split("=== screen")[^1];
+            Assert.Contains("Hrafn: Raspberry x3", last);
+            Assert.Contains("cargo/grid/Root/Element 0,0/amount: 3/50", last);
+        }
+
+        [Fact]
+        public void FlownBirdUsesAnItemStand()
+        {
+            string output = Run(Start(100, "Wood", 1, rest: true) + "press Tab\n" + IntoPack(0) + "press Tab\n/spawn itemstandh\nwait 1\n"
+                + "press B\nwait 3\nmouse 0 -500\nwait 1\nshow\npress E\nwait 3\nshow\npress E\nwait 3\npress Tab\nshow\n");
+            string[] shows = output.Split("=== screen");
+            Assert.Contains("hover: Item stand | [E] Attach (Wood)", shows[^3]);
+            Assert.Contains("hover: Item stand ( Wood ) | [E] Take", shows[^2]);
+            Assert.Contains("cargo: Hrafn puts $item_wood on $piece_itemstandh", output);
+            Assert.Contains("cargo: Hrafn takes $item_wood off $piece_itemstandh", output);
+            Assert.Contains("cargo/grid/Root/Element 0,0/amount: 1/50", shows[^1]);
+        }
+
+        [Theory]
+        [InlineData(100, true)]
+        [InlineData(80, false)]
+        public void FlownBirdOpensAChestFromItsLevel(int skill, bool opens)
+        {
+            // The player puts 2 wood in a chest, then flies the bird to it, opens it and Ctrl-clicks the wood into the pack.
+            string output = Run(Start(skill, "Wood", 2, rest: true) + "/spawn piece_chest_wood\nwait 1\nlook piece_chest_wood\npress E\nwait 0.5\n"
+                + $"down Ctrl\nclick {Bag}\nup Ctrl\npress Tab\n" + FlyAndPerch + "down Ctrl\nclick ContainerGrid/Root/Element 0,0\nup Ctrl\nshow\n");
+            string[] shows = output.Split("=== screen");
+            if (!opens)
+            {
+                Assert.DoesNotContain("container_name: Chest", shows[^2]);
+                return;
+            }
+            Assert.Contains("hover: Chest | [E] Open", shows[^3]);
+            Assert.Contains("container_name: Chest", shows[^2]);
+            Assert.Contains("ContainerGrid/Root/Element 0,0/amount: 2/50", shows[^2]);
+            Assert.Contains("cargo/grid/Root/Element 0,0/amount: 2/50", shows[^1]);
+            Assert.DoesNotContain("ContainerGrid/Root/Element 0,0/amount", shows[^1]);
+        }
+
+        [Fact]
+        public void OreInThePackIsLeftAtAPortal()
+        {
+            string output = Run(Start(80, "CopperOre", 1) + "press Tab\n" + IntoPack(0) + "press Tab\n"
+                + "/spawn portal_wood\nlook 0 0 -30\nhold Forward 2.5\n/spawn portal_wood\nwait 1\nlook 0 1 2\nhold Forward 3\nwait 1\npress Tab\nshow\n");
+            string last = output.Split("=== screen")[^1];
+            Assert.Contains("portal: 1 thing(s) left at the portal (CopperOre x1)", output);
+            Assert.Contains("message (Center): What your bird carried is left at the portal.", last);
+            Assert.Contains("cargo/weight: 0/10", last);
+            Assert.Contains("in view: CopperOre at (", last);
+        }
+    }
+}

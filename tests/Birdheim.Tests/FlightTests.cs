@@ -1,0 +1,147 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Birdheim.Tests
+{
+    // Flying the bird (JOBS 3) and calling it or putting it on the shoulder (JOBS 4), played through the example.
+    public class FlightTests
+    {
+        const string Bird = "[Bird]\nStarterBird = true\nSpeedometer = true\n";
+        const string FarReach = "[Bond]\nReachAtSkill0 = 1000\nPastWalkedAtSkill0 = 1000\nTimeAtSkill0 = 900\n";
+
+        static string Run(string cfg, string commands)
+        {
+            string root = Play.FreshRoot();
+            string config = Path.Combine(root, "BepInEx", "config");
+            Directory.CreateDirectory(config);
+            File.WriteAllText(Path.Combine(config, "welmedex.birdheim.cfg"), cfg);
+            return Play.Run(commands, root);
+        }
+
+        // The screens `show` printed, in order.
+        static string[] Screens(string output) => output.Split("=== screen at").Skip(1).ToArray();
+
+        static float[] Vec(string screen, string label)
+        {
+            Match m = Regex.Match(screen, "^" + label + ":? at \\(([-0-9.]+), ([-0-9.]+), ([-0-9.]+)\\)", RegexOptions.Multiline);
+            Assert.True(m.Success, label + " line missing in:\n" + screen);
+            return Enumerable.Range(1, 3).Select(i => float.Parse(m.Groups[i].Value, CultureInfo.InvariantCulture)).ToArray();
+        }
+
+        static float Apart(float[] a, float[] b) => MathF.Sqrt((a[0] - b[0]) * (a[0] - b[0]) + (a[2] - b[2]) * (a[2] - b[2]));
+
+        static int Strength(string screen) =>
+            int.Parse(Regex.Match(screen, "Birdheim_Bond/StaminaText: (\\d+)").Groups[1].Value, CultureInfo.InvariantCulture);
+
+        [Fact]
+        public void TapFlyKeyFliesTheBirdWhileTheBodyKneelsAndTapAgainComesBack()
+        {
+            string output = Run(Bird, "wait 3\npress B\nwait 1\nshow\nhold Forward 5\nshow\nmouse 200 0\nwait 1\nshow\n"
+                + "mouse 0 -150\nwait 0.5\npress Mouse2\nwait 0.5\nshow\npress B\nwait 2\nshow\n");
+            string[] s = Screens(output);
+            Assert.Equal(5, s.Length);
+
+            // Off: the HUD (bond bar, hints, speed, vignette), the reach outline on the map, the body kneeling with the mind light.
+            Assert.Contains("Birdheim_Hints: [W] flap", s[1]);
+            Assert.Contains("[Middle mouse] ping", s[1]);
+            Assert.Matches("Birdheim_Speed: \\d+ km/h", s[1]);
+            Assert.Contains("Birdheim_Vignette: picture", s[1]);
+            Assert.Contains("small/map/Birdheim_MapReach: picture", s[1]);
+            Assert.Contains("Left Lower Leg Stretch -1.00", s[1]);
+            Assert.Contains("player light: Birdheim_MindLight", s[1]);
+            // The view left the body, which did not move, and the bird flew on while its strength fell.
+            float[] body = Vec(s[0], "player");
+            Assert.True(Apart(Vec(s[1], "camera"), body) > 20f, s[1]);
+            Assert.True(Apart(Vec(s[1], "player"), body) < 0.1f, s[1]);
+            Assert.True(Apart(Vec(s[1], "camera"), Vec(s[0], "camera")) > 20f, s[1]);
+            Assert.True(Strength(s[1]) < Strength(s[0]), s[0] + s[1]);
+            // The mouse turns it.
+            Assert.Matches("camera: at .* looking \\(0\\.[1-9]", s[2]);
+            // The ping: a pin on the map.
+            Assert.Contains("ping at", output);
+            Assert.Matches("pin: Ping '.*' at", s[3]);
+            // Back: the view is at the body, which stands again.
+            Assert.Contains("flight ended: Voluntary", output);
+            Assert.True(Apart(Vec(s[4], "camera"), body) < 6f, s[4]);
+            Assert.DoesNotContain("player pose:", s[4]);
+            Assert.DoesNotContain("Birdheim_Hints", s[4]);
+        }
+
+        [Fact]
+        public void LeaveKeyLeavesTheBirdWhereItIs()
+        {
+            string output = Run(Bird, "wait 3\npress B\nwait 1\nhold Forward 2\ndown LeftShift\npress B\nup LeftShift\nwait 1\nshow\nwait 6\nshow\n");
+            string[] s = Screens(output);
+            Assert.Contains("will stay here", output);
+            Assert.Contains("flight ended: left there", output);
+            float[] left = Vec(s[0], "pin: Player 'Hrafn'");
+            float[] later = Vec(s[1], "pin: Player 'Hrafn'");
+            Assert.True(Apart(left, Vec(s[1], "player")) > 10f, s[1]);
+            Assert.True(Apart(left, later) < 2f, s[0] + s[1]);
+        }
+
+        [Fact]
+        public void OutOfStrengthEndsTheFlightAndTheBirdIsTooTiredToFlyAgain()
+        {
+            string output = Run(Bird, "wait 3\npress B\nwait 1\nhold Forward 12\nwait 1\npress B\nwait 1\nshow\n");
+            Assert.Contains("flight ended: out of strength", output);
+            Assert.Contains("is out of strength: the flight ends.", output);
+            Assert.Matches("too tired|tired", Screens(output)[0]);
+            Assert.Single(Regex.Matches(output, "\\] flight: "));
+        }
+
+        [Fact]
+        public void AHitOnTheBodyEndsTheFlight()
+        {
+            string output = Run(Bird, "wait 3\npress B\nwait 1\n/spawn Skeleton\nwait 4\nshow\n");
+            Assert.Contains("flight ended: Hurt", output);
+            Assert.Contains("You are hit: the flight with Hrafn ends.", output);
+            Assert.True(Apart(Vec(Screens(output)[0], "camera"), Vec(Screens(output)[0], "player")) < 6f, output);
+        }
+
+        [Fact]
+        public void WithFlyingOffTheFlyKeySaysWhy()
+        {
+            string output = Run(Bird + "[Flight]\nEnabled = false\n", "wait 3\npress B\nwait 1\nshow\n");
+            Assert.Contains("message (Center): Flying is off on this server.", output);
+            Assert.DoesNotContain("] flight: ", output);
+        }
+
+        // Two loaded areas: the kneeling body's area stays while the bird is far away.
+        [Fact]
+        public void AFarFlightKeepsTheBodysAreaLoaded()
+        {
+            string output = Run(Bird + FarReach, "wait 3\nshow\npress B\nwait 1\nhold Forward 45\nshow\npress B\nwait 2\nshow\n");
+            string[] s = Screens(output);
+            float[] body = Vec(s[0], "player");
+            Assert.True(Apart(Vec(s[1], "camera"), body) > 400f, s[1]);
+            Assert.True(Apart(Vec(s[1], "player"), body) < 0.1f, s[1]);
+            Assert.Contains("Left Lower Leg Stretch -1.00", s[1]);
+            Assert.Contains("flight ended: Voluntary", output);
+            Assert.DoesNotContain("flight ended: Lost", output);
+            Assert.True(Apart(Vec(s[2], "camera"), body) < 6f, s[2]);
+            Assert.Contains("in view: Boar at (12.0", s[2]);
+        }
+
+        // JOBS 4: held, the fly key calls the bird; tapped twice, it puts the bird on the shoulder.
+        [Fact]
+        public void HoldFlyKeyCallsTheBirdAndDoubleTapPutsItOnTheShoulder()
+        {
+            string output = Run(Bird, "wait 3\nhold B 1\nwait 1\nshow\npress B\npress B\nwait 3\nshow\nhold Forward 2\nshow\n");
+            string[] s = Screens(output);
+            Assert.Contains("You whistle for Hrafn.", s[0]);
+            Assert.Contains("You whistle Hrafn to your shoulder.", output);
+            Assert.DoesNotContain("] flight: ", output);
+            foreach (string screen in s.Skip(1))
+            {
+                float[] player = Vec(screen, "player");
+                float[] crow = Vec(screen, "in view: Crow");
+                Assert.True(Apart(crow, player) < 0.5f && crow[1] > 1.3f && crow[1] < 1.8f, screen);
+            }
+        }
+    }
+}
