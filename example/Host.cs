@@ -29,6 +29,7 @@ namespace Example
         {
             Root = Path.GetFullPath(root);
             Paths.GameRootPath = Root;
+            Application.persistentDataPath = Root;
             Paths.SetRoot(Path.Combine(Root, "BepInEx"));
             Directory.CreateDirectory(Paths.ConfigPath);
             Directory.CreateDirectory(Paths.PluginPath);
@@ -41,6 +42,8 @@ namespace Example
             UnityEngine.Object.DontDestroyOnLoad(Manager);
             Plugin = (BaseUnityPlugin)Manager.AddComponent(type);
 
+            AudioSource.Started -= Heard;
+            AudioSource.Started += Heard;
             // A fixed seed: the same commands play out the same way every run.
             UnityEngine.Random.InitState(1);
             WorldStart.Start();
@@ -404,6 +407,16 @@ namespace Example
             return true;
         }
 
+        // --- the sounds started within 40 m of the player since the last show, by clip
+        static readonly List<string> s_heard = new List<string>();
+
+        static void Heard(AudioSource source)
+        {
+            Player player = Player.m_localPlayer;
+            if (source.clip == null || (player != null && Vector3.Distance(player.transform.position, source.transform.position) > 40f)) return;
+            s_heard.Add(source.clip.name);
+        }
+
         // --- show: what the screen shows now
         static string Localize(string text) => Localization.instance != null ? Localization.instance.Localize(text ?? "") : text ?? "";
         static string V(Vector3 v) => string.Format(Inv, "({0:0.0}, {1:0.0}, {2:0.0})", v.x, v.y, v.z);
@@ -423,6 +436,9 @@ namespace Example
             if (MessageHud.instance != null)
                 foreach (MessageHud.Message m in MessageHud.instance.m_messages)
                     sb.AppendLine("message (" + m.m_type + "): " + Plain(m.m_text) + (m.m_amount > 1 ? " x" + m.m_amount : ""));
+            foreach (var clip in s_heard.GroupBy(c => c))
+                sb.AppendLine("heard: " + clip.Key + (clip.Count() > 1 ? " x" + clip.Count() : ""));
+            s_heard.Clear();
 
             // The hover text as the hud shows it at the crosshair (else the hovered thing's own text).
             Player player = Player.m_localPlayer;

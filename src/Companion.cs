@@ -229,7 +229,7 @@ internal sealed class Companion : MonoBehaviour
             {
                 // A perch near where it is, else the ground under it.
                 Vector3 ground = Below(m_at).Point;
-                Perch spot = Perches.Find(m_at, 0.5f, 6f, m_at, m_rot * Vector3.forward, ground, 24, 0f, 0.5f, 30f);
+                Perch spot = Unseen(() => Perches.Find(m_at, 0.5f, 6f, m_at, m_rot * Vector3.forward, ground, 24, 0f, 0.5f, 30f));
                 if (!spot.Valid) spot = Below(m_at);
                 StayPoint = spot.Point;
                 if (State == Mode.Shoulder) TakeOff(Goal.Wait, false);
@@ -820,7 +820,7 @@ internal sealed class Companion : MonoBehaviour
         Ship ship = indoors ? null : player.GetStandingOnShip();
         if (ship != null) return ShipSpots.Pick(ship, player.transform.position, Target.Point);
         Transform eye = GameCamera.instance != null ? GameCamera.instance.transform : player.transform;
-        return Perches.Find(anchor, 3f, 14f, eye.position, eye.forward, anchor, 36, 2.5f, 1f, Perches.BelowHigh(anchor));
+        return Unseen(() => Perches.Find(anchor, 3f, 14f, eye.position, eye.forward, anchor, 36, 2.5f, 1f, Perches.BelowHigh(anchor)));
     }
 
     private Character Foe(Player player)
@@ -1130,9 +1130,9 @@ internal sealed class Companion : MonoBehaviour
     }
 
     // A spot on whatever is under a point, the ground at worst.
-    private static Perch Below(Vector3 at)
+    private Perch Below(Vector3 at)
     {
-        if (Perches.TopSurface(at + Vector3.up * 3f, 400f, out RaycastHit hit))
+        if (Unseen(() => Perches.TopSurface(at + Vector3.up * 3f, 400f, out RaycastHit found) ? found : (RaycastHit?)null) is { } hit)
         {
             Perch perch = new Perch { Point = hit.point, Normal = hit.normal, On = hit.collider, Kind = KindOf(hit.collider), Valid = true };
             perch.Board(Perches.ShipOf(hit.collider));
@@ -1143,11 +1143,31 @@ internal sealed class Companion : MonoBehaviour
     }
 
     // The stay spot as a perch: what it stands on there.
-    private static Perch Spot(Vector3 at)
+    private Perch Spot(Vector3 at)
     {
         Perch perch = Below(at);
         if (Mathf.Abs(perch.Point.y - at.y) > 0.5f) perch = new Perch { Point = at, Normal = Vector3.up, Kind = perch.Kind, On = perch.On, Valid = true };
         return perch;
+    }
+
+    // A search of the world that does not see the bird's own body (it would sit on itself).
+    private T Unseen<T>(Func<T> search)
+    {
+        Collider[] own = GetComponentsInChildren<Collider>();
+        bool[] was = new bool[own.Length];
+        for (int i = 0; i < own.Length; i++)
+        {
+            was[i] = own[i].enabled;
+            own[i].enabled = false;
+        }
+        try
+        {
+            return search();
+        }
+        finally
+        {
+            for (int i = 0; i < own.Length; i++) own[i].enabled = was[i];
+        }
     }
 
     private static string KindOf(Collider collider)

@@ -967,8 +967,10 @@ namespace UnityEngine
             }
         }
         public float time { get => m_playing ? Time.time - m_startedAt : 0f; set => m_startedAt = Time.time - value; }
-        public void Play() { m_playing = true; m_startedAt = Time.time; }
-        public void PlayDelayed(float delay) { m_playing = true; m_startedAt = Time.time + delay; }
+        // Each sound started, for the host to tell what is heard.
+        public static event Action<AudioSource> Started;
+        public void Play() { m_playing = true; m_startedAt = Time.time; Started?.Invoke(this); }
+        public void PlayDelayed(float delay) { m_playing = true; m_startedAt = Time.time + delay; Started?.Invoke(this); }
         public void Stop() { m_playing = false; }
     }
     public class AudioListener : Behaviour

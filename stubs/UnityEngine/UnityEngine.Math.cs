@@ -763,7 +763,7 @@ namespace UnityEngine
         [Serializable]
         public struct State { public int s0, s1, s2, s3; }
 
-        private static State s_state = Seed(Environment.TickCount);
+        private static State s_state = Seed(20261218);
         public static State state { get => s_state; set => s_state = value; }
 
         private static State Seed(int seed)

@@ -86,6 +86,27 @@ namespace UnityEngine
         }
 
         public static bool isPlaying => true;
+        // The game's data folder (characters, worlds, prefs); the host points it at its root.
+        public static string persistentDataPath { get; set; } = System.IO.Directory.GetCurrentDirectory();
+    }
+
+    // The player's preferences, read from <data>/prefs.txt ("key=value" lines).
+    public static class PlayerPrefs
+    {
+        static System.Collections.Generic.Dictionary<string, string> s_values;
+
+        public static string GetString(string key, string defaultValue = "")
+        {
+            if (s_values == null)
+            {
+                s_values = new System.Collections.Generic.Dictionary<string, string>();
+                string path = System.IO.Path.Combine(Application.persistentDataPath, "prefs.txt");
+                if (System.IO.File.Exists(path))
+                    foreach (string line in System.IO.File.ReadAllLines(path))
+                        if (line.IndexOf('=') > 0) s_values[line.Substring(0, line.IndexOf('=')).Trim()] = line.Substring(line.IndexOf('=') + 1).Trim();
+            }
+            return s_values.TryGetValue(key, out string value) ? value : defaultValue;
+        }
     }
 
     public static class Screen

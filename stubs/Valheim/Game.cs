@@ -18,6 +18,9 @@ public class Game : MonoBehaviour
     public void Awake()
     {
         instance = this;
+        // A client who joins plays a character of their own.
+        if (ZNet.instance != null && !ZNet.instance.IsServer()) m_playerProfile = new PlayerProfile("Guest", ZNet.instance.GetUID());
+        m_playerProfile.Load();
     }
 
     public void OnDestroy()
@@ -32,6 +35,7 @@ public class Game : MonoBehaviour
         if (m_shuttingDown) return;
         m_shuttingDown = true;
         if (Player.m_localPlayer != null) SavePlayerProfile();
+        ZNet.instance?.SaveWorld();
     }
 
     public bool IsShuttingDown() => m_shuttingDown;
@@ -43,6 +47,7 @@ public class Game : MonoBehaviour
         if (player == null) return;
         m_playerProfile.SavePlayerData(player);
         m_playerProfile.SetLogoutPoint(player.transform.position);
+        m_playerProfile.Save();
     }
 
     public int ScaleDrops(GameObject drop, int amount) => Mathf.Max(1, Mathf.RoundToInt(amount * m_resourceRate));

@@ -14,7 +14,7 @@ public class Localization
             if (m_instance == null)
             {
                 m_instance = new Localization();
-                m_instance.SetupLanguage("English");
+                m_instance.SetupLanguage(UnityEngine.PlayerPrefs.GetString("language", "English"));
             }
             return m_instance;
         }

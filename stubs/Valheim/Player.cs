@@ -325,9 +325,19 @@ public class Player : Humanoid
         return null;
     }
 
-    public long GetPlayerID() => m_playerID;
-    public void SetPlayerID(long playerID, string name) { m_playerID = playerID; m_playerName = name; }
-    public string GetPlayerName() => m_playerName;
+    // Kept in the ZDO too, where the other games read them.
+    public long GetPlayerID() => m_nview != null && m_nview.IsValid() && !m_nview.IsOwner() ? m_nview.GetZDO().GetLong("playerID", m_playerID) : m_playerID;
+    public void SetPlayerID(long playerID, string name)
+    {
+        m_playerID = playerID;
+        m_playerName = name;
+        if (m_nview != null && m_nview.IsValid())
+        {
+            m_nview.GetZDO().Set("playerID", playerID);
+            m_nview.GetZDO().Set("playerName", name);
+        }
+    }
+    public string GetPlayerName() => m_nview != null && m_nview.IsValid() && !m_nview.IsOwner() ? m_nview.GetZDO().GetString("playerName", m_playerName) : m_playerName;
     public Skills GetSkills() => m_skills;
     public float GetSkillLevel(Skills.SkillType skill) => m_skills != null ? m_skills.GetSkillLevel(skill) : 0f;
     public float GetSkillFactor(Skills.SkillType skill) => m_skills != null ? m_skills.GetSkillFactor(skill) : 0f;

@@ -20,6 +20,31 @@ public class PlayerProfile
     public string GetName() => m_playerName;
     public long GetPlayerID() => m_playerID;
 
+    // The character's file under the game's data folder: <data>/characters/<name>.fch.
+    public string FilePath() => System.IO.Path.Combine(Application.persistentDataPath, "characters", m_playerName + ".fch");
+
+    public void Save()
+    {
+        ZPackage pkg = new ZPackage();
+        pkg.Write(m_playerID);
+        pkg.Write(m_haveLogoutPoint);
+        pkg.Write(m_logoutPoint);
+        pkg.Write(m_playerData ?? new byte[0]);
+        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(FilePath()));
+        System.IO.File.WriteAllBytes(FilePath(), pkg.GetArray());
+    }
+
+    public bool Load()
+    {
+        if (!System.IO.File.Exists(FilePath())) return false;
+        ZPackage pkg = new ZPackage(System.IO.File.ReadAllBytes(FilePath()));
+        m_playerID = pkg.ReadLong();
+        m_haveLogoutPoint = pkg.ReadBool();
+        m_logoutPoint = pkg.ReadVector3();
+        m_playerData = pkg.ReadByteArray();
+        return true;
+    }
+
     public void SavePlayerData(Player player)
     {
         ZPackage pkg = new ZPackage();

@@ -10,6 +10,7 @@ public static class PrefabCatalog
     public static readonly List<GameObject> s_prefabs = new List<GameObject>();
     public static readonly List<StatusEffect> s_statusEffects = new List<StatusEffect>();
     public static GameObject s_playerPrefab;
+    public static GameObject s_zoneCtrl;
     public static Mesh s_box;
     // The game's English words for the things built here.
     public static readonly Dictionary<string, string> s_words = new Dictionary<string, string>
@@ -78,7 +79,7 @@ public static class PrefabCatalog
     {
         "vfx_Potion_health_medium", "sfx_Potion_health_minor", "fx_creature_tamed", "fx_chicken_pet", "fx_boar_pet", "fx_wolf_pet",
         "sfx_chicken_idle_wingflap", "sfx_chicken_footstep", "sfx_barley_hit", "sfx_bush_hit", "fx_float_hitwater", "sfx_land_water",
-        "fx_sw_addflax", "sfx_gui_repairitem_workbench", "sfx_crow_idle", "sfx_seagal_idle",
+        "fx_sw_addflax", "sfx_gui_repairitem_workbench", "sfx_crow_idle", "sfx_seagal_idle", "sfx_crow_death",
     };
 
     public static void Build()
@@ -159,6 +160,9 @@ public static class PrefabCatalog
         foreach (Skills.SkillType skill in System.Enum.GetValues(typeof(Skills.SkillType)))
             s_words["skill_" + skill.ToString().ToLowerInvariant()] = System.Text.RegularExpressions.Regex.Replace(skill.ToString(), "([a-z])([A-Z])", "$1 $2");
         s_playerPrefab = PlayerPrefab();
+        // The zones' controller: a spawn system raising what its lists hold (the game's own lists are not stood in for).
+        s_zoneCtrl = Root("_ZoneCtrl");
+        s_zoneCtrl.AddComponent<SpawnSystem>();
     }
 
     static void AddItem(GameObject item)
@@ -370,7 +374,9 @@ public static class PrefabCatalog
     static GameObject Portal()
     {
         GameObject go = PieceRoot("portal_wood", "$piece_portal", new Vector3(2f, 3f, 0.4f));
-        go.GetComponent<BoxCollider>().isTrigger = true;
+        BoxCollider frame = go.GetComponent<BoxCollider>();
+        frame.center = new Vector3(0f, 1.5f, 0f);
+        frame.isTrigger = true;
         go.AddComponent<TeleportWorld>();
         return go;
     }
@@ -379,6 +385,7 @@ public static class PrefabCatalog
     static GameObject Stand()
     {
         GameObject go = PieceRoot("itemstandh", "$piece_itemstandh", new Vector3(0.6f, 0.3f, 0.6f));
+        go.GetComponent<BoxCollider>().center = new Vector3(0f, 0.15f, 0f);
         ItemStand stand = go.AddComponent<ItemStand>();
         stand.m_name = "$piece_itemstandh";
         stand.m_attachOther = Child(go.transform, "attach", new Vector3(0f, 0.35f, 0f)).transform;
@@ -402,6 +409,9 @@ public static class PrefabCatalog
         go.AddComponent<ZSyncTransform>();
         Destructible body = go.AddComponent<Destructible>();
         body.m_health = 1f;
+        // Its calls now and then, and its cry when it dies.
+        bird.m_randomNoise = new EffectList { m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = s_prefabs.Find(p => p.name == (name == "Seagal" ? "sfx_seagal_idle" : "sfx_crow_idle")) } } };
+        body.m_destroyedEffect = new EffectList { m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = s_prefabs.Find(p => p.name == "sfx_crow_death") } } };
         go.AddComponent<DropOnDestroyed>();
         return go;
     }

@@ -81,7 +81,8 @@ public class SpawnSystem : MonoBehaviour
     {
         if (!data.m_enabled || data.m_devDisabled || data.m_prefab == null) return;
         string key = data.m_name + "/" + data.m_prefab.name;
-        if (!m_lastSpawn.TryGetValue(key, out double last)) m_lastSpawn[key] = last = now;
+        // A spawner that never spawned here is due at once.
+        if (!m_lastSpawn.TryGetValue(key, out double last)) last = double.MinValue;
         if (now - last < data.m_spawnInterval) return;
         m_lastSpawn[key] = now;
         if (UnityEngine.Random.Range(0f, 100f) > data.m_spawnChance) return;

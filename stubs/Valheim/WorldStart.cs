@@ -33,10 +33,13 @@ public static class WorldStart
         s_main.AddComponent<ZNet>();
         ZNetScene scene = s_main.AddComponent<ZNetScene>();
         scene.m_prefabs.AddRange(PrefabCatalog.s_prefabs);
+        // The other players' characters are raised from their ZDOs (with others only: in a game alone the body is the local player's own).
+        if ((ZNet.s_listenPort > 0 || !string.IsNullOrEmpty(ZNet.s_joinAddress)) && !scene.m_prefabs.Contains(PrefabCatalog.s_playerPrefab))
+            scene.m_prefabs.Add(PrefabCatalog.s_playerPrefab);
         ObjectDB db = s_main.AddComponent<ObjectDB>();
         db.m_items.AddRange(PrefabCatalog.s_items);
         db.m_StatusEffects.AddRange(PrefabCatalog.s_statusEffects);
-        s_main.AddComponent<ZoneSystem>();
+        s_main.AddComponent<ZoneSystem>().m_zoneCtrlPrefab = PrefabCatalog.s_zoneCtrl;
         s_main.AddComponent<EnvMan>();
         Game game = s_main.AddComponent<Game>();
         game.m_playerPrefab = PrefabCatalog.s_playerPrefab;
@@ -53,7 +56,7 @@ public static class WorldStart
         sun.AddComponent<Light>().type = LightType.Directional;
 
         // A client's world comes from the server's ZDOs.
-        foreach (var (prefab, x, z, yaw) in ZNet.instance.IsServer() ? s_scenery : System.Array.Empty<(string, float, float, float)>())
+        foreach (var (prefab, x, z, yaw) in ZNet.instance.IsServer() && !ZNet.instance.m_worldLoaded ? s_scenery : System.Array.Empty<(string, float, float, float)>())
         {
             GameObject source = scene.GetPrefab(prefab);
             if (source != null) Object.Instantiate(source, new Vector3(x, 0f, z), Quaternion.Euler(0f, yaw, 0f));

@@ -182,6 +182,28 @@ public class ZDOMan
         m_destroySendList.Clear();
     }
 
+    // The world on disk: its lasting ZDOs, as they are sent to another game; read back ownerless on start.
+    public void SaveWorld(string path)
+    {
+        ZPackage zdos = new ZPackage();
+        int count = 0;
+        foreach (ZDO zdo in m_objectsByID.Values)
+            if (zdo.Persistent) { WriteZDO(zdos, zdo); count++; }
+        ZPackage pkg = new ZPackage();
+        pkg.Write(count);
+        pkg.Write(zdos);
+        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
+        System.IO.File.WriteAllBytes(path, pkg.GetArray());
+    }
+
+    public bool LoadWorld(string path)
+    {
+        if (!System.IO.File.Exists(path)) return false;
+        RPC_ZDOData(null, new ZPackage(System.IO.File.ReadAllBytes(path)));
+        foreach (ZDO zdo in m_objectsByID.Values) zdo.m_owner = 0L;
+        return true;
+    }
+
     private static void WriteZDO(ZPackage pkg, ZDO zdo)
     {
         pkg.Write(zdo.m_uid);

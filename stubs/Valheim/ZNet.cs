@@ -56,6 +56,7 @@ public class ZNet : MonoBehaviour
         }
         if (m_sessionID == 0) m_sessionID = 1001L;
         m_zdoMan = new ZDOMan(m_sessionID);
+        m_worldLoaded = m_isServer && m_zdoMan.LoadWorld(WorldPath());
         m_routedRpc = new ZRoutedRpc(m_sessionID);
         if (m_isServer && s_listenPort > 0)
         {
@@ -257,6 +258,10 @@ public class ZNet : MonoBehaviour
     public bool IsServer() => m_isServer;
     public bool IsDedicated() => false;
     public string GetWorldName() => m_worldName;
+    // The world's file under the game's data folder: read on start, written on quitting.
+    public bool m_worldLoaded;
+    public string WorldPath() => System.IO.Path.Combine(Application.persistentDataPath, "worlds", m_worldName + ".db");
+    public void SaveWorld() { if (m_isServer) m_zdoMan.SaveWorld(WorldPath()); }
     public long GetWorldUID() => m_worldUID;
     public long GetUID() => m_sessionID;
     public double GetTimeSeconds() => m_netTime;

@@ -81,6 +81,18 @@ namespace Birdheim.Tests
             Assert.Contains("[F] Stay", screens[2]);
         }
 
+        // A staying bird keeps its spot while the player is 200 m away, and is found there again.
+        [Fact]
+        public void StayingBirdWaitsWhileThePlayerIsAway()
+        {
+            string output = RunWithBird(ToTheBird + "press F\nwait 2\nlook 0 0 1000\nhold Forward 50\npress Tab\nshow\npress Tab\n"
+                + "look 0 0 -1000\nhold Forward 45\nwait 3\npress Tab\nshow\n");
+            string[] screens = Screens(output);
+            Assert.True(Player(screens[0]).Z > 200f, screens[0]);
+            Assert.Matches(@"Birdheim_Panel/state: Staying where you left it, 2\d\d m away", screens[0]);
+            Assert.Contains("Birdheim_Panel/state: Staying here", screens[1]);
+        }
+
         [Fact]
         public void UseOnTheBirdPetsIt()
         {

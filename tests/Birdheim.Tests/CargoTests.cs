@@ -79,8 +79,10 @@ namespace Birdheim.Tests
             Assert.Contains("cargo/grid/Root/Element 0,0/amount: 1/50", last);
         }
 
-        // Flown and perched by what lies 2 m before the player, looking down past the bird.
-        const string FlyAndPerch = "press B\nwait 3\nmouse 0 -500\nwait 1\nshow\npress E\nwait 4\npress Tab\nshow\n";
+        // The player steps back from what lies 2 m before them, so the bird, flown from the shoulder, perches
+        // just short of it; the view goes down past the bird, shows what is there, Use is pressed.
+        static string FlyAndUse(float back) =>
+            $"look 0 1.6 40\nhold Backward {back:0.0#}\npress B\nwait 3\nmouse 0 -500\nwait 1\nshow\npress E\nwait 4\n";
 
         [Fact]
         public void FlownBirdTakesAnItemFromTheGround()
@@ -90,24 +92,25 @@ namespace Birdheim.Tests
                 + $"press B\nwait 3\npress Tab\nrightclick {Pack}0,0\npress Tab\nwait 1\nmouse 0 -500\nwait 1\nshow\npress E\nwait 4\npress Tab\nshow\n");
             string[] shows = output.Split("=== screen");
             Assert.Contains("hover: Wood x2 | [E] Pick up", shows[^2]);
-            Assert.Contains("message (TopLeft): Hrafn: Wood x2", shows[^1]);
+            Assert.Contains("[message] Hrafn: Wood x2", output);
             Assert.Contains("cargo/grid/Root/Element 0,0/amount: 2/50", shows[^1]);
         }
 
         [Fact]
         public void FlownBirdPicksARipeBush()
         {
-            string output = Run("wait 3\n/raiseskill birdbond 80\npress B\nwait 0.3\npress B\nwait 30\n/spawn RaspberryBush\nwait 1\n" + FlyAndPerch);
-            string last = output.Split("=== screen")[^1];
-            Assert.Contains("Hrafn: Raspberry x3", last);
-            Assert.Contains("cargo/grid/Root/Element 0,0/amount: 3/50", last);
+            string output = Run("wait 3\n/raiseskill birdbond 80\npress B\nwait 0.3\npress B\nwait 30\n/spawn RaspberryBush\nwait 1\n"
+                + FlyAndUse(0.4f) + "press Tab\nshow\n");
+            Assert.Contains("[message] Hrafn: Raspberry x3", output);
+            Assert.Contains("cargo/grid/Root/Element 0,0/amount: 3/50", output.Split("=== screen")[^1]);
         }
 
         [Fact]
         public void FlownBirdUsesAnItemStand()
         {
+            // Use puts the pack's wood on the empty stand, and Use again takes it back.
             string output = Run(Start(100, "Wood", 1, rest: true) + "press Tab\n" + IntoPack(0) + "press Tab\n/spawn itemstandh\nwait 1\n"
-                + "press B\nwait 3\nmouse 0 -500\nwait 1\nshow\npress E\nwait 3\nshow\npress E\nwait 3\npress Tab\nshow\n");
+                + FlyAndUse(0.5f) + "show\npress E\nwait 3\npress Tab\nshow\n");
             string[] shows = output.Split("=== screen");
             Assert.Contains("hover: Item stand | [E] Attach (Wood)", shows[^3]);
             Assert.Contains("hover: Item stand ( Wood ) | [E] Take", shows[^2]);
@@ -121,9 +124,9 @@ namespace Birdheim.Tests
         [InlineData(80, false)]
         public void FlownBirdOpensAChestFromItsLevel(int skill, bool opens)
         {
-            // The player puts 2 wood in a chest, then flies the bird to it, opens it and Ctrl-clicks the wood into the pack.
-            string output = Run(Start(skill, "Wood", 2, rest: true) + "/spawn piece_chest_wood\nwait 1\nlook piece_chest_wood\npress E\nwait 0.5\n"
-                + $"down Ctrl\nclick {Bag}\nup Ctrl\npress Tab\n" + FlyAndPerch + "down Ctrl\nclick ContainerGrid/Root/Element 0,0\nup Ctrl\nshow\n");
+            // The player puts wood in a chest, then flies the bird to it, opens it and Ctrl-clicks the wood into the pack.
+            string output = Run(Start(skill, "Wood", 1, rest: true) + "/spawn piece_chest_wood\nwait 1\nlook piece_chest_wood\npress E\nwait 0.5\n"
+                + $"down Ctrl\nclick {Bag}\nup Ctrl\npress Tab\n" + FlyAndUse(0.4f) + "show\ndown Ctrl\nclick ContainerGrid/Root/Element 0,0\nup Ctrl\nshow\n");
             string[] shows = output.Split("=== screen");
             if (!opens)
             {
@@ -132,8 +135,8 @@ namespace Birdheim.Tests
             }
             Assert.Contains("hover: Chest | [E] Open", shows[^3]);
             Assert.Contains("container_name: Chest", shows[^2]);
-            Assert.Contains("ContainerGrid/Root/Element 0,0/amount: 2/50", shows[^2]);
-            Assert.Contains("cargo/grid/Root/Element 0,0/amount: 2/50", shows[^1]);
+            Assert.Contains("ContainerGrid/Root/Element 0,0/amount: 1/50", shows[^2]);
+            Assert.Contains("cargo/grid/Root/Element 0,0/amount: 1/50", shows[^1]);
             Assert.DoesNotContain("ContainerGrid/Root/Element 0,0/amount", shows[^1]);
         }
 

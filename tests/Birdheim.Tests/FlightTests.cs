@@ -52,7 +52,7 @@ namespace Birdheim.Tests
             Assert.Contains("Birdheim_Vignette: picture", s[1]);
             Assert.Contains("small/map/Birdheim_MapReach: picture", s[1]);
             Assert.Contains("Left Lower Leg Stretch -1.00", s[1]);
-            Assert.Contains("player light: Birdheim_MindLight", s[1]);
+            Assert.Contains("player light: Birdheim_MindLight", s[0]); // a second in, the camera still near the body
             // The view left the body, which did not move, and the bird flew on while its strength fell.
             float[] body = Vec(s[0], "player");
             Assert.True(Apart(Vec(s[1], "camera"), body) > 20f, s[1]);
@@ -111,20 +111,20 @@ namespace Birdheim.Tests
             Assert.DoesNotContain("] flight: ", output);
         }
 
-        // Two loaded areas: the kneeling body's area stays while the bird is far away.
+        // Two loaded areas: the kneeling body's area stays alive while the bird is 400 m away, so a
+        // skeleton raised by the body still reaches it, and its hit ends the flight.
         [Fact]
-        public void AFarFlightKeepsTheBodysAreaLoaded()
+        public void AFarFlightKeepsTheBodysAreaAlive()
         {
-            string output = Run(Bird + FarReach, "wait 3\nshow\npress B\nwait 1\nhold Forward 45\nshow\npress B\nwait 2\nshow\n");
+            string output = Run(Bird + FarReach, "wait 3\nshow\npress B\nwait 1\nhold Forward 32\nshow\n/spawn Skeleton\nwait 5\nshow\n");
             string[] s = Screens(output);
             float[] body = Vec(s[0], "player");
             Assert.True(Apart(Vec(s[1], "camera"), body) > 400f, s[1]);
             Assert.True(Apart(Vec(s[1], "player"), body) < 0.1f, s[1]);
             Assert.Contains("Left Lower Leg Stretch -1.00", s[1]);
-            Assert.Contains("flight ended: Voluntary", output);
+            Assert.Contains("flight ended: Hurt", output);
             Assert.DoesNotContain("flight ended: Lost", output);
-            Assert.True(Apart(Vec(s[2], "camera"), body) < 6f, s[2]);
-            Assert.Contains("in view: Boar at (12.0", s[2]);
+            Assert.True(Apart(Vec(s[2], "camera"), Vec(s[2], "player")) < 6f, s[2]);
         }
 
         // JOBS 4: held, the fly key calls the bird; tapped twice, it puts the bird on the shoulder.

@@ -149,6 +149,43 @@ show
         }
 
         [Fact]
+        public void SwapsTheHousedBirdForANewlyTamedOne()
+        {
+            // With the first bird housed, a wild crow is won over with the band (third slot) and a ring of seeds; the iron
+            // makes the large house known, so two birds may be kept. Use on the housed bird then swaps the two.
+            string tame = @"look 0 0 0
+/spawn Birdheim_Band
+hold Forward 0.5
+/spawn BeechSeeds 10
+/spawn Iron
+hold Forward 0.5
+wait 0.5
+press 3
+hold Backward 2
+wait 100
+hold Forward 2.2
+look Crow
+wait 0.1
+press 3
+wait 5
+look Birdheim_HousedBird
+hold Forward 0.8
+look Birdheim_HousedBird
+wait 0.1
+press Use
+wait 10
+show
+";
+            string output = Run(BuildSmall + PutIn + tame);
+            Match named = Regex.Match(output, @"\[message\] Now the crow is yours\. You call it (\w+)\.");
+            Assert.True(named.Success, "no crow was tamed");
+            string fresh = named.Groups[1].Value;
+            Assert.Contains($"[message] {fresh} flies into the bird house and Hrafn comes out.", output);
+            Assert.Contains($"[message] Hrafn comes with you; {fresh} rests in the bird house.", output);
+            Assert.Contains($"hover: {fresh} | [E] Take along", Screens(output).Last());
+        }
+
+        [Fact]
         public void ABrokenHouseGivesTheBirdBack()
         {
             // The hammer is put away, and the house is hit with bare hands until it breaks.

@@ -1,0 +1,114 @@
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace Birdheim.Tests
+{
+    // The texts in another language, and saves made under the old identity, played in the example.
+    public class LegacyTests
+    {
+        const string Panel = "root/Birdheim_Bird/Birdheim_Panel/";
+
+        static string Root(string settings = "")
+        {
+            string root = Play.FreshRoot();
+            string config = Path.Combine(root, "BepInEx", "config");
+            Directory.CreateDirectory(config);
+            File.WriteAllText(Path.Combine(config, "welmedex.birdheim.cfg"), settings);
+            return root;
+        }
+
+        static string Screen(string output) => output.Split("=== screen at").Last();
+
+        [Fact]
+        public void TextsShowInEnglishWhenTheGameIsSetToAnotherLanguage()
+        {
+            string root = Root("[Bird]\nStarterBird = true\n");
+            File.WriteAllText(Path.Combine(root, "prefs.txt"), "language=German\n");
+            string screen = Screen(Play.Run("wait 3\npress Tab\nwait 0.5\nshow\n", root));
+            Assert.Contains(Panel + "species: Crow", screen);
+            Assert.Contains(Panel + "state: Pecking about on the ground", screen);
+            Assert.Contains(Panel + "hint: B fly   hold B: call   B twice: shoulder", screen);
+            // No text of the panel is a catalog key.
+            Assert.DoesNotMatch(@"Birdheim_Panel/[^:]*: [a-z_]+\.[a-z_]+", screen);
+        }
+
+        static int Hash(string name) => name.GetStableHashCode();
+        static int OldSkill => 1000 + Math.Abs("BirdCompanion_Birdsight".GetStableHashCode() % 100000);
+
+        // A character saved under the old mod: its bird under the old names, Bird Bond at 40 under the old skill.
+        static void OldCharacter(string root, bool alsoNewSkill = false)
+        {
+            ZPackage data = new ZPackage();
+            data.Write(1);
+            data.Write(25f);
+            data.Write(25f);
+            data.Write(1); data.Write(0);                 // the inventory: empty
+            data.Write(0); data.Write(0); data.Write(0);  // recipes, materials, biomes known
+            data.Write(true);
+            data.Write(2);
+            data.Write(alsoNewSkill ? 2 : 1);
+            data.Write(OldSkill); data.Write(40f); data.Write(0f);
+            if (alsoNewSkill) { data.Write(1000 + Math.Abs("Birdheim_Birdsight".GetStableHashCode() % 100000)); data.Write(12f); data.Write(0f); }
+            data.Write(2);
+            data.Write("BirdCompanion.has"); data.Write("1");
+            data.Write("BirdCompanion.name"); data.Write("Munin");
+            ZPackage file = new ZPackage();
+            file.Write(1L);
+            file.Write(false);
+            file.Write(Vector3.zero);
+            file.Write(data.GetArray());
+            Directory.CreateDirectory(Path.Combine(root, "characters"));
+            File.WriteAllBytes(Path.Combine(root, "characters", "Player.fch"), file.GetArray());
+        }
+
+        [Theory]
+        [InlineData(false, "40 / 100")]
+        [InlineData(true, "12 / 100")]   // trained under both: the new one stands
+        public void OldCharacterKeepsItsBirdAndBirdBond(bool alsoNewSkill, string level)
+        {
+            string root = Root();
+            OldCharacter(root, alsoNewSkill);
+            string output = Play.Run("wait 3\npress Tab\nwait 0.5\nshow\n", root);
+            string screen = Screen(output);
+            Assert.Contains("the character's 2 keys from before carried over", output);
+            Assert.Contains(Panel + "TitlePanel/charactername: Munin", screen);
+            Assert.Contains(Panel + "level: " + level, screen);
+        }
+
+        [Fact]
+        public void OldWorldsBirdHouseStandsWithItsBird()
+        {
+            string root = Root();
+            OldCharacter(root);
+            ZPackage bird = new ZPackage();
+            bird.Write(1); bird.Write(1);
+            bird.Write(7); bird.Write(1L); bird.Write("Player"); bird.Write("Hugin"); bird.Write("Crow");
+            bird.Write(0.5f); bird.Write(0.0); bird.Write(0.0); bird.Write(0);
+            ZPackage zdos = new ZPackage();
+            zdos.Write(new ZDOID(77L, 1u));
+            zdos.Write(Hash("BirdCompanion_BirdHouseSmall"));
+            zdos.Write(0L);
+            zdos.Write(new Vector3(0f, 0f, 9f));
+            zdos.Write(Quaternion.identity);
+            zdos.Write(true); zdos.Write(false);
+            zdos.Write(1u); zdos.Write(1u);
+            for (int i = 0; i < 4; i++) zdos.Write(0);    // ints, longs, floats, strings
+            zdos.Write(1); zdos.Write(Hash("BirdCompanion_birds")); zdos.Write(bird.GetArray());
+            zdos.Write(0); zdos.Write(0);                 // vectors, rotations
+            ZPackage world = new ZPackage();
+            world.Write(1);
+            world.Write(zdos);
+            Directory.CreateDirectory(Path.Combine(root, "worlds"));
+            File.WriteAllBytes(Path.Combine(root, "worlds", "Birdheim.db"), world.GetArray());
+
+            string output = Play.Run("wait 3\nlook Birdheim_BirdHouseSmall\nwait 0.1\nshow\n", root);
+            string screen = Screen(output);
+            Assert.Contains("the world's objects from before carried over: 1 of the old prefabs, 1 old keys", output);
+            Assert.Contains("in view: Birdheim_BirdHouseSmall at (0.0, 0.0, 9.0)", screen);
+            Assert.Contains("hover: Small bird house | Birds resting: 1/1", screen);
+        }
+    }
+}
