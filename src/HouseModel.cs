@@ -1,11 +1,11 @@
+// PLACEHOLDER for missing art: the bird houses' models (Birdheim_BirdHouseModel and
+// Birdheim_BirdHouseSmallModel) are not here. The piece is dressed with a blank stand-in that has
+// the points and colliders BirdHouse looks for: the find box (FindDrop, with its floor and four
+// walls in FindDrop's frame) and one BirdSeat per seat on the roof.
 using UnityEngine;
 
 namespace Birdheim
 {
-    // PLACEHOLDER for missing art: the bird houses' models (Birdheim_BirdHouseModel and
-    // Birdheim_BirdHouseSmallModel) are not here. The piece is dressed with a blank stand-in that has
-    // the points and colliders BirdHouse looks for: the find box (FindDrop, with its floor and four
-    // walls in FindDrop's frame) and one BirdSeat per seat on the roof.
     internal static class HouseModel
     {
         public static bool Dress(GameObject piece, string modelName)

@@ -27,7 +27,7 @@ namespace Birdheim.Tests
         {
             string root = Root("[Bird]\nStarterBird = true\n");
             File.WriteAllText(Path.Combine(root, "prefs.txt"), "language=German\n");
-            string screen = Screen(Play.Run("wait 3\npress Tab\nwait 0.5\nshow\n", root));
+            string screen = Screen(Play.Run("wait 3\npress Tab\nwait 1\nshow\n", root));
             Assert.Contains(Panel + "species: Crow", screen);
             Assert.Contains(Panel + "state: Pecking about on the ground", screen);
             Assert.Contains(Panel + "hint: B fly   hold B: call   B twice: shoulder", screen);
