@@ -38,14 +38,17 @@ namespace Birdheim.Tests
         static int Hash(string name) => name.GetStableHashCode();
         static int OldSkill => 1000 + Math.Abs("BirdCompanion_Birdsight".GetStableHashCode() % 100000);
 
-        // A character saved under the old mod: its bird under the old names, Bird Bond at 40 under the old skill.
+        // A character saved under the old mod: its bird under the old names, Bird Bond at 40 under the old skill,
+        // the bird's talons in the bag.
         static void OldCharacter(string root, bool alsoNewSkill = false)
         {
             ZPackage data = new ZPackage();
             data.Write(1);
             data.Write(25f);
             data.Write(25f);
-            data.Write(1); data.Write(0);                 // the inventory: empty
+            data.Write(1); data.Write(1);                 // the inventory: the old bird talons
+            data.Write("BirdCompanion_GearTalon"); data.Write(1); data.Write(100f); data.Write(0); data.Write(0);
+            data.Write(false); data.Write(1); data.Write(0); data.Write(0L); data.Write(""); data.Write(0); data.Write(0);
             data.Write(0); data.Write(0); data.Write(0);  // recipes, materials, biomes known
             data.Write(true);
             data.Write(2);
@@ -76,6 +79,7 @@ namespace Birdheim.Tests
             Assert.Contains("the character's 2 keys from before carried over", output);
             Assert.Contains(Panel + "TitlePanel/charactername: Munin", screen);
             Assert.Contains(Panel + "level: " + level, screen);
+            Assert.Contains("inventory: Bird talons x1 at 0,0", screen);
         }
 
         [Fact]
@@ -104,11 +108,13 @@ namespace Birdheim.Tests
             Directory.CreateDirectory(Path.Combine(root, "worlds"));
             File.WriteAllBytes(Path.Combine(root, "worlds", "Birdheim.db"), world.GetArray());
 
-            string output = Play.Run("wait 3\nlook Birdheim_BirdHouseSmall\nwait 0.1\nshow\n", root);
-            string screen = Screen(output);
+            string output = Play.Run("wait 3\nhold Forward 1.6\nlook Birdheim_BirdHouseSmall\nwait 0.1\nshow\n"
+                + "look Birdheim_HousedBird\nwait 0.1\nshow\n", root);
+            string[] screens = output.Split("=== screen at");
             Assert.Contains("the world's objects from before carried over: 1 of the old prefabs, 1 old keys", output);
-            Assert.Contains("in view: Birdheim_BirdHouseSmall at (0.0, 0.0, 9.0)", screen);
-            Assert.Contains("hover: Small bird house | Birds resting: 1/1", screen);
+            Assert.Contains("in view: Birdheim_BirdHouseSmall at (0.0, 0.0, 9.0)", screens[1]);
+            Assert.Contains("hover: Small bird house | Birds resting: 1/1", screens[1]);
+            Assert.Contains("hover: Hugin | [E] Take along", screens[2]);
         }
     }
 }

@@ -39,9 +39,14 @@ hold Backward 2
         [Fact]
         public void TheBandWinsAWildCrowThatBecomesYours()
         {
-            string output = Play.Run(Band + "wait 40\nlook Crow\nhold Forward 2.2\nlook Crow\nshow\npress 3\nwait 3\nhold Forward 3\nwait 5\nshow\n");
+            // No sparrows about: they eat carrot seeds too.
+            string output = Play.Run(Band + "wait 40\nlook Crow\nhold Forward 2.2\nlook Crow\nshow\npress 3\nwait 3\nhold Forward 3\nwait 5\nshow\n",
+                Root("[Wild]\nSparrowsPerArea = 0\n"));
             Assert.Contains("You lay out a ring of 5 Carrot Seeds.", output);
-            Assert.Equal(5, Regex.Matches(output.Split("You lay out a ring")[2], @"in view: CarrotSeeds").Count);
+            // The screen right after shows the ring: five seeds on the ground.
+            string ring = output.Substring(output.IndexOf("): You lay out a ring"));
+            ring = ring.Substring(0, ring.IndexOf("=== screen"));
+            Assert.Equal(5, Regex.Matches(ring, @"in view: CarrotSeeds at [^\n]*0\.1, ").Count);
             Assert.Contains("Now the crow trusts you. Use the band on it.", output);
             Assert.Contains("hover: Crow | Trust 5/5 | [1-8] Put the band on", output);
             Assert.Contains("is yours. You call it", output);
@@ -55,7 +60,7 @@ hold Backward 2
         public void RunningAtTheRingFrightensTheBirdOff()
         {
             string output = Play.Run(Band + "wait 20\nlook CarrotSeeds\ndown Shift\nhold Forward 2\nup Shift\nwait 30\nshow\n",
-                Root("[Taming]\nFrightsToLeave = 1\n"));
+                Root("[Taming]\nFrightsToLeave = 1\n[Wild]\nSparrowsPerArea = 0\n"));
             Assert.Contains("has had enough frights and leaves.", output);
             Assert.DoesNotContain("trusts you", output);
         }
@@ -86,7 +91,6 @@ hold Backward 2
             var landed = Regex.Matches(output, @"in view: Birdheim_Sparrow at \((-?[\d.]+), -?0\.0, (-?[\d.]+)\)").Select(m => m.Groups[1].Value + "," + m.Groups[2].Value).Distinct().Count();
             Assert.True(landed >= 3, output);
             // Walked at, they go up with the alarm call.
-            string walked = output.Substring(output.IndexOf("=== screen", output.IndexOf("hold") >= 0 ? 0 : 0));
             Assert.Contains("heard: Birdheim_sparrow_alarm", output);
             string last = output.Substring(output.LastIndexOf("=== screen"));
             Assert.DoesNotMatch(@"in view: Birdheim_Sparrow at [^\n]*, [0-4]\.\d m", last);
