@@ -55,7 +55,7 @@ namespace Birdheim
             // A player near one that was down: up with the alarm, whether or not the game's update
             // already put it up.
             float away = float.MaxValue;
-            Player player = landed ? Nearest(bird.transform.position, out away) : null;
+            Player player = landed ? Taming.Nearest(bird.transform.position, out away) : null;
             if (player != null && (away < Startle || (away < RunStartle && player.IsRunning())))
             {
                 Startled(bird, player);
@@ -228,22 +228,6 @@ namespace Birdheim
                 return false;
             ZDO zdo = bird.m_nview.GetZDO();
             return Sparrow.Is(zdo) && zdo.GetLong("Birdheim_owner", 0L) == 0L;
-        }
-
-        private static Player Nearest(Vector3 at, out float distance)
-        {
-            Player nearest = null;
-            distance = float.MaxValue;
-            foreach (Player player in Player.GetAllPlayers())
-            {
-                float d = Vector3.Distance(player.transform.position, at);
-                if (!player.IsDead() && d < distance)
-                {
-                    nearest = player;
-                    distance = d;
-                }
-            }
-            return nearest;
         }
 
         // A peck or hop under way is ended where it stands.

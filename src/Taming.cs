@@ -757,7 +757,7 @@ internal static class Taming
         return count;
     }
 
-    private static Player Nearest(Vector3 at, out float distance)
+    internal static Player Nearest(Vector3 at, out float distance)
     {
         Player nearest = null;
         distance = float.MaxValue;
