@@ -24,6 +24,8 @@ public static class PrefabCatalog
         ["inventory_pickup"] = "Pick up", ["hud_health"] = "health", ["se_cold_name"] = "Cold", ["se_freezing_name"] = "Freezing", ["se_wet_name"] = "Wet",
         ["se_rested_name"] = "Rested", ["se_resting_name"] = "Resting", ["msg_skillup"] = "Skill improved", ["button_mouse0"] = "Left mouse", ["button_mouse1"] = "Right mouse", ["button_mouse2"] = "Middle mouse",
         ["hud_pet"] = "Pet", ["hud_tamelove"] = "is pleased", ["hud_rename"] = "Rename",
+        ["msg_cantremovenow"] = "Can't remove this now", ["msg_missingrequirement"] = "Missing requirements", ["msg_privatezone"] = "This area is protected",
+        ["piece_portal_tag"] = "Tag", ["piece_portal_settag"] = "Set tag", ["piece_tombstone"] = "Tombstone",
         ["item_weight"] = "Weight", ["item_quality"] = "Quality", ["item_stack"] = "Stack", ["item_durability"] = "Durability", ["inventory_damage"] = "Damage", ["inventory_pierce"] = "Pierce",
     };
 

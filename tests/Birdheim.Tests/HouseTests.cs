@@ -127,7 +127,7 @@ show
         {
             string output = Run(BuildSmall + PutIn + "press Remove\nwait 1\nshow\nlook Birdheim_HousedBird\nwait 0.1\npress Use\nwait 3\nlook Birdheim_BirdHouseSmall\npress Remove\nwait 2\nshow\n");
             string[] screens = Screens(output);
-            Assert.Contains("message (Center): $msg_cantremovenow", screens[0]);
+            Assert.Contains("message (Center): Can't remove this now", screens[0]);
             Assert.Contains("in view: Birdheim_BirdHouseSmall", screens[0]);
             Assert.DoesNotContain("Birdheim_BirdHouseSmall", screens[1]);
             foreach (string item in new[] { "FineWood", "Bronze", "Feathers" })
