@@ -14,10 +14,7 @@ namespace Birdheim.Tests
 
         static string RunWithBird(string commands)
         {
-            string root = Play.FreshRoot();
-            string config = Path.Combine(root, "BepInEx", "config");
-            Directory.CreateDirectory(config);
-            File.WriteAllText(Path.Combine(config, "welmedex.birdheim.cfg"), "[Bird]\nStarterBird = true\n");
+            string root = Play.FreshRoot("[Bird]\nStarterBird = true\n");
             string output = Play.Run(commands, root);
             Assert.DoesNotContain("Exception", output);
             return output;
@@ -28,8 +25,6 @@ namespace Birdheim.Tests
         const string ToTheBird = "hold Forward 15\nwait 15\n"
             + "look Crow\nhold Forward 0.25\nlook Crow\nhold Forward 0.25\nlook Crow\nhold Forward 0.25\nlook Crow\nhold Forward 0.25\n"
             + "look Crow\nhold Forward 0.25\nlook Crow\nhold Forward 0.25\nlook Crow\nhold Forward 0.25\nlook Crow\nhold Forward 0.25\nlook Crow\n";
-
-        static string[] Screens(string output) => output.Split("=== screen at").Skip(1).ToArray();
 
         static Vector Player(string screen) => Vec(Regex.Match(screen, @"player: at \(([^)]*)\)").Groups[1].Value);
 
@@ -49,7 +44,7 @@ namespace Birdheim.Tests
         {
             string output = RunWithBird("show\nwait 20\npress Tab\nshow\npress Tab\nhold Forward 15\nwait 3\nlook Crow\nshow\n");
             Assert.Contains("bird spawned for", output);
-            string[] screens = Screens(output);
+            string[] screens = Play.Screens(output);
             Assert.Equal(3, screens.Length);
 
             // It comes in from afar: its map pin is far off at first.
@@ -73,7 +68,7 @@ namespace Birdheim.Tests
         public void StayKeyOnTheBirdMakesItStayAndAgainFollow()
         {
             string output = RunWithBird(ToTheBird + "show\npress F\nwait 3\npress Tab\nshow\npress Tab\npress F\nshow\n");
-            string[] screens = Screens(output);
+            string[] screens = Play.Screens(output);
             Assert.Contains("hover: Hrafn | [E] Pet | [F] Stay | [LeftShift + E] Rename", screens[0]);
             Assert.Contains("Hrafn will stay here.", screens[1]);
             Assert.Contains("Birdheim_Panel/state: Staying here", screens[1]);
@@ -87,7 +82,7 @@ namespace Birdheim.Tests
         {
             string output = RunWithBird(ToTheBird + "press F\nwait 2\nlook 0 0 1000\nhold Forward 50\npress Tab\nshow\npress Tab\n"
                 + "look 0 0 -1000\nhold Forward 45\nwait 3\npress Tab\nshow\n");
-            string[] screens = Screens(output);
+            string[] screens = Play.Screens(output);
             Assert.True(Player(screens[0]).Z > 200f, screens[0]);
             Assert.Matches(@"Birdheim_Panel/state: Staying where you left it, 2\d\d m away", screens[0]);
             Assert.Contains("Birdheim_Panel/state: Staying here", screens[1]);
@@ -104,7 +99,7 @@ namespace Birdheim.Tests
         public void AltPlaceAndUseOnTheBirdRenamesIt()
         {
             string output = RunWithBird(ToTheBird + "down Shift\npress E\nup Shift\nshow\ntype Munin\npress Tab\nshow\n");
-            string[] screens = Screens(output);
+            string[] screens = Play.Screens(output);
             Assert.Contains("text box: Rename", screens[0]);
             Assert.Contains("Birdheim_Panel/TitlePanel/charactername: Munin", screens[1]);
             Assert.Contains("hover: Munin", screens[1]);

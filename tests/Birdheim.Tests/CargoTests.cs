@@ -9,14 +9,7 @@ namespace Birdheim.Tests
         const string Pack = "cargo/grid/Root/Element ";
         const string Bag = "PlayerGrid/Root/Element 0,0";
 
-        static string Run(string commands)
-        {
-            string root = Play.FreshRoot();
-            string config = Path.Combine(root, "BepInEx", "config");
-            Directory.CreateDirectory(config);
-            File.WriteAllText(Path.Combine(config, "welmedex.birdheim.cfg"), "[Bird]\nStarterBird = true\n");
-            return Play.Run(commands, root);
-        }
+        static string Run(string commands) => Play.Run(commands, Play.FreshRoot("[Bird]\nStarterBird = true\n"));
 
         // Skill raised, `n` of a prefab picked up, the bird called to the shoulder (and rested when `rest`).
         static string Start(int skill, string prefab, int n, bool rest = false)

@@ -13,17 +13,7 @@ namespace Birdheim.Tests
         const string Bird = "[Bird]\nStarterBird = true\nSpeedometer = true\n";
         const string FarReach = "[Bond]\nReachAtSkill0 = 1000\nPastWalkedAtSkill0 = 1000\nTimeAtSkill0 = 900\n";
 
-        static string Run(string cfg, string commands)
-        {
-            string root = Play.FreshRoot();
-            string config = Path.Combine(root, "BepInEx", "config");
-            Directory.CreateDirectory(config);
-            File.WriteAllText(Path.Combine(config, "welmedex.birdheim.cfg"), cfg);
-            return Play.Run(commands, root);
-        }
-
-        // The screens `show` printed, in order.
-        static string[] Screens(string output) => output.Split("=== screen at").Skip(1).ToArray();
+        static string Run(string cfg, string commands) => Play.Run(commands, Play.FreshRoot(cfg));
 
         static float[] Vec(string screen, string label)
         {
@@ -42,7 +32,7 @@ namespace Birdheim.Tests
         {
             string output = Run(Bird, "wait 3\npress B\nwait 1\nshow\nhold Forward 5\nshow\nmouse 200 0\nwait 1\nshow\n"
                 + "mouse 0 -150\nwait 0.5\npress Mouse2\nwait 0.5\nshow\npress B\nwait 2\nshow\n");
-            string[] s = Screens(output);
+            string[] s = Play.Screens(output);
             Assert.Equal(5, s.Length);
 
             // Off: the HUD (bond bar, hints, speed, vignette), the reach outline on the map, the body kneeling with the mind light.
@@ -75,7 +65,7 @@ namespace Birdheim.Tests
         public void LeaveKeyLeavesTheBirdWhereItIs()
         {
             string output = Run(Bird, "wait 3\npress B\nwait 1\nhold Forward 2\ndown LeftShift\npress B\nup LeftShift\nwait 1\nshow\nwait 6\nshow\n");
-            string[] s = Screens(output);
+            string[] s = Play.Screens(output);
             Assert.Contains("will stay here", output);
             Assert.Contains("flight ended: left there", output);
             float[] left = Vec(s[0], "pin: Player 'Hrafn'");
@@ -90,7 +80,7 @@ namespace Birdheim.Tests
             string output = Run(Bird, "wait 3\npress B\nwait 1\nhold Forward 12\nwait 1\npress B\nwait 1\nshow\n");
             Assert.Contains("flight ended: out of strength", output);
             Assert.Contains("is out of strength: the flight ends.", output);
-            Assert.Matches("too tired|tired", Screens(output)[0]);
+            Assert.Matches("too tired|tired", Play.Screens(output)[0]);
             Assert.Single(Regex.Matches(output, "\\] flight: "));
         }
 
@@ -100,7 +90,7 @@ namespace Birdheim.Tests
             string output = Run(Bird, "wait 3\npress B\nwait 1\n/spawn Skeleton\nwait 4\nshow\n");
             Assert.Contains("flight ended: Hurt", output);
             Assert.Contains("You are hit: the flight with Hrafn ends.", output);
-            Assert.True(Apart(Vec(Screens(output)[0], "camera"), Vec(Screens(output)[0], "player")) < 6f, output);
+            Assert.True(Apart(Vec(Play.Screens(output)[0], "camera"), Vec(Play.Screens(output)[0], "player")) < 6f, output);
         }
 
         [Fact]
@@ -117,7 +107,7 @@ namespace Birdheim.Tests
         public void AFarFlightKeepsTheBodysAreaAlive()
         {
             string output = Run(Bird + FarReach, "wait 3\nshow\npress B\nwait 1\nhold Forward 32\nshow\n/spawn Skeleton\nwait 5\nshow\n");
-            string[] s = Screens(output);
+            string[] s = Play.Screens(output);
             float[] body = Vec(s[0], "player");
             Assert.True(Apart(Vec(s[1], "camera"), body) > 400f, s[1]);
             Assert.True(Apart(Vec(s[1], "player"), body) < 0.1f, s[1]);
@@ -132,7 +122,7 @@ namespace Birdheim.Tests
         public void HoldFlyKeyCallsTheBirdAndDoubleTapPutsItOnTheShoulder()
         {
             string output = Run(Bird, "wait 3\nhold B 1\nwait 1\nshow\npress B\npress B\nwait 3\nshow\nhold Forward 2\nshow\n");
-            string[] s = Screens(output);
+            string[] s = Play.Screens(output);
             Assert.Contains("You whistle for Hrafn.", s[0]);
             Assert.Contains("You whistle Hrafn to your shoulder.", output);
             Assert.DoesNotContain("] flight: ", output);

@@ -13,14 +13,7 @@ namespace Birdheim.Tests
         // Picks up what was spawned before the player, puts a forge there and opens it.
         const string ToForge = "wait 1\nhold Forward 0.6\nwait 1\n/spawn forge\nwait 1\nlook forge\npress Use\n";
 
-        static string Run(string commands)
-        {
-            string root = Play.FreshRoot();
-            string config = Path.Combine(root, "BepInEx", "config");
-            Directory.CreateDirectory(config);
-            File.WriteAllText(Path.Combine(config, "welmedex.birdheim.cfg"), "[Bird]\nStarterBird = true\n");
-            return Play.Run(commands, root);
-        }
+        static string Run(string commands) => Play.Run(commands, Play.FreshRoot("[Bird]\nStarterBird = true\n"));
 
         static string Buckler(string after) => Run(Start + "/spawn Bronze 4\n/spawn TrollHide 2\n/spawn Feathers 6\n/spawn Iron 4\n" + ToForge
             + "click Bird buckler\nclick CraftButton\n" + after);

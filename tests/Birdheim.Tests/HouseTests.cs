@@ -34,17 +34,11 @@ look Birdheim_BirdHouseSmall
 
         static string Run(string commands, string settings = "")
         {
-            string root = Play.FreshRoot();
-            string config = Path.Combine(root, "BepInEx", "config");
-            Directory.CreateDirectory(config);
-            File.WriteAllText(Path.Combine(config, "welmedex.birdheim.cfg"), "[Bird]\nStarterBird = true\n" + settings);
+            string root = Play.FreshRoot("[Bird]\nStarterBird = true\n" + settings);
             string output = Play.Run(commands, root);
             Assert.DoesNotContain("Exception", output);
             return output;
         }
-
-        // The screens that `show` printed, in order.
-        static string[] Screens(string output) => output.Split("=== screen at").Skip(1).ToArray();
 
         [Fact]
         public void BuildsBothHousesWithTheHammer()
@@ -77,7 +71,7 @@ wait 1
 look Birdheim_BirdHouse
 show
 ");
-            string[] screens = Screens(output);
+            string[] screens = Play.Screens(output);
             Assert.Equal(3, screens.Length);
             // The build menu offers both houses.
             Assert.Contains("PieceSelection/Birdheim_BirdHouseSmall/name: Small bird house", screens[0]);
@@ -96,7 +90,7 @@ show
         public void PutsTheBirdInAndTakesItAlong()
         {
             string output = Run(BuildSmall + PutIn + "show\nlook Birdheim_HousedBird\nwait 0.1\nshow\npress Use\nwait 3\nlook Birdheim_BirdHouseSmall\nshow\n");
-            string[] screens = Screens(output);
+            string[] screens = Play.Screens(output);
             Assert.Contains("[message] Hrafn flies into the bird house.", output);
             Assert.Contains("[message] Hrafn rests in the bird house now, and you go on alone.", output);
             // Housed: it sits on its seat on the roof; the house is full.
@@ -113,7 +107,7 @@ show
         public void LetsTheHousedBirdGoOnTheSecondAsk()
         {
             string output = Run(BuildSmall + PutIn + "look Birdheim_HousedBird\nwait 0.1\ndown AltPlace\npress Use\nshow\npress Use\nup AltPlace\nwait 3\npress Tab\nshow\n");
-            string[] screens = Screens(output);
+            string[] screens = Play.Screens(output);
             Assert.Contains("Press again to let Hrafn go back to the wild.", screens[0]);
             Assert.Contains("[LeftShift + E] Again: let go for good", screens[0]);
             Assert.Contains("[message] Hrafn flies off to the wild.", output);
@@ -126,7 +120,7 @@ show
         public void AHouseWithABirdIsNotRemovedAnEmptyOneGivesItsCostBack()
         {
             string output = Run(BuildSmall + PutIn + "press Remove\nwait 1\nshow\nlook Birdheim_HousedBird\nwait 0.1\npress Use\nwait 3\nlook Birdheim_BirdHouseSmall\npress Remove\nwait 2\nshow\n");
-            string[] screens = Screens(output);
+            string[] screens = Play.Screens(output);
             Assert.Contains("message (Center): Can't remove this now", screens[0]);
             Assert.Contains("in view: Birdheim_BirdHouseSmall", screens[0]);
             Assert.DoesNotContain("Birdheim_BirdHouseSmall", screens[1]);
@@ -143,7 +137,7 @@ show
             Match told = Regex.Match(output, @"\[message\] Hrafn brings (.+) to the bird house\.");
             Assert.True(told.Success, "no find was told of");
             // What was brought lies in the box (its floor is 1 m up), not on the ground.
-            string screen = Screens(output).Last();
+            string screen = Play.Screens(output).Last();
             Assert.Matches(@"in view: \w+ at \(0\.\d, 1\.\d, 9\.\d\)", screen);
             Assert.DoesNotMatch(@"in view: (Coins|Amber|AmberPearl|Ruby) at \(\S+, 0\.\d,", screen);
         }
@@ -182,7 +176,7 @@ show
             string fresh = named.Groups[1].Value;
             Assert.Contains($"[message] {fresh} flies into the bird house and Hrafn comes out.", output);
             Assert.Contains($"[message] Hrafn comes with you; {fresh} rests in the bird house.", output);
-            Assert.Contains($"hover: {fresh} | [E] Take along", Screens(output).Last());
+            Assert.Contains($"hover: {fresh} | [E] Take along", Play.Screens(output).Last());
         }
 
         [Fact]
@@ -192,7 +186,7 @@ show
             string hits = string.Concat(Enumerable.Repeat("press Attack\nwait 0.8\n", 25));
             string output = Run(BuildSmall + PutIn + "press Tab\nrightclick Element 0,0\npress Tab\nhold Forward 0.3\n" + hits + "wait 3\nshow\n");
             Assert.Contains("[message] The bird house is broken: Hrafn comes back to you.", output);
-            string screen = Screens(output).Last();
+            string screen = Play.Screens(output).Last();
             Assert.DoesNotContain("Birdheim_BirdHouseSmall", screen);
             Assert.DoesNotContain("Birdheim_HousedBird", screen);
         }

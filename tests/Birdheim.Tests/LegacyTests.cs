@@ -11,14 +11,7 @@ namespace Birdheim.Tests
     {
         const string Panel = "root/Birdheim_Bird/Birdheim_Panel/";
 
-        static string Root(string settings = "")
-        {
-            string root = Play.FreshRoot();
-            string config = Path.Combine(root, "BepInEx", "config");
-            Directory.CreateDirectory(config);
-            File.WriteAllText(Path.Combine(config, "welmedex.birdheim.cfg"), settings);
-            return root;
-        }
+        static string Root(string settings = "") => Play.FreshRoot(settings);
 
         static string Screen(string output) => output.Split("=== screen at").Last();
 

@@ -11,16 +11,9 @@ namespace Birdheim.Tests
     {
         const string Panel = "root/Birdheim_Bird/Birdheim_Panel/";
 
-        static string Root(string settings = "")
-        {
-            string root = Play.FreshRoot();
-            string config = Path.Combine(root, "BepInEx", "config");
-            Directory.CreateDirectory(config);
-            File.WriteAllText(Path.Combine(config, "welmedex.birdheim.cfg"), "[Bird]\nStarterBird = true\n" + settings);
-            return root;
-        }
+        static string Root(string settings = "") => Play.FreshRoot("[Bird]\nStarterBird = true\n" + settings);
 
-        static string Config(string root) => File.ReadAllText(Path.Combine(root, "BepInEx", "config", "welmedex.birdheim.cfg"));
+        static string Config(string root) => File.ReadAllText(Play.SettingsFile(root));
 
         // Puts one item from the console into the bag: it lands in front of the player, who picks it up.
         static string PickUp(string prefab) => $"/spawn {prefab} 1\nwait 1\nlook {prefab}\nwait 0.1\npress Use\n";

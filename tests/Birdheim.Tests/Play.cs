@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 
 namespace Birdheim.Tests
 {
@@ -13,6 +14,24 @@ namespace Birdheim.Tests
             Directory.CreateDirectory(root);
             return root;
         }
+
+        // A fresh game folder whose settings file holds these lines.
+        public static string FreshRoot(string settings)
+        {
+            string root = FreshRoot();
+            File.WriteAllText(SettingsFile(root), settings);
+            return root;
+        }
+
+        public static string SettingsFile(string root)
+        {
+            string config = Path.Combine(root, "BepInEx", "config");
+            Directory.CreateDirectory(config);
+            return Path.Combine(config, "welmedex.birdheim.cfg");
+        }
+
+        // The screens `show` printed, in order.
+        public static string[] Screens(string output) => output.Split("=== screen at").Skip(1).ToArray();
 
         public static string Run(string commands, string root = null)
         {

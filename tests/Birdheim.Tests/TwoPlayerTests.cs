@@ -14,9 +14,7 @@ namespace Birdheim.Tests
     {
         static string Cfg(string root, string text)
         {
-            string dir = Path.Combine(root, "BepInEx", "config");
-            Directory.CreateDirectory(dir);
-            string file = Path.Combine(dir, "welmedex.birdheim.cfg");
+            string file = Play.SettingsFile(root);
             File.WriteAllText(file, text);
             return file;
         }

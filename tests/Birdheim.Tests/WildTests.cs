@@ -28,13 +28,7 @@ show
 hold Backward 2
 ";
 
-        static string Root(string cfg)
-        {
-            string root = Play.FreshRoot();
-            Directory.CreateDirectory(Path.Combine(root, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(root, "BepInEx", "config", "welmedex.birdheim.cfg"), cfg);
-            return root;
-        }
+        static string Root(string cfg) => Play.FreshRoot(cfg);
 
         [Fact]
         public void TheBandWinsAWildCrowThatBecomesYours()
