@@ -120,7 +120,7 @@ internal static class Taming
             return;
         }
 
-        Vector3 ahead = Flat(player.transform.forward);
+        Vector3 ahead = VectorMath.Flat(player.transform.forward);
         Vector3 centre = player.transform.position + (ahead.sqrMagnitude > 0.01f ? ahead.normalized : Vector3.forward) * RingAhead;
         string words = Localization.instance.Localize(food.m_shared.m_name);
         int count = Mathf.Min(Settings.SeedsToTame.Value, Count(inventory, name));
@@ -369,7 +369,7 @@ internal static class Taming
 
                 // Down in a curve: the aim sinks to the spot as the bird comes nearer.
                 Vector3 to = hold.Spot;
-                float across = Flat(to - hold.At).magnitude;
+                float across = VectorMath.Flat(to - hold.At).magnitude;
                 Vector3 aim = to + Vector3.up * Mathf.Min(across * 0.4f, 6f);
                 float speed = Mathf.Clamp((to - hold.At).magnitude, 1.5f, Mathf.Max(bird.m_speed, 3f));
                 Vector3 was = hold.At;
@@ -474,7 +474,7 @@ internal static class Taming
         }
 
         hold.Spot = Beside(hold.Food, hold.At);
-        hold.Phase = Flat(hold.Spot - hold.At).magnitude < 3f ? Phase.Walking : Phase.Coming;
+        hold.Phase = VectorMath.Flat(hold.Spot - hold.At).magnitude < 3f ? Phase.Walking : Phase.Coming;
     }
 
     // Whether a bird not steered yet comes to a ring now.
@@ -506,7 +506,7 @@ internal static class Taming
             }
 
             long layer = drop.m_nview.GetZDO().GetLong(DroppedKey, 0L);
-            float distance = Flat(drop.transform.position - from).magnitude;
+            float distance = VectorMath.Flat(drop.transform.position - from).magnitude;
             if (layer == 0L || (claim != 0L && layer != claim) || distance >= nearest
                 || !kind.EatsName(Utils.GetPrefabName(drop.gameObject)) || Taken(drop, bird))
             {
@@ -544,7 +544,7 @@ internal static class Taming
     private static bool Frightened(RandomFlyingBird bird, ZDO zdo, Held hold, out Player by)
     {
         // On the way in it sees the ring only once close.
-        if (hold.Phase == Phase.Coming && Flat(hold.Spot - hold.At).magnitude > 12f)
+        if (hold.Phase == Phase.Coming && VectorMath.Flat(hold.Spot - hold.At).magnitude > 12f)
         {
             by = null;
             return false;
@@ -571,7 +571,7 @@ internal static class Taming
             BirdSounds.Alarm(bird);
         }
 
-        Vector3 away = Flat(hold.At - by.transform.position);
+        Vector3 away = VectorMath.Flat(hold.At - by.transform.position);
         away = away.sqrMagnitude > 0.01f ? away.normalized : Vector3.forward;
         hold.Phase = Phase.Fleeing;
         hold.Food = null;
@@ -649,7 +649,7 @@ internal static class Taming
     private static void Put(RandomFlyingBird bird, ZDO zdo, Vector3 at, Vector3 facing, bool landed)
     {
         bird.transform.position = at;
-        facing = landed ? Flat(facing) : facing;
+        facing = landed ? VectorMath.Flat(facing) : facing;
         if (facing.sqrMagnitude > 0.0001f)
         {
             bird.transform.rotation = Quaternion.LookRotation(facing.normalized);
@@ -777,7 +777,7 @@ internal static class Taming
     // A spot on the ground beside the food, on the side the bird comes from.
     private static Vector3 Beside(ItemDrop food, Vector3 from)
     {
-        Vector3 side = Flat(from - food.transform.position);
+        Vector3 side = VectorMath.Flat(from - food.transform.position);
         Vector3 spot = food.transform.position + (side.sqrMagnitude > 0.01f ? side.normalized : Vector3.forward) * 0.3f;
         spot.y = Ground(spot);
         return spot;
@@ -786,6 +786,4 @@ internal static class Taming
     private static bool Fresh(ItemDrop drop) => drop != null && drop.m_nview != null && drop.m_nview.IsValid();
 
     private static float Ground(Vector3 at) => ZoneSystem.instance != null ? ZoneSystem.instance.GetSolidHeight(at) : at.y;
-
-    private static Vector3 Flat(Vector3 v) => new Vector3(v.x, 0f, v.z);
 }
