@@ -35,12 +35,15 @@ namespace Example
             Directory.CreateDirectory(Paths.PluginPath);
 
             Assembly assembly = Assembly.Load("Birdheim");
-            Type type = assembly.GetTypes().FirstOrDefault(t => !t.IsAbstract && typeof(BaseUnityPlugin).IsAssignableFrom(t)
-                && t.GetCustomAttribute<BepInPlugin>() != null);
+            Type type = PluginTypes(assembly).FirstOrDefault();
             if (type == null) throw new InvalidOperationException("no [BepInPlugin] class in " + assembly.GetName().Name);
             Manager = new GameObject("BepInEx_Manager");
             UnityEngine.Object.DontDestroyOnLoad(Manager);
             Plugin = (BaseUnityPlugin)Manager.AddComponent(type);
+            // Other plug-ins in BepInEx/plugins load beside it, as BepInEx loads them.
+            foreach (string dll in Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories))
+                foreach (Type other in PluginTypes(Assembly.LoadFrom(dll)))
+                    Manager.AddComponent(other);
 
             AudioSource.Started -= Heard;
             AudioSource.Started += Heard;
@@ -50,6 +53,9 @@ namespace Example
             for (int i = 0; i < 100 && Player.m_localPlayer == null; i++) Frame();
             Frame();
         }
+
+        static IEnumerable<Type> PluginTypes(Assembly assembly) => assembly.GetTypes().Where(t => !t.IsAbstract
+            && typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null);
 
         // The end of input: the game shuts down as on quitting (the profile is saved).
         public void Stop()

@@ -117,6 +117,21 @@ namespace Birdheim.Tests
             Assert.True(Apart(Vec(s[2], "camera"), Vec(s[2], "player")) < 6f, s[2]);
         }
 
+        // Another mod's prefix on the scene's loading (the example loads it from BepInEx/plugins) holds the
+        // same flight within 100 m of the body, and the player is told why.
+        [Fact]
+        public void AnotherModHoldingTheLoadingKeepsTheFlightNearTheBody()
+        {
+            string root = Play.FreshRoot(Bird + FarReach);
+            string plugins = Directory.CreateDirectory(Path.Combine(root, "BepInEx", "plugins")).FullName;
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "HoldingMod.dll"), Path.Combine(plugins, "HoldingMod.dll"));
+            string output = Play.Run("wait 3\nshow\npress B\nwait 1\nhold Forward 32\nshow\n", root);
+            string[] s = Play.Screens(output);
+            Assert.Contains("flights stay within 100 m of the body, in one loaded area: tests.holdingmod on ZNetScene.CreateDestroyObjects", output);
+            Assert.Contains("Another mod keeps the world loaded around you only", output);
+            Assert.InRange(Apart(Vec(s[1], "camera"), Vec(s[0], "player")), 60f, 120f);
+        }
+
         // JOBS 4: held, the fly key calls the bird; tapped twice, it puts the bird on the shoulder.
         [Fact]
         public void HoldFlyKeyCallsTheBirdAndDoubleTapPutsItOnTheShoulder()
