@@ -510,6 +510,21 @@ namespace Example
                     // The lights it carries (a glow), with how bright they are.
                     foreach (Light light in go.GetComponentsInChildren<Light>())
                         if (light.enabled && light.intensity > 0f) seen.Add((d, string.Format(Inv, "light: {0} {1} {2:0.00}", Name(go), light.name, light.intensity)));
+                    // The parts the plug-in hangs on it that are drawn now (a pack, gear), with the texture they show,
+                    // and the textures drawn on its own body (a plumage).
+                    var parts = new List<string>();
+                    var skins = new List<string>();
+                    foreach (Renderer renderer in go.GetComponentsInChildren<Renderer>())
+                    {
+                        if (!renderer.enabled) continue;
+                        string texture = renderer.sharedMaterial != null && renderer.sharedMaterial.mainTexture != null ? renderer.sharedMaterial.mainTexture.name : null;
+                        Transform part = renderer.transform;
+                        while (part != go.transform && !part.name.StartsWith("Birdheim_", StringComparison.Ordinal)) part = part.parent;
+                        if (part != go.transform) parts.Add(renderer.name + (texture != null ? " (" + texture + ")" : ""));
+                        else if (texture != null) skins.Add(texture);
+                    }
+                    if (parts.Count > 0) seen.Add((d, "on " + Name(go) + ": " + string.Join(", ", parts.GroupBy(p => p).Select(p => p.Key + (p.Count() > 1 ? " x" + p.Count() : "")))));
+                    if (skins.Count > 0) seen.Add((d, "skin: " + Name(go) + " " + string.Join(", ", skins.Distinct())));
                 }
                 foreach (var (_, text) in seen.OrderBy(s => s.d)) sb.AppendLine(text);
             }

@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace Birdheim
 {
-    // Puts a bird's plumage on its renderers (cargo excepted) and sets the
+    // Puts a bird's plumage on its renderers (the plug-in's own parts excepted) and sets the
     // sparrow's wingbeat on its animators.
     internal sealed class SparrowLook : MonoBehaviour
     {
@@ -15,7 +15,7 @@ namespace Birdheim
             {
                 foreach (Renderer renderer in GetComponentsInChildren<Renderer>(true))
                 {
-                    if (!renderer.name.StartsWith("Birdheim_Cargo", StringComparison.Ordinal))
+                    if (!renderer.name.StartsWith("Birdheim_", StringComparison.Ordinal))
                         renderer.sharedMaterial = plumage;
                 }
             }

@@ -144,5 +144,29 @@ namespace Birdheim.Tests
             Assert.Contains("cargo/weight: 0/10", last);
             Assert.Contains("in view: CopperOre at (", last);
         }
+
+        [Fact]
+        public void ThePackShowsOnTheBirdWhileItHoldsSomething()
+        {
+            string output = Run(Start(80, "Wood", 1) + "look Crow\nshow\npress Tab\n" + IntoPack(0) + "press Tab\nwait 1\nshow\n"
+                + $"press Tab\ndown Ctrl\nclick {Pack}0,0\nup Ctrl\npress Tab\nwait 1\nshow\n");
+            string[] shows = Play.Screens(output);
+            Assert.Contains("in view: Crow at", shows[0]);
+            Assert.DoesNotContain("Birdheim_Cargo", shows[0]);
+            Assert.Contains("on Crow: Birdheim_Cargo (cargo)", shows[1]);
+            Assert.DoesNotContain("Birdheim_Cargo", shows[2]);
+        }
+
+        [Fact]
+        public void ABirdRestingInAHouseShowsItsPack()
+        {
+            string output = Run(Start(80, "Wood", 1) + "press Tab\n" + IntoPack(0) + "press Tab\n"
+                + "/spawn Hammer\nhold Forward 0.8\n/spawn FineWood 10\n/spawn Bronze 2\n/spawn Feathers 3\nhold Forward 0.8\nwait 0.5\n"
+                + "press Tab\nrightclick Element 0,0\npress Tab\npress BuildMenu\nclick Birdheim_BirdHouseSmall\nlook 0 0 9\npress Attack\nwait 1\n"
+                + "look Birdheim_BirdHouseSmall\npress Use\nwait 10\nshow\n");
+            string last = Play.Screens(output)[^1];
+            Assert.Contains("hover: Small bird house | Birds resting: 1/1", last);
+            Assert.Contains("on Birdheim_HousedBird: Birdheim_CargoResting (cargo)", last);
+        }
     }
 }

@@ -127,5 +127,31 @@ namespace Birdheim.Tests
             Match health = Regex.Match(screens[screens.Length - 1], @"health (\d+)/25");
             Assert.True(blows >= 2 && health.Success && int.Parse(health.Groups[1].Value) > 25 - 8 * blows, output);
         }
+
+        [Fact]
+        public void TheWornPieceIsDrawnOnTheBird()
+        {
+            string output = Buckler("press Esc\nlook Crow\nshow\npress Tab\nrightclick Element 4,0\npress Tab\nwait 1\nshow\n"
+                + "press Tab\nrightclick gear/grid/Root/Element 0,0\npress Tab\nwait 1\nshow\n");
+            string[] screens = Play.Screens(output);
+            Assert.Contains("in view: Crow at", screens[^3]);
+            Assert.DoesNotContain("Birdheim_Worn", screens[^3]);
+            Assert.Contains("on Crow: Birdheim_Worn_cord (gear), Birdheim_Worn_buckler (gear)", screens[^2]);
+            Assert.DoesNotContain("Birdheim_Worn", screens[^1]);
+        }
+
+        [Fact]
+        public void ASparrowsGearKeepsItsLookWhenTheBirdComesBackIntoView()
+        {
+            // A sparrow wearing the buckler is left staying; the player runs far off (it is unloaded) and back.
+            string output = Play.Run("wait 3\n/raiseskill birdbond 60\npress B\npress B\nwait 3\n/spawn Bronze 4\n/spawn TrollHide 2\n/spawn Feathers 6\n/spawn Iron 4\n"
+                + ToForge + "click Bird buckler\nclick CraftButton\nrightclick Element 4,0\npress Esc\nwait 30\npress B\nwait 3\ndown Shift\npress B\nup Shift\nwait 1\nshow\n"
+                + "look 0 0 -900\ndown Run\nhold Forward 60\nshow\nlook 0 0 900\nhold Forward 59\nup Run\nwait 2\nlook Birdheim_Sparrow\nshow\n",
+                Play.FreshRoot("[Bird]\nStarterBird = true\nPrefab = Birdheim_Sparrow\n[Wild]\nSparrowsPerArea = 0\n"));
+            string[] screens = Play.Screens(output);
+            Assert.Contains("on Birdheim_Sparrow: Birdheim_Worn_cord (gear), Birdheim_Worn_buckler (gear)", screens[^3]);
+            Assert.DoesNotContain("in view: Birdheim_Sparrow", screens[^2]);
+            Assert.Contains("on Birdheim_Sparrow: Birdheim_Worn_cord (gear), Birdheim_Worn_buckler (gear)", screens[^1]);
+        }
     }
 }

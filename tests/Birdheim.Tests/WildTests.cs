@@ -89,5 +89,27 @@ hold Backward 2
             string last = output.Substring(output.LastIndexOf("=== screen"));
             Assert.DoesNotMatch(@"in view: Birdheim_Sparrow at [^\n]*, [0-4]\.\d m", last);
         }
+
+        [Fact]
+        public void SparrowsCloseTogetherCallInTurns()
+        {
+            // Six sparrows about the player for two minutes, what is heard looked at every half second.
+            string output = Play.Run("/spawn Birdheim_Sparrow 6\nhold Backward 2\n" + string.Concat(Enumerable.Repeat("wait 0.5\nshow\n", 240)),
+                Root("[Wild]\nSparrowsPerArea = 0\n"));
+            var calls = Play.Screens(output).SelectMany(screen => Regex.Matches(screen, @"heard: Birdheim_sparrow_(?!alarm)\S+(?: x(\d+))?")
+                .SelectMany(m => Enumerable.Repeat(float.Parse(screen.Substring(0, screen.IndexOf(" s")), System.Globalization.CultureInfo.InvariantCulture),
+                    m.Groups[1].Success ? int.Parse(m.Groups[1].Value) : 1))).ToList();
+            // A call waits 2.5 s after another within 25 m: only sparrows far apart call close after each other.
+            int close = calls.Zip(calls.Skip(1), (a, b) => b - a).Count(gap => gap < 2f);
+            Assert.True(calls.Count >= 20 && close * 3 < calls.Count, $"{calls.Count} calls, {close} within 2 s of the one before\n" + output);
+        }
+
+        [Fact]
+        public void SparrowsAreCocksAndHens()
+        {
+            string output = Play.Run("/spawn Birdheim_Sparrow 2\nhold Backward 3\nwait 1\nshow\n", Root("[Wild]\nSparrowsPerArea = 0\n"));
+            Assert.Contains("skin: Birdheim_Sparrow sparrow_cock", output);
+            Assert.Contains("skin: Birdheim_Sparrow sparrow_hen", output);
+        }
     }
 }
