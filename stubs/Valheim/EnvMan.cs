@@ -23,6 +23,7 @@ public class EnvMan : MonoBehaviour
     public EnvSetup m_currentEnv;
     public EnvSetup m_nextEnv;
     public long m_environmentPeriod = -1;
+    Heightmap.Biome m_environmentBiome;
     public Vector3 m_windDir = Vector3.forward;
     public float m_windIntensity;
 
@@ -85,10 +86,12 @@ public class EnvMan : MonoBehaviour
             return;
         }
         long period = m_environmentDuration > 0 ? (long)m_totalSeconds / m_environmentDuration : 0;
-        if (period == m_environmentPeriod && m_currentEnv != null) return;
-        m_environmentPeriod = period;
         Vector3 at = ZNet.instance != null ? ZNet.instance.GetReferencePosition() : Vector3.zero;
         BiomeSector sector = WorldGenerator.instance.GetBiomeSector(at);
+        // Drawn again in a new period, or under another biome.
+        if (period == m_environmentPeriod && sector.Biome == m_environmentBiome && m_currentEnv != null) return;
+        m_environmentPeriod = period;
+        m_environmentBiome = sector.Biome;
         Random.State kept = Random.state;
         Random.InitState((int)period);
         List<EnvEntry> available = GetAvailableEnvironments(sector);

@@ -82,7 +82,6 @@ public class Minimap : MonoBehaviour
         if (player == null) return;
         // The map button opens and closes the large map.
         if (ZInput.GetButtonDown("Map")) SetMapMode(m_mode == MapMode.Large ? MapMode.Small : MapMode.Large);
-        Explore(player.transform.position, m_exploreRadius);
         UpdateMap(player, Time.deltaTime, false);
         UpdatePlayerMarker(player, player.transform.rotation);
         UpdateBiome(player);
@@ -140,11 +139,12 @@ public class Minimap : MonoBehaviour
                 if ((x - cx) * (x - cx) + (y - cy) * (y - cy) <= range * range) m_explored[y * m_textureSize + x] = true;
     }
 
-    // The small view stays centred on the player, the large one on the player plus its pan.
+    // The land around the player is explored; the small view stays centred on the player, the large one on the player plus its pan.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateMap(Player player, float dt, bool takeInput)
     {
         Vector3 center = player.transform.position;
+        Explore(center, m_exploreRadius);
         m_mapImageSmall.uvRect = View(center, m_smallZoom);
         m_mapImageLarge.uvRect = View(center + m_mapOffset, m_largeZoom);
     }

@@ -148,5 +148,47 @@ namespace Birdheim.Tests
                 Assert.True(Apart(crow, player) < 0.5f && crow[1] > 1.3f && crow[1] < 1.8f, screen);
             }
         }
+
+        // The body's weather: the bird flies 2 km out of the rainy meadows into the misty Black Forest; the
+        // screen shows the weather where the bird is, while the kneeling body stays wet in its rain.
+        [Fact]
+        public void TheBodyKeepsItsOwnWeatherWhileTheBirdFliesUnderAnother()
+        {
+            string output = Run(Bird + "[Bond]\nReachAtSkill0 = 3000\nPastWalkedAtSkill0 = 3000\nTimeAtSkill0 = 900\n",
+                "wait 2\n/skiptime 1000\nwait 1\nshow\npress B\nwait 1\nhold Forward 125\nshow\n");
+            string[] s = Play.Screens(output);
+            Assert.Matches("^[^\n]*, Rain\r?\n", s[0]);
+            Assert.Contains("status: Wet", s[0]);
+            Assert.Matches("^[^\n]*, Misty\r?\n", s[1]);
+            Assert.Contains("small/biome: Black Forest", s[1]);
+            Assert.True(Apart(Vec(s[1], "camera"), Vec(s[1], "player")) > 2000f, s[1]);
+            Assert.Contains("status: Wet", s[1]);
+        }
+
+        // Land seen only in flight: the map follows the bird and shows the land it flies over, but that land
+        // is not walked, so the bird is held 20 m past the land the body explored and turned home.
+        [Fact]
+        public void LandSeenOnlyInFlightDoesNotWidenTheReach()
+        {
+            string output = Run(Bird + "[Bond]\nReachAtSkill0 = 1000\nTimeAtSkill0 = 900\n[Debug]\nReadout = true\n",
+                "wait 3\npress B\nwait 1\nhold Forward 25\nshow\n");
+            string screen = Play.Screens(output)[0];
+            Match unknown = Regex.Match(screen, "unknown (\\d+) of (\\d+) m");
+            Assert.True(unknown.Success, screen);
+            Assert.InRange(int.Parse(unknown.Groups[1].Value), 15, 40);
+            Assert.InRange(Apart(Vec(screen, "camera"), Vec(screen, "player")), 100f, 200f);
+        }
+
+        // Walking over land first seen in flight makes it walked: after the body has run 105 m out under the
+        // first flight's path, the next flight reaches 20 m past the newly walked land, well beyond the body.
+        [Fact]
+        public void WalkingOverLandSeenInFlightCountsItAsWalked()
+        {
+            string output = Run(Bird + "[Bond]\nReachAtSkill0 = 1000\nTimeAtSkill0 = 900\n",
+                "wait 3\npress B\nwait 1\nhold Forward 12\npress B\nwait 3\ndown Run\nhold Forward 15\nup Run\nshow\npress B\nwait 1\nhold Forward 20\nshow\n");
+            string[] s = Play.Screens(output);
+            Assert.True(Vec(s[0], "player")[2] > 90f, s[0]);
+            Assert.True(Apart(Vec(s[1], "camera"), Vec(s[1], "player")) > 100f, s[1]);
+        }
     }
 }
