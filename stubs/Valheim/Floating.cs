@@ -10,9 +10,12 @@ public class Floating : MonoBehaviour
 
     public void Awake() => m_body = GetComponent<Rigidbody>();
 
-    // The sea is flat: its level everywhere is the world's water level.
+    // The water is flat: the world's water level, and west of the coast a sea standing SeaLevel over the ground.
+    public const float SeaCoast = -50f;
+    public const float SeaLevel = 1.5f;
+
     public static float GetLiquidLevel(Vector3 p, float waveFactor = 1f, LiquidType type = LiquidType.All) =>
-        ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : -10000f;
+        ZoneSystem.instance == null ? -10000f : p.x < SeaCoast ? Mathf.Max(SeaLevel, ZoneSystem.instance.m_waterLevel) : ZoneSystem.instance.m_waterLevel;
 
     // Below the surface the body is pushed up, the deeper the more.
     public void FixedUpdate()
@@ -22,7 +25,7 @@ public class Floating : MonoBehaviour
         if (depth <= 0f) return;
         Vector3 velocity = m_body.linearVelocity;
         velocity += Vector3.up * (Mathf.Clamp01(depth) * m_force * 9.81f * Time.fixedDeltaTime);
-        velocity -= velocity * Mathf.Clamp01(m_damping);
+        velocity.y -= velocity.y * Mathf.Clamp01(m_damping); // the water calms its bobbing
         m_body.linearVelocity = velocity;
     }
 }

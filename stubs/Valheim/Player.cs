@@ -112,6 +112,7 @@ public class Player : Humanoid
     public float m_walkSpeed = 4f;
     public float m_runSpeed = 7f;
     public float m_jumpForce = 8f;
+    public Vector3 m_carried;
 
     public void SetControls(Vector3 movedir, bool run, bool jump)
     {
@@ -146,12 +147,25 @@ public class Player : Humanoid
     public override void FixedUpdate()
     {
         base.FixedUpdate();
+        if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner()) UpdateTeleport(Time.fixedDeltaTime);
+        if (m_attached && m_body != null) m_body.linearVelocity = Vector3.zero; // held at the attach point
         if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || m_attached || IsDead()) { m_jump = false; return; }
         if (m_moveDir.sqrMagnitude > 0.01f) transform.rotation = m_lookYaw;
         if (m_body == null) return;
         Vector3 velocity = m_moveDir * (m_run ? m_runSpeed : m_walkSpeed);
         velocity.y = m_body.linearVelocity.y;
-        if (m_jump && IsOnGround()) velocity.y = m_jumpForce;
+        // On a ship's deck the body stands on the deck and goes along with it (and keeps that speed in a jump off it).
+        bool onDeck = OnShipDeck(out RaycastHit deck, out Ship ship) && velocity.y <= 0.01f;
+        if (onDeck)
+        {
+            transform.position = new Vector3(transform.position.x, deck.point.y, transform.position.z);
+            Vector3 carried = ship.m_body != null ? ship.m_body.GetPointVelocity(deck.point) : Vector3.zero;
+            m_carried = new Vector3(carried.x, 0f, carried.z);
+            velocity.y = carried.y;
+        }
+        else if (IsOnGround()) m_carried = Vector3.zero;
+        velocity += m_carried;
+        if (m_jump && (onDeck || IsOnGround())) velocity.y = m_jumpForce;
         m_jump = false;
         m_body.linearVelocity = velocity;
     }
@@ -179,7 +193,7 @@ public class Player : Humanoid
             if (hit.collider == null || hit.collider.attachedRigidbody == m_body) continue;
             if (hit.distance >= best || Vector3.Distance(hit.point, transform.position + Vector3.up) > m_maxInteractDistance) continue;
             best = hit.distance;
-            hover = hit.collider.attachedRigidbody != null ? hit.collider.attachedRigidbody.gameObject : hit.collider.gameObject;
+            hover = hit.collider.attachedRigidbody != null && hit.collider.GetComponent<Interactable>() == null ? hit.collider.attachedRigidbody.gameObject : hit.collider.gameObject;
             hoverCreature = hover.GetComponentInParent<Character>();
         }
     }
@@ -318,11 +332,13 @@ public class Player : Humanoid
     public override bool InInterior() => m_inInterior;
     public Transform GetAttachPoint() => m_attachPoint;
 
-    public Ship GetStandingOnShip()
+    public Ship GetStandingOnShip() => OnShipDeck(out _, out Ship ship) ? ship : null;
+
+    public bool OnShipDeck(out RaycastHit hit, out Ship ship)
     {
-        if (Physics.Raycast(transform.position + Vector3.up * 0.2f, Vector3.down, out RaycastHit hit, 1f, ~0, QueryTriggerInteraction.Ignore) && hit.collider != null)
-            return hit.collider.GetComponentInParent<Ship>();
-        return null;
+        ship = Physics.Raycast(transform.position + Vector3.up * 0.2f, Vector3.down, out hit, 1f, ~0, QueryTriggerInteraction.Ignore) && hit.collider != null
+            ? hit.collider.GetComponentInParent<Ship>() : null;
+        return ship != null;
     }
 
     // Kept in the ZDO too, where the other games read them.
@@ -444,11 +460,30 @@ public class Player : Humanoid
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
         if (m_teleporting || IsDead()) return false;
-        transform.position = pos;
-        transform.rotation = rot;
-        if (m_body != null) m_body.linearVelocity = Vector3.zero;
-        m_maxAirAltitude = pos.y;
+        m_teleporting = true;
+        m_teleportTimer = 0f;
+        m_teleportTargetPos = pos;
+        m_teleportTargetRot = rot;
         return true;
+    }
+
+    // A teleport under way: the body goes there after a moment, and it ends once the area there is ready.
+    public Vector3 m_teleportTargetPos;
+    public Quaternion m_teleportTargetRot;
+    public float m_teleportTimer;
+
+    public void UpdateTeleport(float dt)
+    {
+        if (!m_teleporting) return;
+        m_teleportTimer += dt;
+        if (m_teleportTimer < 2f) return;
+        transform.position = m_teleportTargetPos;
+        transform.rotation = m_teleportTargetRot;
+        SetLookDir(m_teleportTargetRot * Vector3.forward);
+        if (m_body != null) m_body.linearVelocity = Vector3.zero;
+        m_maxAirAltitude = m_teleportTargetPos.y;
+        m_inInterior = m_teleportTargetPos.y > DungeonDoor.InteriorHeight / 2f; // into a dungeon's interior, or out of it
+        if (ZNetScene.instance == null || ZNetScene.instance.IsAreaReady(m_teleportTargetPos) || m_teleportTimer > 10f) m_teleporting = false;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -25,7 +25,7 @@ public static class PrefabCatalog
         ["se_rested_name"] = "Rested", ["se_resting_name"] = "Resting", ["msg_skillup"] = "Skill improved", ["button_mouse0"] = "Left mouse", ["button_mouse1"] = "Right mouse", ["button_mouse2"] = "Middle mouse",
         ["hud_pet"] = "Pet", ["hud_tamelove"] = "is pleased", ["hud_rename"] = "Rename",
         ["msg_cantremovenow"] = "Can't remove this now", ["msg_missingrequirement"] = "Missing requirements", ["msg_privatezone"] = "This area is protected",
-        ["piece_portal_tag"] = "Tag", ["piece_portal_settag"] = "Set tag", ["piece_tombstone"] = "Tombstone",
+        ["location_dungeon"] = "Dungeon", ["location_enter"] = "Enter", ["location_exit"] = "Exit", ["piece_portal_tag"] = "Tag", ["piece_portal_settag"] = "Set tag", ["piece_tombstone"] = "Tombstone", ["piece_shipcontrols"] = "Ship controls",
         ["item_weight"] = "Weight", ["item_quality"] = "Quality", ["item_stack"] = "Stack", ["item_durability"] = "Durability", ["inventory_damage"] = "Damage", ["inventory_pierce"] = "Pierce",
     };
 
@@ -148,8 +148,10 @@ public static class PrefabCatalog
         s_prefabs.Add(draugr);
         s_prefabs.Add(Bush("RaspberryBush", "Raspberry"));
         s_prefabs.Add(Portal());
+        s_prefabs.Add(DungeonEntrance());
         s_prefabs.Add(Stand());
         s_prefabs.Add(FireFlies());
+        s_prefabs.Add(Karve());
 
         foreach (string se in new[] { "Cold", "Freezing", "Wet", "Rested", "Resting" })
         {
@@ -383,6 +385,38 @@ public static class PrefabCatalog
         return go;
     }
 
+    // A dungeon: a doorway in a mound that leads to its interior high above (a floor and a doorway back out).
+    static GameObject DungeonEntrance()
+    {
+        GameObject go = Root("dungeon_entrance");
+        go.AddComponent<ZNetView>();
+        BoxCollider mound = go.AddComponent<BoxCollider>();
+        mound.size = new Vector3(6f, 3f, 4f);
+        mound.center = new Vector3(0f, 1.5f, -2f);
+        Model(go.transform, "mound", mound.size, mound.center, Color.gray);
+        Transform outside = Child(go.transform, "Outside", new Vector3(0f, 0f, 2f)).transform;
+        GameObject interior = Child(go.transform, "Interior", new Vector3(0f, DungeonDoor.InteriorHeight, 0f));
+        BoxCollider floor = Child(interior.transform, "Floor").AddComponent<BoxCollider>();
+        floor.size = new Vector3(20f, 1f, 20f);
+        floor.center = new Vector3(0f, -0.5f, 0f);
+        Transform inside = Child(interior.transform, "Inside", new Vector3(0f, 0.1f, -4f)).transform;
+        inside.localRotation = Quaternion.Euler(0f, 180f, 0f);
+        Door(go.transform, "Entrance", new Vector3(0f, 0f, 0.1f), "$location_enter", inside);
+        Door(interior.transform, "Exit", new Vector3(0f, 0f, -1f), "$location_exit", outside);
+        return go;
+    }
+
+    static void Door(Transform parent, string name, Vector3 at, string action, Transform target)
+    {
+        GameObject door = Child(parent, name, at);
+        BoxCollider frame = door.AddComponent<BoxCollider>();
+        frame.size = new Vector3(1.5f, 2.5f, 0.2f);
+        frame.center = new Vector3(0f, 1.25f, 0f);
+        DungeonDoor doorway = door.AddComponent<DungeonDoor>();
+        doorway.m_action = action;
+        doorway.m_target = target;
+    }
+
     // A stand that holds one item.
     static GameObject Stand()
     {
@@ -469,6 +503,40 @@ public static class PrefabCatalog
         Model(go.transform, "rock", new Vector3(size, size, size), new Vector3(0f, size / 2f, 0f), Color.gray);
         Destructible rock = go.AddComponent<Destructible>();
         rock.m_health = 200f;
+        return go;
+    }
+
+    // A small ship afloat on the sea: its helm at the stern, a hull whose deck is stood on, a mast with its sail.
+    static GameObject Karve()
+    {
+        GameObject go = Root("Karve");
+        go.layer = LayerMask.NameToLayer("vehicle");
+        go.AddComponent<ZNetView>();
+        go.AddComponent<Rigidbody>();
+        GameObject helm = Child(go.transform, "controls", new Vector3(0f, 1.2f, -3.4f));
+        BoxCollider wheel = helm.AddComponent<BoxCollider>();
+        wheel.isTrigger = true;
+        wheel.size = new Vector3(0.5f, 1f, 0.5f);
+        wheel.center = new Vector3(0f, 0.5f, 0f);
+        Model(helm.transform, "tiller", new Vector3(0.1f, 1f, 0.1f), new Vector3(0f, 0.5f, 0f), new Color(0.4f, 0.3f, 0.2f));
+        ShipControlls controls = helm.AddComponent<ShipControlls>();
+        controls.m_attachPoint = Child(helm.transform, "attach", new Vector3(0f, 0f, -0.6f)).transform;
+        GameObject hull = Child(go.transform, "hull");
+        hull.layer = go.layer;
+        BoxCollider planks = hull.AddComponent<BoxCollider>();
+        planks.size = new Vector3(2.6f, 1.4f, 9f);
+        planks.center = new Vector3(0f, 0.5f, 0f);
+        Model(hull.transform, "planks", planks.size, planks.center, new Color(0.5f, 0.35f, 0.2f));
+        GameObject mast = Child(go.transform, "mast", new Vector3(0f, 1.2f, 0.5f));
+        Model(mast.transform, "pole", new Vector3(0.25f, 6f, 0.25f), new Vector3(0f, 3f, 0f), new Color(0.4f, 0.3f, 0.2f));
+        GameObject sail = Model(mast.transform, "sail", new Vector3(3f, 2.5f, 0.05f), new Vector3(0f, 4f, 0.2f), new Color(0.9f, 0.85f, 0.7f));
+        Floating floating = go.AddComponent<Floating>();
+        floating.m_force = 2f;
+        Ship ship = go.AddComponent<Ship>();
+        ship.m_mastObject = mast;
+        ship.m_sailObject = sail;
+        controls.m_ship = ship;
+        go.AddComponent<ZSyncTransform>();
         return go;
     }
 

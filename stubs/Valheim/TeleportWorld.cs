@@ -1,12 +1,9 @@
 // Stand-in for the game's TeleportWorld: a plain replacement written for the Birdheim example and tests.
-using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class TeleportWorld : MonoBehaviour, Hoverable, Interactable, TextReceiver
 {
-    public static readonly List<TeleportWorld> s_all = new List<TeleportWorld>();
-
     public float m_activationRange = 1f;
     public float m_exitDistance = 1.5f;
     public bool m_allowAllItems;
@@ -19,10 +16,7 @@ public class TeleportWorld : MonoBehaviour, Hoverable, Interactable, TextReceive
     {
         m_nview = GetComponent<ZNetView>();
         if (m_proximityRoot == null) m_proximityRoot = transform;
-        s_all.Add(this);
     }
-
-    public void OnDestroy() => s_all.Remove(this);
 
     public void Update()
     {
@@ -38,11 +32,14 @@ public class TeleportWorld : MonoBehaviour, Hoverable, Interactable, TextReceive
         if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner()) m_nview.GetZDO().Set("tag", text ?? "");
     }
 
-    public TeleportWorld GetTarget()
+    // The other portal of the same tag anywhere in the world, loaded or not: its ZDO.
+    public ZDO GetTarget()
     {
+        ZDO own = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO() : null;
+        if (own == null || ZDOMan.instance == null) return null;
         string tag = GetText();
-        foreach (TeleportWorld other in s_all)
-            if (other != this && other.m_nview != null && other.m_nview.IsValid() && other.GetText() == tag) return other;
+        foreach (ZDO zdo in ZDOMan.instance.m_objectsByID.Values)
+            if (zdo != own && zdo.IsValid() && zdo.GetPrefab() == own.GetPrefab() && zdo.GetString("tag", "") == tag) return zdo;
         return null;
     }
 
@@ -51,16 +48,15 @@ public class TeleportWorld : MonoBehaviour, Hoverable, Interactable, TextReceive
     public void Teleport(Player player)
     {
         m_lastUse = Time.time;
-        TeleportWorld target = GetTarget();
+        ZDO target = GetTarget();
         if (target == null) return;
         if (!m_allowAllItems && !player.GetInventory().GetAllItems().TrueForAll(item => item.m_shared.m_teleportable))
         {
             player.Message(MessageHud.MessageType.Center, "$msg_noteleport");
             return;
         }
-        target.m_lastUse = Time.time;
-        Transform exit = target.transform;
-        player.TeleportTo(exit.position + exit.forward * m_exitDistance + Vector3.up, exit.rotation, true);
+        Quaternion exit = target.GetRotation();
+        player.TeleportTo(target.GetPosition() + exit * Vector3.forward * m_exitDistance + Vector3.up, exit, true);
     }
 
     public string GetHoverText() => Localization.instance.Localize("$piece_portal $piece_portal_tag: \"" + GetText() + "\"\n[<color=yellow><b>$KEY_Use</b></color>] $piece_portal_settag");

@@ -1,4 +1,4 @@
-// Stand-in for the game's main scene as it loads a world: a plain stand-in that raises the game's managers, the ground, a few trees, rocks and creatures, the screen's UI, the camera, and asks for the local player.
+// Stand-in for the game's main scene as it loads a world: a plain stand-in that raises the game's managers, the ground, a few trees, rocks and creatures, a dungeon, the screen's UI, the camera, and asks for the local player.
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -18,6 +18,7 @@ public static class WorldStart
         ("rock1", 5f, -7f, 20f), ("Rock_3", -6f, -10f, 0f), ("rock1", 18f, 9f, 60f),
         ("Boar", 12f, 20f, 180f), ("Deer", -18f, 14f, 90f), ("Neck", 9f, -16f, 0f),
         ("Crow", 3f, 16f, 0f), ("Crow", -4f, 19f, 120f), ("Seagal", 20f, -18f, 0f),
+        ("dungeon_entrance", 0f, -50f, 0f),
     };
 
     public static void Start()
