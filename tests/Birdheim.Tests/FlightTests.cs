@@ -15,13 +15,6 @@ namespace Birdheim.Tests
 
         static string Run(string cfg, string commands) => Play.Run(commands, Play.FreshRoot(cfg));
 
-        static float[] Vec(string screen, string label)
-        {
-            Match m = Regex.Match(screen, "^" + label + ":? at \\(([-0-9.]+), ([-0-9.]+), ([-0-9.]+)\\)", RegexOptions.Multiline);
-            Assert.True(m.Success, label + " line missing in:\n" + screen);
-            return Enumerable.Range(1, 3).Select(i => float.Parse(m.Groups[i].Value, CultureInfo.InvariantCulture)).ToArray();
-        }
-
         static float Apart(float[] a, float[] b) => MathF.Sqrt((a[0] - b[0]) * (a[0] - b[0]) + (a[2] - b[2]) * (a[2] - b[2]));
 
         static int Strength(string screen) =>
@@ -44,10 +37,10 @@ namespace Birdheim.Tests
             Assert.Contains("Left Lower Leg Stretch -1.00", s[1]);
             Assert.Contains("player light: Birdheim_MindLight", s[0]); // a second in, the camera still near the body
             // The view left the body, which did not move, and the bird flew on while its strength fell.
-            float[] body = Vec(s[0], "player");
-            Assert.True(Apart(Vec(s[1], "camera"), body) > 20f, s[1]);
-            Assert.True(Apart(Vec(s[1], "player"), body) < 0.1f, s[1]);
-            Assert.True(Apart(Vec(s[1], "camera"), Vec(s[0], "camera")) > 20f, s[1]);
+            float[] body = Play.Vec(s[0], "player");
+            Assert.True(Apart(Play.Vec(s[1], "camera"), body) > 20f, s[1]);
+            Assert.True(Apart(Play.Vec(s[1], "player"), body) < 0.1f, s[1]);
+            Assert.True(Apart(Play.Vec(s[1], "camera"), Play.Vec(s[0], "camera")) > 20f, s[1]);
             Assert.True(Strength(s[1]) < Strength(s[0]), s[0] + s[1]);
             // The mouse turns it.
             Assert.Matches("camera: at .* looking \\(0\\.[1-9]", s[2]);
@@ -56,7 +49,7 @@ namespace Birdheim.Tests
             Assert.Matches("pin: Ping '.*' at", s[3]);
             // Back: the view is at the body, which stands again.
             Assert.Contains("flight ended: Voluntary", output);
-            Assert.True(Apart(Vec(s[4], "camera"), body) < 6f, s[4]);
+            Assert.True(Apart(Play.Vec(s[4], "camera"), body) < 6f, s[4]);
             Assert.DoesNotContain("player pose:", s[4]);
             Assert.DoesNotContain("Birdheim_Hints", s[4]);
         }
@@ -68,9 +61,9 @@ namespace Birdheim.Tests
             string[] s = Play.Screens(output);
             Assert.Contains("will stay here", output);
             Assert.Contains("flight ended: left there", output);
-            float[] left = Vec(s[0], "pin: Player 'Hrafn'");
-            float[] later = Vec(s[1], "pin: Player 'Hrafn'");
-            Assert.True(Apart(left, Vec(s[1], "player")) > 10f, s[1]);
+            float[] left = Play.Vec(s[0], "pin: Player 'Hrafn'");
+            float[] later = Play.Vec(s[1], "pin: Player 'Hrafn'");
+            Assert.True(Apart(left, Play.Vec(s[1], "player")) > 10f, s[1]);
             Assert.True(Apart(left, later) < 2f, s[0] + s[1]);
         }
 
@@ -90,7 +83,7 @@ namespace Birdheim.Tests
             string output = Run(Bird, "wait 3\npress B\nwait 1\n/spawn Skeleton\nwait 4\nshow\n");
             Assert.Contains("flight ended: Hurt", output);
             Assert.Contains("You are hit: the flight with Hrafn ends.", output);
-            Assert.True(Apart(Vec(Play.Screens(output)[0], "camera"), Vec(Play.Screens(output)[0], "player")) < 6f, output);
+            Assert.True(Apart(Play.Vec(Play.Screens(output)[0], "camera"), Play.Vec(Play.Screens(output)[0], "player")) < 6f, output);
         }
 
         [Fact]
@@ -108,13 +101,13 @@ namespace Birdheim.Tests
         {
             string output = Run(Bird + FarReach, "wait 3\nshow\npress B\nwait 1\nhold Forward 32\nshow\n/spawn Skeleton\nwait 5\nshow\n");
             string[] s = Play.Screens(output);
-            float[] body = Vec(s[0], "player");
-            Assert.True(Apart(Vec(s[1], "camera"), body) > 400f, s[1]);
-            Assert.True(Apart(Vec(s[1], "player"), body) < 0.1f, s[1]);
+            float[] body = Play.Vec(s[0], "player");
+            Assert.True(Apart(Play.Vec(s[1], "camera"), body) > 400f, s[1]);
+            Assert.True(Apart(Play.Vec(s[1], "player"), body) < 0.1f, s[1]);
             Assert.Contains("Left Lower Leg Stretch -1.00", s[1]);
             Assert.Contains("flight ended: Hurt", output);
             Assert.DoesNotContain("flight ended: Lost", output);
-            Assert.True(Apart(Vec(s[2], "camera"), Vec(s[2], "player")) < 6f, s[2]);
+            Assert.True(Apart(Play.Vec(s[2], "camera"), Play.Vec(s[2], "player")) < 6f, s[2]);
         }
 
         // Another mod's prefix on the scene's loading (the example loads it from BepInEx/plugins) holds the
@@ -129,7 +122,7 @@ namespace Birdheim.Tests
             string[] s = Play.Screens(output);
             Assert.Contains("flights stay within 100 m of the body, in one loaded area: tests.holdingmod on ZNetScene.CreateDestroyObjects", output);
             Assert.Contains("Another mod keeps the world loaded around you only", output);
-            Assert.InRange(Apart(Vec(s[1], "camera"), Vec(s[0], "player")), 60f, 120f);
+            Assert.InRange(Apart(Play.Vec(s[1], "camera"), Play.Vec(s[0], "player")), 60f, 120f);
         }
 
         // JOBS 4: held, the fly key calls the bird; tapped twice, it puts the bird on the shoulder.
@@ -143,8 +136,8 @@ namespace Birdheim.Tests
             Assert.DoesNotContain("] flight: ", output);
             foreach (string screen in s.Skip(1))
             {
-                float[] player = Vec(screen, "player");
-                float[] crow = Vec(screen, "in view: Crow");
+                float[] player = Play.Vec(screen, "player");
+                float[] crow = Play.Vec(screen, "in view: Crow");
                 Assert.True(Apart(crow, player) < 0.5f && crow[1] > 1.3f && crow[1] < 1.8f, screen);
             }
         }
@@ -161,7 +154,7 @@ namespace Birdheim.Tests
             Assert.Contains("status: Wet", s[0]);
             Assert.Matches("^[^\n]*, Misty\r?\n", s[1]);
             Assert.Contains("small/biome: Black Forest", s[1]);
-            Assert.True(Apart(Vec(s[1], "camera"), Vec(s[1], "player")) > 2000f, s[1]);
+            Assert.True(Apart(Play.Vec(s[1], "camera"), Play.Vec(s[1], "player")) > 2000f, s[1]);
             Assert.Contains("status: Wet", s[1]);
         }
 
@@ -176,7 +169,7 @@ namespace Birdheim.Tests
             Match unknown = Regex.Match(screen, "unknown (\\d+) of (\\d+) m");
             Assert.True(unknown.Success, screen);
             Assert.InRange(int.Parse(unknown.Groups[1].Value), 15, 40);
-            Assert.InRange(Apart(Vec(screen, "camera"), Vec(screen, "player")), 100f, 200f);
+            Assert.InRange(Apart(Play.Vec(screen, "camera"), Play.Vec(screen, "player")), 100f, 200f);
         }
 
         // Walking over land first seen in flight makes it walked: after the body has run 105 m out under the
@@ -187,8 +180,8 @@ namespace Birdheim.Tests
             string output = Run(Bird + "[Bond]\nReachAtSkill0 = 1000\nTimeAtSkill0 = 900\n",
                 "wait 3\npress B\nwait 1\nhold Forward 12\npress B\nwait 3\ndown Run\nhold Forward 15\nup Run\nshow\npress B\nwait 1\nhold Forward 20\nshow\n");
             string[] s = Play.Screens(output);
-            Assert.True(Vec(s[0], "player")[2] > 90f, s[0]);
-            Assert.True(Apart(Vec(s[1], "camera"), Vec(s[1], "player")) > 100f, s[1]);
+            Assert.True(Play.Vec(s[0], "player")[2] > 90f, s[0]);
+            Assert.True(Apart(Play.Vec(s[1], "camera"), Play.Vec(s[1], "player")) > 100f, s[1]);
         }
     }
 }

@@ -1,7 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
 
 namespace Birdheim.Tests
 {
@@ -32,6 +35,14 @@ namespace Birdheim.Tests
 
         // The screens `show` printed, in order.
         public static string[] Screens(string output) => output.Split("=== screen at").Skip(1).ToArray();
+
+        // Where a line of the screen puts it: `<label> at (x, y, z)`.
+        public static float[] Vec(string screen, string label)
+        {
+            Match m = Regex.Match(screen, "^" + label + ":? at \\(([-0-9.]+), ([-0-9.]+), ([-0-9.]+)\\)", RegexOptions.Multiline);
+            Assert.True(m.Success, label + " line missing in:\n" + screen);
+            return Enumerable.Range(1, 3).Select(i => float.Parse(m.Groups[i].Value, CultureInfo.InvariantCulture)).ToArray();
+        }
 
         public static string Run(string commands, string root = null)
         {

@@ -16,13 +16,6 @@ namespace Birdheim.Tests
         const string Sail = "look Karve\npress E\nwait 1\npress Forward\npress Forward\nwait 3\npress Jump\nwait 2\n";
         const float Deck = 2.2f; // the deck's height afloat; the sea floor is at 0
 
-        static float[] Vec(string screen, string label)
-        {
-            Match m = Regex.Match(screen, "^" + label + ":? at \\(([-0-9.]+), ([-0-9.]+), ([-0-9.]+)\\)", RegexOptions.Multiline);
-            Assert.True(m.Success, label + " line missing in:\n" + screen);
-            return Enumerable.Range(1, 3).Select(i => float.Parse(m.Groups[i].Value, CultureInfo.InvariantCulture)).ToArray();
-        }
-
         [Fact]
         public void TheBirdPerchesOnTheShipThePlayerStandsOn()
         {
@@ -30,7 +23,7 @@ namespace Birdheim.Tests
             string[] s = Play.Screens(output);
             Assert.Single(s);
             Assert.Contains("spots on a Karve: bow", output);
-            float[] player = Vec(s[0], "player"), ship = Vec(s[0], "in view: Karve"), bird = Vec(s[0], "in view: Crow");
+            float[] player = Play.Vec(s[0], "player"), ship = Play.Vec(s[0], "in view: Karve"), bird = Play.Vec(s[0], "in view: Crow");
             Assert.InRange(player[1], Deck - 0.1f, Deck + 0.1f);
             // On the hull (2.6 m by 9 m), on the deck or up the mast.
             Assert.InRange(bird[0], ship[0] - 1.4f, ship[0] + 1.4f);
@@ -45,7 +38,7 @@ namespace Birdheim.Tests
             string output = Play.Run(Aboard + Sail + "look -1000 2 20\nhold Forward 0.6\nwait 0.5\nshow\npress B\nwait 10\nshow\n", Play.FreshRoot(Bird));
             string[] s = Play.Screens(output);
             Assert.Equal(2, s.Length);
-            float[] overboard = Vec(s[0], "player"), ship = Vec(s[0], "in view: Karve"), after = Vec(s[1], "player");
+            float[] overboard = Play.Vec(s[0], "player"), ship = Play.Vec(s[0], "in view: Karve"), after = Play.Vec(s[1], "player");
             Assert.InRange(overboard[1], -0.1f, 0.1f);
             Assert.Contains("body kept aboard Karve", output);
             Assert.Contains("body put back aboard Karve", output);
