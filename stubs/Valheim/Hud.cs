@@ -109,7 +109,8 @@ public class Hud : MonoBehaviour
         m_pieceSelectionWindow.SetActive(false);
     }
 
-    static RectTransform Child(string name, Transform parent, Vector2 size)
+    // A UI element of this size under the parent (the minimap builds its own with it too).
+    internal static RectTransform Child(string name, Transform parent, Vector2 size)
     {
         GameObject go = new GameObject(name, typeof(RectTransform));
         go.transform.SetParent(parent, false);

@@ -211,21 +211,12 @@ public class Minimap : MonoBehaviour
 
     void Build()
     {
-        m_smallRoot = Child("small", transform, new Vector2(256f, 256f)).gameObject;
-        m_mapImageSmall = Child("map", m_smallRoot.transform, new Vector2(256f, 256f)).gameObject.AddComponent<RawImage>();
-        m_biomeNameSmall = Child("biome", m_smallRoot.transform, new Vector2(256f, 30f)).gameObject.AddComponent<TextMeshProUGUI>();
-        m_largeRoot = Child("large", transform, new Vector2(1920f, 1080f)).gameObject;
-        m_mapImageLarge = Child("map", m_largeRoot.transform, new Vector2(1920f, 1080f)).gameObject.AddComponent<RawImage>();
-        m_biomeNameLarge = Child("biome", m_largeRoot.transform, new Vector2(400f, 30f)).gameObject.AddComponent<TextMeshProUGUI>();
+        m_smallRoot = Hud.Child("small", transform, new Vector2(256f, 256f)).gameObject;
+        m_mapImageSmall = Hud.Child("map", m_smallRoot.transform, new Vector2(256f, 256f)).gameObject.AddComponent<RawImage>();
+        m_biomeNameSmall = Hud.Child("biome", m_smallRoot.transform, new Vector2(256f, 30f)).gameObject.AddComponent<TextMeshProUGUI>();
+        m_largeRoot = Hud.Child("large", transform, new Vector2(1920f, 1080f)).gameObject;
+        m_mapImageLarge = Hud.Child("map", m_largeRoot.transform, new Vector2(1920f, 1080f)).gameObject.AddComponent<RawImage>();
+        m_biomeNameLarge = Hud.Child("biome", m_largeRoot.transform, new Vector2(400f, 30f)).gameObject.AddComponent<TextMeshProUGUI>();
         SetMapMode(MapMode.Small);
-    }
-
-    static RectTransform Child(string name, Transform parent, Vector2 size)
-    {
-        GameObject go = new GameObject(name, typeof(RectTransform));
-        go.transform.SetParent(parent, false);
-        RectTransform rect = (RectTransform)go.transform;
-        rect.sizeDelta = size;
-        return rect;
     }
 }
