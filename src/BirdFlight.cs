@@ -467,6 +467,8 @@ internal static class BirdFlight
         FirstPersonMods.ViewAway(player, away);
         if (!away)
         {
+            if (s_placed && bird != null && bird.Flight != null)
+                FlightHud.PlaceMarkers(Utils.GetMainCamera(), bird, 0f, bird.Body, MarkersAhead);
             s_placed = false;
             return;
         }

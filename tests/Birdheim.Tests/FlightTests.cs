@@ -17,6 +17,15 @@ namespace Birdheim.Tests
 
         static float Apart(float[] a, float[] b) => MathF.Sqrt((a[0] - b[0]) * (a[0] - b[0]) + (a[2] - b[2]) * (a[2] - b[2]));
 
+        // A far-reaching bird, with another mod in BepInEx/plugins, where the example loads it beside Birdheim.
+        static string WithMod(string dll)
+        {
+            string root = Play.FreshRoot(Bird + FarReach);
+            string plugins = Directory.CreateDirectory(Path.Combine(root, "BepInEx", "plugins")).FullName;
+            File.Copy(Path.Combine(AppContext.BaseDirectory, dll), Path.Combine(plugins, dll));
+            return root;
+        }
+
         static int Strength(string screen) =>
             int.Parse(Regex.Match(screen, "Birdheim_Bond/StaminaText: (\\d+)").Groups[1].Value, CultureInfo.InvariantCulture);
 
@@ -52,6 +61,7 @@ namespace Birdheim.Tests
             Assert.True(Apart(Play.Vec(s[4], "camera"), body) < 6f, s[4]);
             Assert.DoesNotContain("player pose:", s[4]);
             Assert.DoesNotContain("Birdheim_Hints", s[4]);
+            Assert.DoesNotContain("Birdheim_Heading", s[4]);
         }
 
         [Fact]
@@ -115,14 +125,24 @@ namespace Birdheim.Tests
         [Fact]
         public void AnotherModHoldingTheLoadingKeepsTheFlightNearTheBody()
         {
-            string root = Play.FreshRoot(Bird + FarReach);
-            string plugins = Directory.CreateDirectory(Path.Combine(root, "BepInEx", "plugins")).FullName;
-            File.Copy(Path.Combine(AppContext.BaseDirectory, "HoldingMod.dll"), Path.Combine(plugins, "HoldingMod.dll"));
-            string output = Play.Run("wait 3\nshow\npress B\nwait 1\nhold Forward 32\nshow\n", root);
+            string output = Play.Run("wait 3\nshow\npress B\nwait 1\nhold Forward 32\nshow\n", WithMod("HoldingMod.dll"));
             string[] s = Play.Screens(output);
             Assert.Contains("flights stay within 100 m of the body, in one loaded area: tests.holdingmod on ZNetScene.CreateDestroyObjects", output);
             Assert.Contains("Another mod keeps the world loaded around you only", output);
             Assert.InRange(Apart(Play.Vec(s[1], "camera"), Play.Vec(s[0], "player")), 60f, 120f);
+        }
+
+        // The safeguard: another mod takes away the scene's objects 300 m from the flown bird, the kneeling
+        // body among them. The flight ends as lost, the character comes back where it knelt, no ring left.
+        [Fact]
+        public void ABodyTakenAwayByAnotherModEndsTheFlightAsLost()
+        {
+            string output = Play.Run("wait 3\npress B\nwait 1\nhold Forward 20\nshow\n", WithMod("TakingMod.dll"));
+            string screen = Play.Screens(output)[0];
+            Assert.Contains("flight ended: Lost", output);
+            Assert.True(Apart(Play.Vec(screen, "player"), new float[3]) < 1f, screen);
+            Assert.DoesNotContain("Birdheim_Heading", screen);
+            Assert.DoesNotContain("Birdheim_Aim", screen);
         }
 
         // JOBS 4: held, the fly key calls the bird; tapped twice, it puts the bird on the shoulder.
