@@ -228,6 +228,12 @@ internal static class ServerConfig
             file.SaveOnConfigSet = save;
         }
 
+        // A save in the visit wrote the server's values: the file gets this player's own back.
+        if (save)
+        {
+            file.Save();
+        }
+
         s_own = null;
         ReadOnly(false);
         if (refresh)

@@ -65,7 +65,7 @@ namespace Birdheim.Tests
 
                 using Process client = Start(clientRoot, "--join", "127.0.0.1:" + port);
                 var clientError = client.StandardError.ReadToEndAsync();
-                client.StandardInput.Write("wait 2\nsettings Cargo.Enabled\nwait 0.5\n");
+                client.StandardInput.Write("wait 2\nsettings Cargo.Enabled\npress Tab\nclick minimize\nwait 0.5\n");
                 client.StandardInput.Close();
                 string output = client.StandardOutput.ReadToEnd();
                 client.WaitForExit();
@@ -78,6 +78,7 @@ namespace Birdheim.Tests
                 string file = File.ReadAllText(clientFile);
                 string cargo = file.Substring(file.IndexOf("[Cargo]", StringComparison.Ordinal));
                 Assert.Matches(@"(?m)^Enabled = true$", cargo.Substring(0, cargo.IndexOf("\n[", 1, StringComparison.Ordinal)));
+                Assert.Matches(@"(?m)^Minimized = true$", file);
 
                 // The server plays on until its player left, then quits by itself.
                 server.StandardInput.Close();
