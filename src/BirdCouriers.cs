@@ -74,7 +74,7 @@ internal sealed class BirdSounds {
     }
 
     // What the RPC has to work from: the real bird if we have it, else a crow.
-    internal BirdSounds(RandomFlyingBird bird) {
+    private BirdSounds(RandomFlyingBird bird) {
         m_vanilla = bird;
         // A bird whose species can't be told from its object is voiced as a crow.
         m_kind = Species.Of(bird.gameObject) ?? Species.Crow;

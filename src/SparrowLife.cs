@@ -23,7 +23,6 @@ namespace Birdheim
             public Vector3 From, To;
             public float Peck = -1f;  // the peck under way, likewise
             public Quaternion Upright;
-            public BirdSounds Voice;
         }
 
         private static readonly Dictionary<RandomFlyingBird, Life> s_lives = new Dictionary<RandomFlyingBird, Life>();
@@ -147,9 +146,6 @@ namespace Birdheim
             life.To = end;
             life.Hop = 0f;
             bird.transform.rotation = Quaternion.LookRotation(way);
-            // A wild bird's voice is made from its body alone.
-            life.Voice ??= new BirdSounds(bird);
-            life.Voice.Hop();
             return true;
         }
 

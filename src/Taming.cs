@@ -7,7 +7,7 @@ namespace Birdheim;
 /// Winning a wild bird over. The band lays out a ring of the food the wild birds near eat; a wild bird
 /// that sees it comes down and eats, trusting the one who laid it a little more with each bite, and once it
 /// trusts enough it waits for the band (TameTouch). A player too close or running frightens it off, and
-/// enough frights send it away for good. The state lives on the bird's ZDO under the old version's keys.
+/// enough frights send it away for good. The state lives on the bird's ZDO.
 /// </summary>
 internal static class Taming
 {

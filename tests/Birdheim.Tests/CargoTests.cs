@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using Xunit;
 
@@ -123,6 +124,11 @@ namespace Birdheim.Tests
             string[] shows = output.Split("=== screen");
             if (!opens)
             {
+                // The flown bird sits at the chest, which offers it nothing to open.
+                Assert.Contains("Birdheim_Hints: [W] take off", shows[^3]);
+                float[] crow = Play.Vec(shows[^3], "in view: Crow"), chest = Play.Vec(shows[^3], "in view: piece_chest_wood");
+                Assert.True(MathF.Abs(crow[0] - chest[0]) + MathF.Abs(crow[2] - chest[2]) < 1.5f, shows[^3]);
+                Assert.DoesNotContain("hover: Chest", shows[^3]);
                 Assert.DoesNotContain("container_name: Chest", shows[^2]);
                 return;
             }

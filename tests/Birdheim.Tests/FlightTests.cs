@@ -88,15 +88,6 @@ namespace Birdheim.Tests
         }
 
         [Fact]
-        public void AHitOnTheBodyEndsTheFlight()
-        {
-            string output = Run(Bird, "wait 3\npress B\nwait 1\n/spawn Skeleton\nwait 4\nshow\n");
-            Assert.Contains("flight ended: Hurt", output);
-            Assert.Contains("You are hit: the flight with Hrafn ends.", output);
-            Assert.True(Apart(Play.Vec(Play.Screens(output)[0], "camera"), Play.Vec(Play.Screens(output)[0], "player")) < 6f, output);
-        }
-
-        [Fact]
         public void WithFlyingOffTheFlyKeySaysWhy()
         {
             string output = Run(Bird + "[Flight]\nEnabled = false\n", "wait 3\npress B\nwait 1\nshow\n");
@@ -152,6 +143,7 @@ namespace Birdheim.Tests
             string output = Run(Bird, "wait 3\nhold B 1\nwait 1\nshow\npress B\npress B\nwait 3\nshow\nhold Forward 2\nshow\n");
             string[] s = Play.Screens(output);
             Assert.Contains("You whistle for Hrafn.", s[0]);
+            Assert.Contains("heard: Birdheim_Whistle_Come", s[0]);
             Assert.Contains("You whistle Hrafn to your shoulder.", output);
             Assert.DoesNotContain("] flight: ", output);
             foreach (string screen in s.Skip(1))

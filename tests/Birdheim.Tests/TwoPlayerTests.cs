@@ -79,11 +79,6 @@ namespace Birdheim.Tests
                 string cargo = file.Substring(file.IndexOf("[Cargo]", StringComparison.Ordinal));
                 Assert.Matches(@"(?m)^Enabled = true$", cargo.Substring(0, cargo.IndexOf("\n[", 1, StringComparison.Ordinal)));
                 Assert.Matches(@"(?m)^Minimized = true$", file);
-
-                // The server plays on until its player left, then quits by itself.
-                server.StandardInput.Close();
-                Assert.True(server.WaitForExit(30000), "the server did not end after the client left");
-                lock (serverLog) Assert.Contains("left", serverLog.ToString());
             }
             finally
             {

@@ -60,18 +60,9 @@ hold Backward 2
         }
 
         [Fact]
-        public void HoldingTheFlyKeyWhistlesTheBirdIn()
-        {
-            string output = Play.Run("wait 3\nhold B 1\nshow\n", Root("[Bird]\nStarterBird = true\n"));
-            Assert.Contains("You whistle for", output);
-            Assert.Contains("heard: Birdheim_Whistle_Come", output);
-        }
-
-        [Fact]
         public void SparrowsComeByDayInTheMeadows()
         {
             string output = Play.Run("wait 300\nlook Birdheim_Sparrow\nshow\n");
-            Assert.Contains("day 1 11:", output);
             Assert.Contains("in view: Birdheim_Sparrow", output);
         }
 

@@ -1,6 +1,6 @@
-// A test plug-in, not part of Birdheim: another mod that holds the game's object loading to the
-// player's own area, as a mod with its own prefix on the scene's loading would. A test puts it in
-// BepInEx/plugins, where the example loads it beside Birdheim.
+// A test plug-in, not part of Birdheim: another mod's prefix on the scene's loading
+// (ZNetScene.CreateDestroyObjects), which lets the loading run and which LoadingGuard counts. A test
+// puts it in BepInEx/plugins, where the example loads it beside Birdheim.
 using BepInEx;
 using HarmonyLib;
 
