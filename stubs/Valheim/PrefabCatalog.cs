@@ -11,6 +11,7 @@ public static class PrefabCatalog
     public static readonly List<StatusEffect> s_statusEffects = new List<StatusEffect>();
     public static GameObject s_playerPrefab;
     public static GameObject s_zoneCtrl;
+    public static readonly List<ZoneSystem.ZoneVegetation> s_vegetation = new List<ZoneSystem.ZoneVegetation>();
     public static Mesh s_box;
     // The game's English words for the things built here.
     public static readonly Dictionary<string, string> s_words = new Dictionary<string, string>
@@ -116,7 +117,9 @@ public static class PrefabCatalog
         }
 
         // Birds: the crow, the ashlands crow and the gull.
-        s_prefabs.Add(Bird("Crow", "$enemy_crow"));
+        GameObject crow = Bird("Crow", "$enemy_crow");
+        crow.GetComponent<DropOnDestroyed>().m_dropWhenDestroyed = Drops("Feathers");
+        s_prefabs.Add(crow);
         s_prefabs.Add(Bird("Crow_Ashlands", "$enemy_crow"));
         s_prefabs.Add(Bird("Seagal", "$enemy_seagal"));
 
@@ -129,8 +132,8 @@ public static class PrefabCatalog
         GameObject bat = Creature("Bat", "$enemy_bat", 5f, 0.2f);
         Sound(bat.transform, "sfx_bat_wings", "Flap_Wing");
         s_prefabs.Add(bat);
-        s_prefabs.Add(Tree("Beech1", "$prop_beech"));
-        s_prefabs.Add(Tree("Pinetree_01", "$prop_pinetree"));
+        s_prefabs.Add(Tree("Beech1", "$prop_beech", "BeechSeeds"));
+        s_prefabs.Add(Tree("Pinetree_01", "$prop_pinetree", "PineCone"));
         s_prefabs.Add(Rock("rock1", 2.5f));
         s_prefabs.Add(Rock("Rock_3", 1.5f));
 
@@ -167,6 +170,27 @@ public static class PrefabCatalog
         // The zones' controller: a spawn system raising what its lists hold (the game's own lists are not stood in for).
         s_zoneCtrl = Root("_ZoneCtrl");
         s_zoneCtrl.AddComponent<SpawnSystem>();
+
+        // What the meadows grow, for the zones' vegetation list, and what they raise by day, for the zones' spawn list.
+        foreach (var (name, min, max) in new[] { ("Beech1", 2f, 6f), ("Pinetree_01", 1f, 4f), ("rock1", 1f, 3f), ("Rock_3", 1f, 3f), ("RaspberryBush", 2f, 5f) })
+            s_vegetation.Add(new ZoneSystem.ZoneVegetation { m_name = name, m_prefab = s_prefabs.Find(p => p.name == name), m_min = min, m_max = max, m_biome = Heightmap.Biome.Meadows });
+        SpawnSystemList meadows = Child(s_holder.transform, "_MeadowsSpawns").AddComponent<SpawnSystemList>();
+        foreach (var (name, most) in new[] { ("Crow", 2), ("Boar", 1) })
+            meadows.m_spawners.Add(new SpawnSystem.SpawnData
+            {
+                m_name = name, m_prefab = s_prefabs.Find(p => p.name == name), m_biome = Heightmap.Biome.Meadows, m_maxSpawned = most,
+                m_spawnInterval = 240f, m_spawnChance = 50f, m_spawnDistance = 30f, m_spawnAtNight = false, m_minAltitude = 0.5f,
+            });
+        s_zoneCtrl.GetComponent<SpawnSystem>().m_spawnLists.Add(meadows);
+    }
+
+    // A table that drops one to three of each of these items.
+    static DropTable Drops(params string[] items)
+    {
+        DropTable table = new DropTable { m_dropMin = items.Length, m_dropMax = items.Length, m_oneOfEach = true };
+        foreach (string item in items)
+            table.m_drops.Add(new DropTable.DropData { m_item = s_items.Find(i => i.name == item), m_stackMin = 1, m_stackMax = 3, m_weight = 1f });
+        return table;
     }
 
     static void AddItem(GameObject item)
@@ -346,9 +370,12 @@ public static class PrefabCatalog
     static GameObject PieceRoot(string name, string label, Vector3 size)
     {
         GameObject go = Root(name);
+        go.layer = LayerMask.NameToLayer("piece");
         go.AddComponent<ZNetView>();
-        go.AddComponent<BoxCollider>().size = size;
-        Model(go.transform, "New", size, new Vector3(0f, size.y / 2f, 0f), new Color(0.55f, 0.4f, 0.25f));
+        BoxCollider box = go.AddComponent<BoxCollider>();
+        box.size = size;
+        box.center = new Vector3(0f, size.y / 2f, 0f);
+        Model(go.transform, "New", size, box.center, new Color(0.55f, 0.4f, 0.25f));
         Piece piece = go.AddComponent<Piece>();
         piece.m_name = label;
         piece.m_icon = Icon(name);
@@ -378,9 +405,7 @@ public static class PrefabCatalog
     static GameObject Portal()
     {
         GameObject go = PieceRoot("portal_wood", "$piece_portal", new Vector3(2f, 3f, 0.4f));
-        BoxCollider frame = go.GetComponent<BoxCollider>();
-        frame.center = new Vector3(0f, 1.5f, 0f);
-        frame.isTrigger = true;
+        go.GetComponent<BoxCollider>().isTrigger = true;
         go.AddComponent<TeleportWorld>();
         return go;
     }
@@ -475,7 +500,7 @@ public static class PrefabCatalog
         return go;
     }
 
-    static GameObject Tree(string name, string label)
+    static GameObject Tree(string name, string label, string seed)
     {
         GameObject go = Root(name);
         go.AddComponent<ZNetView>();
@@ -491,6 +516,7 @@ public static class PrefabCatalog
         boughs.AddComponent<BoxCollider>().size = new Vector3(0.5f, 0.3f, 3.6f);
         TreeBase tree = go.AddComponent<TreeBase>();
         tree.m_health = 100f;
+        tree.m_dropWhenDestroyed = Drops("Wood", seed);
         return go;
     }
 
@@ -503,6 +529,7 @@ public static class PrefabCatalog
         Model(go.transform, "rock", new Vector3(size, size, size), new Vector3(0f, size / 2f, 0f), Color.gray);
         Destructible rock = go.AddComponent<Destructible>();
         rock.m_health = 200f;
+        go.AddComponent<DropOnDestroyed>().m_dropWhenDestroyed = Drops("Stone");
         return go;
     }
 

@@ -40,7 +40,9 @@ public static class WorldStart
         ObjectDB db = s_main.AddComponent<ObjectDB>();
         db.m_items.AddRange(PrefabCatalog.s_items);
         db.m_StatusEffects.AddRange(PrefabCatalog.s_statusEffects);
-        s_main.AddComponent<ZoneSystem>().m_zoneCtrlPrefab = PrefabCatalog.s_zoneCtrl;
+        ZoneSystem zones = s_main.AddComponent<ZoneSystem>();
+        zones.m_zoneCtrlPrefab = PrefabCatalog.s_zoneCtrl;
+        zones.m_vegetation.AddRange(PrefabCatalog.s_vegetation);
         s_main.AddComponent<EnvMan>();
         Game game = s_main.AddComponent<Game>();
         game.m_playerPrefab = PrefabCatalog.s_playerPrefab;

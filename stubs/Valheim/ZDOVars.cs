@@ -7,4 +7,6 @@ public static class ZDOVars
     public static readonly int s_variant = "variant".GetStableHashCode();
     public static readonly int s_quality = "quality".GetStableHashCode();
     public static readonly int s_orientation = "orientation".GetStableHashCode();
+    public static readonly int s_bodyVelocity = "body_vel".GetStableHashCode();
+    public static readonly int s_bodyAVelocity = "body_avel".GetStableHashCode();
 }

@@ -64,6 +64,17 @@ namespace Birdheim.Tests
             Assert.True(nearest < 20f, screens[2]);
         }
 
+        // Three chests built out in the open, the player steps back and whistles: the bird sits on one, the panel names it.
+        [Fact]
+        public void ABirdOnABuiltChestIsSaidToSitOnTheChest()
+        {
+            string output = RunWithBird("hold Forward 15\nlook 10 0 60\n/spawn piece_chest_wood\nlook -10 0 60\n/spawn piece_chest_wood\n"
+                + "look 0 0 80\n/spawn piece_chest_wood\nhold Backward 1.5\nhold B 1\npress Tab\nwait 10\nshow\n");
+            string screen = Play.Screens(output)[0];
+            Assert.Contains("Birdheim_Panel/state: Sitting on the chest", screen);
+            Assert.InRange(Vec(Regex.Match(screen, @"pin: Player 'Hrafn' at \(([^)]*)\)").Groups[1].Value).Y, 0.75f, 0.9f);
+        }
+
         [Fact]
         public void StayKeyOnTheBirdMakesItStayAndAgainFollow()
         {

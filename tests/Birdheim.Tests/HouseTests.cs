@@ -139,6 +139,9 @@ show
             // What was brought lies in the box (its floor is 1 m up), not on the ground.
             string screen = Play.Screens(output).Last();
             Assert.Matches(@"in view: \w+ at \(0\.\d, 1\.\d, 9\.\d\)", screen);
+            // Besides treasure, what the meadows' plants and creatures hand out.
+            Assert.Matches(@"bird house finds for Meadows: [1-9]\d* kinds", output);
+            Assert.Matches(@"in view: (Feathers|Raspberry|PineCone|BeechSeeds) at \(\S+, 1\.\d, 9\.\d\)", screen);
             Assert.DoesNotMatch(@"in view: (Coins|Amber|AmberPearl|Ruby) at \(\S+, 0\.\d,", screen);
         }
 
