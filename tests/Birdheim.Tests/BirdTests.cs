@@ -72,7 +72,7 @@ namespace Birdheim.Tests
                 + "look 0 0 80\n/spawn piece_chest_wood\nhold Backward 1.5\nhold B 1\npress Tab\nwait 10\nshow\n");
             string screen = Play.Screens(output)[0];
             Assert.Contains("Birdheim_Panel/state: Sitting on the chest", screen);
-            Assert.InRange(Vec(Regex.Match(screen, @"pin: Player 'Hrafn' at \(([^)]*)\)").Groups[1].Value).Y, 0.75f, 0.9f);
+            Assert.InRange(Play.Vec(screen, "pin: Player 'Hrafn'")[1], 0.75f, 0.9f);
         }
 
         [Fact]

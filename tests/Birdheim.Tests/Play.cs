@@ -44,7 +44,8 @@ namespace Birdheim.Tests
             return Enumerable.Range(1, 3).Select(i => float.Parse(m.Groups[i].Value, CultureInfo.InvariantCulture)).ToArray();
         }
 
-        public static string Run(string commands, string root = null)
+        // The example's output for these commands, in this game folder, with these further arguments (--join ...).
+        public static string Run(string commands, string root = null, params string[] args)
         {
             root ??= FreshRoot();
             string example = Path.Combine(AppContext.BaseDirectory, "example.dll");
@@ -57,6 +58,7 @@ namespace Birdheim.Tests
             start.ArgumentList.Add(example);
             start.ArgumentList.Add("--root");
             start.ArgumentList.Add(root);
+            foreach (string arg in args) start.ArgumentList.Add(arg);
             using Process process = Process.Start(start);
             var error = process.StandardError.ReadToEndAsync();
             process.StandardInput.Write(commands.Replace("\r", ""));

@@ -58,16 +58,7 @@ namespace Birdheim.Tests
         }
 
         // A client that joins, plays these commands and leaves; what it printed.
-        static string Client(string root, int port, string commands)
-        {
-            using Process client = Start(root, "--join", "127.0.0.1:" + port);
-            var error = client.StandardError.ReadToEndAsync();
-            client.StandardInput.Write(commands);
-            client.StandardInput.Close();
-            string output = client.StandardOutput.ReadToEnd();
-            client.WaitForExit();
-            return output + error.Result;
-        }
+        static string Client(string root, int port, string commands) => Play.Run(commands, root, "--join", "127.0.0.1:" + port);
 
         [Fact]
         public void ServerSettingsWinOnTheClientReadOnlyAndItsOwnFileStays()
