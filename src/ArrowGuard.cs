@@ -189,7 +189,7 @@ namespace Birdheim
                         "guard: a shot seen: {0} ({1:0} m/s, gravity {2:0.0}, blast {3:0.0} m), {4:0.0} m off, passes {5:0.0} m from the chest in {6:0.00} s",
                         shot.name, speed, gravity, shot.m_aoe, Vector3.Distance(p0, chest), miss, tClosest));
                 if (tClosest <= 0.02f || tClosest > 3f || miss > Aimed + Mathf.Max(0f, shot.m_aoe)) continue;
-                if (!s_unreached.Contains(shot) && shot != s_planned) s_aimed++;
+                if (!s_unreached.Contains(shot) && described) s_aimed++;
                 // Along the way before its closest approach, the point nearest the bird that
                 // the bird can reach before the projectile does.
                 float horizon = tClosest - BeforeRemote / speed;

@@ -745,6 +745,14 @@ namespace Birdheim
 
             var birds = Load(m_nview.GetZDO());
 
+            // Birds saved by a newer version are not read, and a store would write over them.
+            byte[] saved = m_nview.GetZDO().GetByteArray(BirdsKey);
+            if (saved != null && saved.Length != 0 && new ZPackage(saved).ReadInt() > Format)
+            {
+                Answer(sender, request, "full", null);
+                return;
+            }
+
             HousedBird leaving_ = null;
             if (leaving != 0)
             {

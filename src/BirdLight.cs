@@ -126,7 +126,7 @@ sealed class BirdLight : MonoBehaviour
     /// </summary>
     private void Apply(float strength, float lit = 1f)
     {
-        if (Mathf.Abs(strength - m_shown) < 0.005f && lit == m_shownLit) return;
+        if (strength == m_shown && lit == m_shownLit) return;
         m_shown = strength;
         m_shownLit = lit;
         var emission = m_motes.emission;

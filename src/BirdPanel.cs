@@ -510,7 +510,7 @@ namespace Birdheim
             // The rest bar is hidden while rested and updated only while the bird recovers.
             bool rested = Bond.Rested(player);
             if (s_restRoot.activeSelf == rested) s_restRoot.SetActive(!rested);
-            if (!rested) s_rest.SetValue(Bond.StrengthFraction(player));
+            if (!rested && s_rest != null) s_rest.SetValue(Bond.StrengthFraction(player));
 
             // The fly key is shown in a highlight colour inside the fly hint. The hold and
             // double-press hints name the plain key.

@@ -11,7 +11,7 @@ internal static class CameraScope
   private static int s_depth;
   private static int s_withBird;
 
-  public static bool Active => s_withBird > 0;
+  public static bool Active => s_depth > 0 && s_depth <= 30 && (s_withBird & (1 << (s_depth - 1))) != 0;
 
   public static void Enter(bool viewWithBird)
   {

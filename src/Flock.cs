@@ -354,6 +354,8 @@ internal static class Flock
         if (zdo == null) return;
         long me = player.GetPlayerID();
         if (!BirdHouse.ListOf(zdo).Exists(bird => bird.Request == pending.Id && bird.Owner == me)) return;
+        // A bird flying home that the list holds has reached its house.
+        if (pending.Homing) { HomeAt(player); return; }
         if (!Bond.HasBird(player) || Bond.Name(player) != pending.Coming) return;
         BirdheimPlugin.Log.LogWarning($"{pending.Coming} is in bird house {pending.HouseId} by its list, though no answer came");
         Bond.PutAway(player);

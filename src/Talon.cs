@@ -13,6 +13,7 @@ namespace Birdheim
     private const float CircleToward = 0.35f; // the circle's centre sits this far from the thing towards the player
     private const float Above = 1f;         // it must be at least this much higher than the thing before it stoops
     private const float AboveWait = 1.5f;   // ...but not forever: after this long it stoops from where it is
+    private const float StrikeReach = 1.5f; // how far from the thing, in metres, a landing stoop still hits
 
     private static Character s_lastHit;
     private static float s_lastHitAt = -99f;
@@ -222,7 +223,7 @@ namespace Birdheim
       if (player == null || bird == null || target == null || target.IsDead())
         return;
       Vector3 aim = target.GetCenterPoint();
-      if (Vector3.Distance(bird.Body, aim) > AboveWait + target.GetRadius())
+      if (Vector3.Distance(bird.Body, aim) > StrikeReach + target.GetRadius())
       {
         BirdheimPlugin.Log.LogInfo($"talon: missed the {target.m_name} ({Vector3.Distance(bird.Body, aim):0.0} m)");
         return;

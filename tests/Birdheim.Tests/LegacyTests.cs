@@ -75,32 +75,37 @@ namespace Birdheim.Tests
             Assert.Contains("inventory: Bird talons x1 at 0,0", screen);
         }
 
-        [Fact]
-        public void OldWorldsBirdHouseStandsWithItsBird()
+        // A world with a small house at (0, 0, 9) whose birds are saved under this key, in this format.
+        static void World(string root, string prefab, string key, int format)
         {
-            string root = Root();
-            OldCharacter(root);
             ZPackage bird = new ZPackage();
-            bird.Write(1); bird.Write(1);
+            bird.Write(format); bird.Write(1);
             bird.Write(7); bird.Write(1L); bird.Write("Player"); bird.Write("Hugin"); bird.Write("Crow");
             bird.Write(0.5f); bird.Write(0.0); bird.Write(0.0); bird.Write(0);
             ZPackage zdos = new ZPackage();
             zdos.Write(new ZDOID(77L, 1u));
-            zdos.Write(Hash("BirdCompanion_BirdHouseSmall"));
+            zdos.Write(Hash(prefab));
             zdos.Write(0L);
             zdos.Write(new Vector3(0f, 0f, 9f));
             zdos.Write(Quaternion.identity);
             zdos.Write(true); zdos.Write(false);
             zdos.Write(1u); zdos.Write(1u);
             for (int i = 0; i < 4; i++) zdos.Write(0);    // ints, longs, floats, strings
-            zdos.Write(1); zdos.Write(Hash("BirdCompanion_birds")); zdos.Write(bird.GetArray());
+            zdos.Write(1); zdos.Write(Hash(key)); zdos.Write(bird.GetArray());
             zdos.Write(0); zdos.Write(0);                 // vectors, rotations
             ZPackage world = new ZPackage();
             world.Write(1);
             world.Write(zdos);
             Directory.CreateDirectory(Path.Combine(root, "worlds"));
             File.WriteAllBytes(Path.Combine(root, "worlds", "Birdheim.db"), world.GetArray());
+        }
 
+        [Fact]
+        public void OldWorldsBirdHouseStandsWithItsBird()
+        {
+            string root = Root();
+            OldCharacter(root);
+            World(root, "BirdCompanion_BirdHouseSmall", "BirdCompanion_birds", 1);
             string output = Play.Run("wait 3\nhold Forward 1.6\nlook Birdheim_BirdHouseSmall\nwait 0.1\nshow\n"
                 + "look Birdheim_HousedBird\nwait 0.1\nshow\n", root);
             string[] screens = output.Split("=== screen at");
@@ -108,6 +113,17 @@ namespace Birdheim.Tests
             Assert.Contains("in view: Birdheim_BirdHouseSmall at (0.0, 0.0, 9.0)", screens[1]);
             Assert.Contains("hover: Small bird house | Birds resting: 1/1", screens[1]);
             Assert.Contains("hover: Hugin | [E] Take along", screens[2]);
+        }
+
+        // A house whose bird a newer version saved: this one can't read it, and does not put its own bird in over it.
+        [Fact]
+        public void ABirdHouseANewerVersionFilledKeepsItsBird()
+        {
+            string root = Root("[Bird]\nStarterBird = true\n");
+            World(root, "Birdheim_BirdHouseSmall", "Birdheim_birds", 2);
+            string output = Play.Run("wait 3\nhold Forward 1.6\nlook Birdheim_BirdHouseSmall\npress Use\nwait 10\n", root);
+            Assert.Contains("[message] The bird house is full.", output);
+            Assert.DoesNotContain("rests in the bird house now", output);
         }
     }
 }
