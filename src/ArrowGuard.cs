@@ -180,8 +180,8 @@ namespace Birdheim
                 float tClosest = 0f, miss = float.MaxValue;
                 for (float t = 0f; t <= 3f; t += 0.02f)
                 {
-                    float d2 = Vector3.Distance(At(p0, velocity, gravity, t), chest);
-                    if (d2 < miss) { miss = d2; tClosest = t; }
+                    float distance = Vector3.Distance(At(p0, velocity, gravity, t), chest);
+                    if (distance < miss) { miss = distance; tClosest = t; }
                 }
                 bool described = s_described.Add(shot);
                 if (described)

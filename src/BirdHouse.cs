@@ -257,8 +257,8 @@ namespace Birdheim
                     return birds;
                 }
 
-                int lost = pkg.ReadInt();
-                for (int i = 0; i < lost; i++)
+                int count = pkg.ReadInt();
+                for (int i = 0; i < count; i++)
                 {
                     birds.Add(HousedBird.Read(pkg));
                 }
@@ -330,13 +330,13 @@ namespace Birdheim
             try
             {
                 var pkg = new ZPackage(data);
-                if (pkg.ReadInt() > Format)
+                if (pkg.ReadInt() > ExtraFormat)
                 {
                     return birds;
                 }
 
-                int lost = pkg.ReadInt();
-                for (int i = 0; i < lost; i++)
+                int count = pkg.ReadInt();
+                for (int i = 0; i < count; i++)
                 {
                     int id = pkg.ReadInt();
                     var extra = new HousedBird();
@@ -375,7 +375,7 @@ namespace Birdheim
             m_nview.GetZDO().Set(BirdsKey, pkg.GetArray());
 
             var extra = new ZPackage();
-            extra.Write(Format);
+            extra.Write(ExtraFormat);
             var made = birds.FindAll(bird => bird.HasExtra);
             extra.Write(made.Count);
             foreach (HousedBird bird in made)
@@ -753,11 +753,11 @@ namespace Birdheim
                 return;
             }
 
-            HousedBird leaving_ = null;
+            HousedBird leavingBird = null;
             if (leaving != 0)
             {
-                leaving_ = birds.Find(bird => bird.Id == leaving && bird.Owner == player);
-                if (leaving_ == null)
+                leavingBird = birds.Find(bird => bird.Id == leaving && bird.Owner == player);
+                if (leavingBird == null)
                 {
                     Answer(sender, request, "gone", null);
                     return;
@@ -767,7 +767,7 @@ namespace Birdheim
             if (coming != null)
             {
                 // A bird coming in takes the seat of the one leaving, if any.
-                int seat = leaving_ != null ? leaving_.Seat : FreeSeat(birds, coming.Seat);
+                int seat = leavingBird != null ? leavingBird.Seat : FreeSeat(birds, coming.Seat);
                 if (seat < 0)
                 {
                     Answer(sender, request, "full", null);
@@ -787,16 +787,16 @@ namespace Birdheim
                 birds.Add(coming);
             }
 
-            if (leaving_ != null)
+            if (leavingBird != null)
             {
-                birds.Remove(leaving_);
+                birds.Remove(leavingBird);
             }
 
             Save(birds);
 
-            BirdheimPlugin.Log.LogInfo($"bird house {Id}: {(coming != null ? coming.Name + " in" : "")}{(coming != null && leaving_ != null ? ", " : "")}{(leaving_ != null ? leaving_.Name + " out" : "")} ({birds.Count}/{Capacity})");
+            BirdheimPlugin.Log.LogInfo($"bird house {Id}: {(coming != null ? coming.Name + " in" : "")}{(coming != null && leavingBird != null ? ", " : "")}{(leavingBird != null ? leavingBird.Name + " out" : "")} ({birds.Count}/{Capacity})");
 
-            Answer(sender, request, "", leaving_);
+            Answer(sender, request, "", leavingBird);
         }
 
         // To whoever asked, identified by the number of the request: the refusal, if any, and the bird
@@ -913,10 +913,10 @@ namespace Birdheim
                 // Finds missed while nobody was here are caught up on, but only so many.
                 for (int found = 0; bird.NextFind <= now && found < MostCatchUp; found++)
                 {
-                    bool saw = now - bird.NextFind < 60.0;
+                    bool justNow = now - bird.NextFind < 60.0;
                     bird.NextFind += Finds.Delay(false);
                     decided = true;
-                    var bringing = new Bringing { Bird = bird.Name, Owner = bird.Owner, JustNow = saw };
+                    var bringing = new Bringing { Bird = bird.Name, Owner = bird.Owner, JustNow = justNow };
                     Species species = Species.ByPrefab(bird.Species) ?? Species.Crow;
                     foreach (Finds.Find find in Finds.Draw(biome, species, big, bird.Keen))
                     {
@@ -1018,27 +1018,27 @@ namespace Birdheim
             float across = Mathf.Max(0f, m_inside.extents.z - 0.11f);
 
             Vector3 corner = Vector3.zero;
-            float at = float.MaxValue;
+            float lowest = float.MaxValue;
             foreach (float breadth in new[] { 0f, -length, length })
             {
                 foreach (float width in new[] { -across, across })
                 {
                     var spot = new Vector3(breadth, 0f, width);
                     float surface = SurfaceAt(DropPoint() + orientation * spot, top);
-                    if (surface < at - 0.01f)
+                    if (surface < lowest - 0.01f)
                     {
-                        at = surface;
+                        lowest = surface;
                         corner = spot;
                     }
                 }
             }
             // No more when the box is full, or piled up over the rim.
-            if (inBox.Count >= MostInBox || at > top + MostOverRim)
+            if (inBox.Count >= MostInBox || lowest > top + MostOverRim)
             {
                 return left < find.Amount;
             }
 
-            float level = at + 0.1f;
+            float level = lowest + 0.1f;
             while (left > 0)
             {
                 var spot = DropPoint() + orientation * (corner + new Vector3(
@@ -1046,9 +1046,9 @@ namespace Birdheim
                     UnityEngine.Random.Range(-0.02f, 0.02f)));
                 spot.y = level;
 
-                GameObject gameObject = UnityEngine.Object.Instantiate(find.Prefab, spot,
+                GameObject itemObject = UnityEngine.Object.Instantiate(find.Prefab, spot,
                     Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f));
-                if (!gameObject.TryGetComponent(out ItemDrop dropped))
+                if (!itemObject.TryGetComponent(out ItemDrop dropped))
                 {
                     return true;
                 }
@@ -1057,7 +1057,7 @@ namespace Birdheim
                 int stack = Mathf.Min(left, dropped.m_itemData.m_shared.m_maxStackSize);
                 dropped.SetStack(stack);
                 left -= stack;
-                BirdheimPlugin.Log.LogInfo($"bird house {Id}: {find.Prefab.name} x{stack} let fall from {spot.y - top:+0.00;-0.00} m over the rim (what lies there {at - top:+0.00;-0.00})");
+                BirdheimPlugin.Log.LogInfo($"bird house {Id}: {find.Prefab.name} x{stack} let fall from {spot.y - top:+0.00;-0.00} m over the rim (what lies there {lowest - top:+0.00;-0.00})");
                 level += 0.25f;
             }
 
@@ -1097,9 +1097,9 @@ namespace Birdheim
             }
 
             Bounds? floor = Local("Collider_BoxFloor");
-            Bounds?[] left = { Local("Collider_BoxLeft"), Local("Collider_BoxRight") };
-            Bounds?[] right = { Local("Collider_BoxFront"), Local("Collider_BoxBack") };
-            if (floor == null || left[0] == null || left[1] == null || right[0] == null || right[1] == null)
+            Bounds?[] sides = { Local("Collider_BoxLeft"), Local("Collider_BoxRight") };
+            Bounds?[] ends = { Local("Collider_BoxFront"), Local("Collider_BoxBack") };
+            if (floor == null || sides[0] == null || sides[1] == null || ends[0] == null || ends[1] == null)
             {
                 return;
             }
@@ -1107,11 +1107,11 @@ namespace Birdheim
             float Inner(Bounds wall, bool across)
                 => across ? Mathf.Min(Mathf.Abs(wall.min.x), Mathf.Abs(wall.max.x))
                           : Mathf.Min(Mathf.Abs(wall.min.z), Mathf.Abs(wall.max.z));
-            float breadth = Mathf.Min(Inner(left[0].Value, true), Inner(left[1].Value, true));
-            float width = Mathf.Min(Inner(right[0].Value, false), Inner(right[1].Value, false));
+            float breadth = Mathf.Min(Inner(sides[0].Value, true), Inner(sides[1].Value, true));
+            float width = Mathf.Min(Inner(ends[0].Value, false), Inner(ends[1].Value, false));
 
-            float top = Mathf.Max(Mathf.Max(left[0].Value.max.y, left[1].Value.max.y),
-                Mathf.Max(right[0].Value.max.y, right[1].Value.max.y));
+            float top = Mathf.Max(Mathf.Max(sides[0].Value.max.y, sides[1].Value.max.y),
+                Mathf.Max(ends[0].Value.max.y, ends[1].Value.max.y));
             float bottom = floor.Value.max.y;
 
             m_inside = new Bounds(new Vector3(0f, (bottom + top) / 2f, 0f),
@@ -1217,7 +1217,7 @@ namespace Birdheim
                 }
 
                 Vector3 offset = point - house.transform.position;
-                if (offset.y >= -0.5f && offset.y <= 3f && new Vector2(offset.x, offset.z).magnitude <= 3f)
+                if (offset.y >= -0.5f && offset.y <= AtHouse && new Vector2(offset.x, offset.z).magnitude <= AtHouse)
                 {
                     return true;
                 }

@@ -74,8 +74,8 @@ sealed class BirdLight : MonoBehaviour
 
         var shape = m_motes.shape;
         shape.radius = 0.35f * size;
-        var sbs = m_motes.sizeBySpeed;
-        sbs.enabled = false;
+        var sizeBySpeed = m_motes.sizeBySpeed;
+        sizeBySpeed.enabled = false;
         var noise = m_motes.noise;
         noise.strength = 0.25f;
         noise.frequency = 0.5f;
