@@ -95,7 +95,7 @@ namespace Birdheim
         /// <summary>
         /// One cover object per cargo slot. Lock creates each one lazily and then reuses it.
         /// </summary>
-        static readonly GameObject[] s_cargoLocks = new GameObject[2];
+        static readonly GameObject[] s_cargoLocks = new GameObject[Cargo.Width];
         // What it wears: a one-slot grid.
         static InventoryGrid s_gearGrid;
         static RectTransform s_gearRoot;
@@ -385,12 +385,12 @@ namespace Birdheim
             {
                 // A new array one longer, with the group appended at the end, so existing indices,
                 // including m_activeGroup, stay valid.
-                UIGroupHandler[] rounds = new UIGroupHandler[gui.m_uiGroups.Length + 1];
-                gui.m_uiGroups.CopyTo(rounds, 0);
-                rounds[rounds.Length - 1] = s_group;
+                UIGroupHandler[] groups = new UIGroupHandler[gui.m_uiGroups.Length + 1];
+                gui.m_uiGroups.CopyTo(groups, 0);
+                groups[groups.Length - 1] = s_group;
                 // At the same priority as the second of the inventory's groups.
                 if (gui.m_uiGroups.Length > 1 && gui.m_uiGroups[1] != null) s_group.m_groupPriority = gui.m_uiGroups[1].m_groupPriority;
-                gui.m_uiGroups = rounds;
+                gui.m_uiGroups = groups;
                 // The group joins inactive.
                 s_group.SetActive(false);
             }
@@ -409,9 +409,9 @@ namespace Birdheim
             UIGroupHandler current = gui.m_activeGroup >= 0 && gui.m_activeGroup < gui.m_uiGroups.Length
                 ? gui.m_uiGroups[gui.m_activeGroup] : null;
 
-            var rounds = new List<UIGroupHandler>(gui.m_uiGroups);
-            rounds.RemoveAt(at);
-            gui.m_uiGroups = rounds.ToArray();
+            var groups = new List<UIGroupHandler>(gui.m_uiGroups);
+            groups.RemoveAt(at);
+            gui.m_uiGroups = groups.ToArray();
             s_group.SetActive(false);
             // If the removed group was active, or the active index was out of range, group 1 is
             // made active. Otherwise the old active group's new index is found: groups [A, B,
@@ -1087,7 +1087,7 @@ namespace Birdheim
             // the feed slot at 488. With 52-unit slots it is 104 wide and starts at 376.
             Place(s_cargoRoot, new Vector2(0f, 1f), new Vector2(480f - (slot + Size), -154f + Size), new Vector2(slot + Size, Size));
 
-            s_cargoGrid = Grid(gui, cargo.transform, 2);
+            s_cargoGrid = Grid(gui, cargo.transform, Cargo.Width);
             s_cargoGrid.m_onSelected = OnCargoSelected;
             s_cargoGrid.m_onRightClick = OnCargoRightClick;
 
@@ -1144,7 +1144,7 @@ namespace Birdheim
             s_cargoGrid.UpdateInventory(inventory, null, gui != null ? gui.m_dragItem : null);
             // The skill level at which each of the two slots opens.
             int[] from = { Settings.CargoFrom.Value, Settings.CargoTwoSlotsFrom.Value };
-            for (int i = 0; i < 2 && i < s_cargoGrid.m_elements.Count; i++)
+            for (int i = 0; i < Cargo.Width && i < s_cargoGrid.m_elements.Count; i++)
             {
                 bool filled = inventory.GetItemAt(i, 0) != null;
                 // A slot counts as open when unlocked or already holding an item, so its contents

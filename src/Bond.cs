@@ -183,8 +183,7 @@ internal static class Bond
             return Vector3.zero;
         }
 
-        Vector3 point = player.InInterior() && s_haveOutside ? s_outside : player.transform.position;
-        return point;
+        return player.InInterior() && s_haveOutside ? s_outside : player.transform.position;
     }
 
     public static bool ShoulderWanted(Player player) =>
@@ -291,7 +290,7 @@ internal static class Bond
 
         Companion companion = Companion.Local;
         // No recovery while you fly the bird, unless it is perched.
-        bool resting = BirdFlight.Active && (companion == null || companion.State != Companion.Mode.ControlledPerched);
+        bool flying = BirdFlight.Active && (companion == null || companion.State != Companion.Mode.ControlledPerched);
         float max = MaxTime(player);
         if (s_strength > max)
         {
@@ -300,7 +299,7 @@ internal static class Bond
 
         // A guarding bird does not recover.
         bool guarding = companion != null && companion.CurrentGoal == Companion.Goal.Guard;
-        if (!resting && !guarding && s_strength < max)
+        if (!flying && !guarding && s_strength < max)
         {
             s_strength = Mathf.Min(max, s_strength + RecoveryRate(player) * dt);
         }
@@ -479,7 +478,7 @@ internal static class Bond
         // With a bird house in range, or a far one with room, the bird goes there instead of being let go.
         Companion bird = Companion.Local;
         Vector3 stand = bird != null ? bird.transform.position : player.transform.position;
-        if (bird != null && !bird.IsControlled && BirdHouse.NearestWithRoom(stand, 150f) != null)
+        if (bird != null && !bird.IsControlled && BirdHouse.NearestWithRoom(stand, Flock.HomeReach) != null)
         {
             return null;
         }
@@ -541,9 +540,9 @@ internal static class Bond
                 continue;
             }
 
-            ZDO fresh_ = fresh.m_nview.GetZDO();
-            if (fresh_.GetLong("Birdheim_owner", 0L) != id || fresh_.GetLong("Birdheim_tamer", 0L) != id
-                || (fresh_.GetBool(WelcomedKey, false) && HasBird(player)))
+            ZDO zdo = fresh.m_nview.GetZDO();
+            if (zdo.GetLong("Birdheim_owner", 0L) != id || zdo.GetLong("Birdheim_tamer", 0L) != id
+                || (zdo.GetBool(WelcomedKey, false) && HasBird(player)))
             {
                 continue;
             }
@@ -551,12 +550,12 @@ internal static class Bond
             string myName = HasBird(player) ? Name(player) : null;
             Species kin = Species.Of(fresh.gameObject) ?? Species.Crow;
             int most = MostBirds(player);
-            bool unlock = !HousePiece.Unlocked(player);
+            bool houseLocked = !HousePiece.Unlocked(player);
             // no bird of yours and no room left: the new one flies off, with the reason
             if (myName == null && Flock.HousedNames(player).Count >= most)
             {
                 Unwelcome(fresh);
-                Tell(player, unlock
+                Tell(player, houseLocked
                     ? Loc.L("bond.flies_off_you_keep_already_more", Loc.L(kin.TheNoun), Birds(most))
                     : Loc.L("bond.flies_off_you_keep_already_take", Loc.L(kin.TheNoun), Birds(most)));
                 return;
@@ -566,7 +565,7 @@ internal static class Bond
             // The old one can be housed only with room for it and the new one.
             bool pair = Flock.HousedNames(player).Count + 2 <= most;
             // a bird house nearby: the old bird flies into it
-            BirdHouse near = pair && old != null && !old.IsControlled ? BirdHouse.NearestWithRoom(old.transform.position, 150f) : null;
+            BirdHouse near = pair && old != null && !old.IsControlled ? BirdHouse.NearestWithRoom(old.transform.position, Flock.HomeReach) : null;
             if (near != null && Flock.SendHome(player, old, near, 0, -1) is null)
             {
                 Tell(player, Loc.L("bond.flies_into_the_bird_house_to", myName, Loc.L(kin.Noun)));
@@ -577,7 +576,7 @@ internal static class Bond
             Vector3 home = default;
             bool onward = myName != null && pair && Flock.FarHouseWithRoom(player,
                 old != null ? old.transform.position : player.transform.position, out home);
-            fresh_.Set(WelcomedKey, true); // the encounter is done whatever happens to it now
+            zdo.Set(WelcomedKey, true); // the encounter is done whatever happens to it now
 
             if (onward)
             {
@@ -642,12 +641,12 @@ internal static class Bond
             bird.WantsShoulder = true;
             bird.CurrentGoal = Companion.Goal.Shoulder;
             Companion.Local = bird;
-            fresh_.Set("Birdheim_name", Name(player));
+            zdo.Set("Birdheim_name", Name(player));
             Taming.TamedEffect(fresh.transform.position);
             string kind = Loc.L(kin.TheNoun), named = Name(player);
             string message = myName == null ? Loc.L("bond.is_yours_now_you_call_it", kind, named)
                 : onward ? Loc.L("bond.is_yours_now_you_call_it_flies_home", kind, named, myName)
-                : !pair && unlock ? Loc.L("bond.is_yours_now_you_call_it_flies_off_to_the_wild_you_keep_at_most_more", kind, named, myName, Birds(most))
+                : !pair && houseLocked ? Loc.L("bond.is_yours_now_you_call_it_flies_off_to_the_wild_you_keep_at_most_more", kind, named, myName, Birds(most))
                 : !pair ? Loc.L("bond.is_yours_now_you_call_it_flies_off_to_the_wild_you_keep_at_most", kind, named, myName, Birds(most))
                 : old != null ? Loc.L("bond.is_yours_now_you_call_it_flies_off_to_the_wild_no", kind, named, myName)
                 : Loc.L("bond.is_yours_now_you_call_it_flies_off_to_the_wild", kind, named, myName);
@@ -892,25 +891,25 @@ internal static class Bond
         long id = player.GetPlayerID();
         foreach (IMonoUpdater updater in RandomFlyingBird.Instances.ToArray())
         {
-            if (updater is not RandomFlyingBird fresh || fresh.gameObject == keep.gameObject
-                || fresh.m_nview == null || !fresh.m_nview.IsValid() || !fresh.m_nview.IsOwner())
+            if (updater is not RandomFlyingBird bird || bird.gameObject == keep.gameObject
+                || bird.m_nview == null || !bird.m_nview.IsValid() || !bird.m_nview.IsOwner())
             {
                 continue;
             }
 
-            ZDO z = fresh.m_nview.GetZDO();
-            if (z.GetLong("Birdheim_owner", 0L) != id)
+            ZDO zdo = bird.m_nview.GetZDO();
+            if (zdo.GetLong("Birdheim_owner", 0L) != id)
             {
                 continue;
             }
 
-            bool mine = z.GetLong("Birdheim_tamer", 0L) == id;
-            if (mine && !z.GetBool(WelcomedKey, false))
+            bool mine = zdo.GetLong("Birdheim_tamer", 0L) == id;
+            if (mine && !zdo.GetBool(WelcomedKey, false))
             {
                 continue; // new: the encounter is welcomed first
             }
 
-            ZNetScene.instance.Destroy(fresh.gameObject);
+            ZNetScene.instance.Destroy(bird.gameObject);
         }
     }
 
@@ -920,26 +919,26 @@ internal static class Bond
         long id = player.GetPlayerID();
         foreach (IMonoUpdater updater in RandomFlyingBird.Instances.ToArray())
         {
-            if (updater is not RandomFlyingBird fresh || fresh.m_nview == null
-                || !fresh.m_nview.IsValid() || !fresh.m_nview.IsOwner() || fresh.m_nview.GetZDO().GetLong("Birdheim_owner", 0L) != id)
+            if (updater is not RandomFlyingBird bird || bird.m_nview == null
+                || !bird.m_nview.IsValid() || !bird.m_nview.IsOwner() || bird.m_nview.GetZDO().GetLong("Birdheim_owner", 0L) != id)
             {
                 continue;
             }
 
             if (chosen != null)
             {
-                ZNetScene.instance.Destroy(fresh.gameObject); // never two at once
+                ZNetScene.instance.Destroy(bird.gameObject); // never two at once
             }
             else
             {
-                chosen = fresh.GetComponent<Companion>();
+                chosen = bird.GetComponent<Companion>();
                 if (chosen == null)
                 {
-                    chosen = fresh.gameObject.AddComponent<Companion>();
+                    chosen = bird.gameObject.AddComponent<Companion>();
                 }
 
                 chosen.OwnerId = id;
-                Companion.ApplyVisualOffset(fresh);
+                Companion.ApplyVisualOffset(bird);
             }
         }
 

@@ -137,7 +137,7 @@ namespace Birdheim
         {
             Forget(s_inventory);
             s_for = player;
-            s_inventory = new Inventory("$bird_cargo", null, 2, 1);
+            s_inventory = new Inventory("$bird_cargo", null, Width, 1);
             s_inventory.m_onChanged = OnChanged;
             if (player.m_customData.TryGetValue(DataKey, out string base64)
                 && !string.IsNullOrEmpty(base64))
@@ -326,7 +326,7 @@ namespace Birdheim
             {
                 return 0;
             }
-            Inventory other = new Inventory("$bird_cargo", null, 2, 1);
+            Inventory other = new Inventory("$bird_cargo", null, Width, 1);
             if (!Read(other, data, "a resting bird's"))
             {
                 return 0;
@@ -346,7 +346,7 @@ namespace Birdheim
             {
                 return 0;
             }
-            Inventory other = new Inventory("$bird_cargo", null, 2, 1);
+            Inventory other = new Inventory("$bird_cargo", null, Width, 1);
             return Read(other, data, "a resting bird's") ? other.NrOfItems() : 0;
         }
 
@@ -704,7 +704,7 @@ namespace Birdheim
             float length = Vector3.Distance(eye, bird.Body) + reach + 1f;
 
             bool wants = Slots(player) > 0;
-            bool chest = OpensChests(player);
+            bool opensChests = OpensChests(player);
 
             float shot = length;   // the ray stops at the first solid hit
             Component found = null;
@@ -731,7 +731,7 @@ namespace Birdheim
                     shot = s_rayHits[i].distance;
                     break;
                 }
-                if (chest)
+                if (opensChests)
                 {
                     Component usable = Usable(player, bird, part, reach);
                     if (usable is not null)
@@ -748,7 +748,7 @@ namespace Birdheim
                 }
             }
             // Looking steeply down: what the bird itself targets.
-            if (found == null && chest
+            if (found == null && opensChests
                 && ahead.y < -0.7f && bird.Target.Valid && bird.Target.On != null)
             {
                 Component usable = Usable(player, bird, bird.Target.On, reach);
@@ -761,9 +761,9 @@ namespace Birdheim
             if (wants)
             {
                 float near = float.MaxValue;
-                int comes = Physics.SphereCastNonAlloc(eye, AimRadius, ahead, s_rayHits,
+                int itemHits = Physics.SphereCastNonAlloc(eye, AimRadius, ahead, s_rayHits,
                     Mathf.Min(length, shot + 0.3f), s_itemMask, QueryTriggerInteraction.Ignore);
-                for (int i = 0; i < comes; i++)
+                for (int i = 0; i < itemHits; i++)
                 {
                     RaycastHit hit = s_rayHits[i];
                     if (hit.distance >= near)
@@ -774,12 +774,12 @@ namespace Birdheim
                     {
                         continue;
                     }
-                    ItemDrop part = ItemOf(hit.collider);
-                    if (part != null && !part.IsPiece() && part.m_nview != null
-                        && part.m_nview.IsValid() && !part.m_itemData.m_shared.m_questItem)
+                    ItemDrop drop = ItemOf(hit.collider);
+                    if (drop != null && !drop.IsPiece() && drop.m_nview != null
+                        && drop.m_nview.IsValid() && !drop.m_itemData.m_shared.m_questItem)
                     {
                         near = hit.distance;
-                        s_nearItem = part;
+                        s_nearItem = drop;
                     }
                 }
                 if (s_nearItem != null)
@@ -1051,7 +1051,7 @@ namespace Birdheim
             }
             if (!stand.m_nview.IsOwner())
             {
-                if (Time.time - s_standSince > 3f)
+                if (Time.time - s_standSince > TakeWait)
                 {
                     s_stand = null;
                     Bond.Tell(player, Loc.L("cargo.can_t_reach_it"));
@@ -1264,7 +1264,7 @@ namespace Birdheim
             }
             if (!drop.m_nview.IsOwner())
             {
-                if (Time.time - s_takingSince > 3f)
+                if (Time.time - s_takingSince > TakeWait)
                 {
                     s_taking = null;
                     Bond.Tell(player, Loc.L("cargo.can_t_reach_it"));
@@ -1303,8 +1303,7 @@ namespace Birdheim
                 drop.SetStack(have - took);
             }
             player.m_pickupEffects.Create(bird.Body, Quaternion.identity);
-            string done = Localization.instance.Localize(item.m_shared.m_name);
-            player.Message(MessageHud.MessageType.TopLeft, $"{Bond.Name(player)}: {done}", took, item.GetIcon(), false);
+            player.Message(MessageHud.MessageType.TopLeft, $"{Bond.Name(player)}: {Localization.instance.Localize(item.m_shared.m_name)}", took, item.GetIcon(), false);
             BirdheimPlugin.Log.LogInfo($"cargo: {Bond.Name(player)} takes {item.m_shared.m_name} x{took} (of {have}); carries {Weight:0.0} kg");
         }
 
