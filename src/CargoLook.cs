@@ -225,8 +225,8 @@ namespace Birdheim
         {
             GameObject holder = new GameObject(HolderName);
             holder.SetActive(false);
-            Renderer anchorial = model.GetComponentInChildren<Renderer>(true);
-            holder.layer = anchorial != null ? anchorial.gameObject.layer : 0;
+            Renderer modelRenderer = model.GetComponentInChildren<Renderer>(true);
+            holder.layer = modelRenderer != null ? modelRenderer.gameObject.layer : 0;
             holder.transform.SetParent(model, false);
             Place(holder.transform, fit.Anchor, modelAt);
             holder.AddComponent<MeshFilter>().sharedMesh = fit.Mesh;

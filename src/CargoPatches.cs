@@ -24,7 +24,7 @@ namespace Birdheim
             Cargo.BirdChest != null ? Cargo.BirdChest.GetInventory() : null;
 
         /// <summary>A move between the player and the bird chest from too far away.</summary>
-        private static bool FarChest(Player player, Inventory a, Inventory b)
+        private static bool FarChest(Player player, Inventory from, Inventory to)
         {
             Inventory chest = ChestInventory;
             if (chest == null || player == null)
@@ -32,7 +32,7 @@ namespace Birdheim
                 return false;
             }
             Inventory mine = player.GetInventory();
-            return ((a == chest && b == mine) || (a == mine && b == chest))
+            return ((from == chest && to == mine) || (from == mine && to == chest))
                 && !Cargo.PlayerAtChest(player, Cargo.BirdChest);
         }
 
@@ -283,24 +283,24 @@ namespace Birdheim
                 }
                 Player player = Player.m_localPlayer;
                 Inventory inventory = __instance.m_dragInventory;
-                bool atChest = inventory != null && inventory == ChestInventory
+                bool fromFarChest = inventory != null && inventory == ChestInventory
                     && !Cargo.PlayerAtChest(player, Cargo.BirdChest);
-                if (player == null || !Cargo.Is(inventory) && !Gear.Is(inventory) && !atChest)
+                if (player == null || !Cargo.Is(inventory) && !Gear.Is(inventory) && !fromFarChest)
                 {
                     return true;
                 }
                 ItemDrop.ItemData item = __instance.m_dragItem;
-                if (!inventory.ContainsItem(item) || atChest && !Cargo.BirdChest.IsOwner())
+                if (!inventory.ContainsItem(item) || fromFarChest && !Cargo.BirdChest.IsOwner())
                 {
                     // The item is gone or the chest is not ours: just let go.
-                    __instance.SetupDragItem((ItemDrop.ItemData)null, null, 1);
+                    __instance.SetupDragItem(null, null, 1);
                     return false;
                 }
                 string nope = Cargo.DropAtBird(player, inventory, item, __instance.m_dragAmount);
                 if (nope == null)
                 {
                     __instance.m_moveItemEffects.Create(__instance.transform.position, Quaternion.identity);
-                    __instance.SetupDragItem((ItemDrop.ItemData)null, null, 1);
+                    __instance.SetupDragItem(null, null, 1);
                 }
                 else
                 {

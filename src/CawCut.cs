@@ -26,7 +26,7 @@ internal sealed class CawCut : MonoBehaviour
     /// <summary>
     ///     Clips that are taken out of the bird's noise.
     /// </summary>
-    private static readonly HashSet<string> s_strings = new()
+    private static readonly HashSet<string> s_droppedClips = new()
     {
         "seagull3"
     };
@@ -39,7 +39,7 @@ internal sealed class CawCut : MonoBehaviour
                 // Otherwise the caw waits out its delay before it plays.
                 sfx.m_delay = 0;
 
-                var clips = Array.FindAll(sfx.m_audioClips, clip => clip != null && !s_strings.Contains(clip.name));
+                var clips = Array.FindAll(sfx.m_audioClips, clip => clip != null && !s_droppedClips.Contains(clip.name));
                 if (clips.Length != 0)
                     sfx.m_audioClips = clips;
 

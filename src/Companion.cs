@@ -57,11 +57,11 @@ internal sealed class Companion : MonoBehaviour
     public bool Working => m_work != null;
     public bool Dashing => m_dashLeft > 0f;
     public bool Busy => Eating || Working || Dashing || GoingHome || IsControlled || Time.time < m_guardUntil || CurrentGoal == Goal.Mob;
-    public Vector3 Body => transform.TransformPoint(K.ModelOffset);
+    public Vector3 Body => transform.TransformPoint(KindOrCrow.ModelOffset);
 
-    private Species K => Kind ?? Species.Crow;
+    private Species KindOrCrow => Kind ?? Species.Crow;
     private bool Sitting => State is Mode.Perched or Mode.Grounded or Mode.Shoulder or Mode.ControlledPerched;
-    private float Radius => Mathf.Clamp(K.BodyRadius, 0.05f, 0.3f);
+    private float Radius => Mathf.Clamp(KindOrCrow.BodyRadius, 0.05f, 0.3f);
 
     private BirdSounds m_sounds;
     private RestMoves m_rest;
@@ -473,7 +473,7 @@ internal sealed class Companion : MonoBehaviour
         float bow = m_bowTime < m_bowLength ? m_bowDeg * Mathf.Sin(Mathf.PI * m_bowTime / m_bowLength) : 0f;
         float roll = m_waggle > 0f ? 25f * Mathf.Sin(m_waggle * 4f * Mathf.PI) : 0f;
         bool shoulder = State == Mode.Shoulder && player != null;
-        m_scale = Mathf.MoveTowards(m_scale, shoulder && K.ShoulderScale > 0f ? K.ShoulderScale : 1f, dt * 2f);
+        m_scale = Mathf.MoveTowards(m_scale, shoulder && KindOrCrow.ShoulderScale > 0f ? KindOrCrow.ShoulderScale : 1f, dt * 2f);
         transform.localScale = Vector3.one * m_scale;
         if (shoulder)
         {
@@ -505,7 +505,7 @@ internal sealed class Companion : MonoBehaviour
             return;
         }
         m_unflown = 0f;
-        bool given = (object)Controls != null;
+        bool given = Controls != null;
         if (State == Mode.ControlledPerched)
         {
             SitStep(dt);

@@ -124,23 +124,23 @@ internal sealed class CompanionHover : MonoBehaviour, Hoverable, Interactable, T
 
     private Companion Mine()
     {
-        var player = Companion.Local;
-        return player != null && player.transform == transform.parent ? player : null;
+        var companion = Companion.Local;
+        return companion != null && companion.transform == transform.parent ? companion : null;
     }
 
     public string GetHoverText()
     {
-        var player = Mine();
+        var companion = Mine();
         var name = GetHoverName();
 
-        if (player == null)
+        if (companion == null)
         {
             var owner = m_nview != null && m_nview.IsValid() ? OwnerName() : "";
             var line = owner.Length > 0 ? name + $"\n<size=80%>{owner}'s</size>" : name;
             return Localization.instance.Localize($"{line}\n[<color=yellow><b>$KEY_Use</b></color>] $hud_pet");
         }
 
-        var action = player.Staying ? Loc.L("companionhover.follow") : Loc.L("companionhover.stay");
+        var action = companion.Staying ? Loc.L("companionhover.follow") : Loc.L("companionhover.stay");
         var rename = ZInput.IsNonClassicFunctionality() && ZInput.IsGamepadActive() ? "$KEY_AltKeys" : "$KEY_AltPlace";
         return Localization.instance.Localize($"{name}\n" +
                                               $"[<color=yellow><b>$KEY_Use</b></color>] $hud_pet\n" +

@@ -48,14 +48,14 @@ internal static class Cost
     public static IEnumerable<string> Report()
     {
         var seconds = (double)(s_clock.ElapsedTicks - s_since) / Stopwatch.Frequency;
-        var ms = 1000.0 / Stopwatch.Frequency;
+        var msPerTick = 1000.0 / Stopwatch.Frequency;
         foreach (var pair in s_entries)
         {
             var entry = pair.Value;
             if (entry.Calls == 0)
                 continue;
             yield return
-                $"{pair.Key}: {entry.Calls / seconds:F0}/s, mean {entry.Ticks * ms / entry.Calls:F3} ms, worst {entry.Max * ms:F2} ms, {entry.Ticks * ms / seconds:F2} ms/s";
+                $"{pair.Key}: {entry.Calls / seconds:F0}/s, mean {entry.Ticks * msPerTick / entry.Calls:F3} msPerTick, worst {entry.Max * msPerTick:F2} msPerTick, {entry.Ticks * msPerTick / seconds:F2} msPerTick/s";
         }
 
         yield return $"over {seconds:F1} s";

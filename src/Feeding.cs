@@ -191,6 +191,6 @@ internal static class Feeding
 
         // More levels the higher the skill already is.
         var love = player.GetSkillLevel(Birdsight.Type);
-        Birdsight.RaiseLevels(player, Mathf.Lerp(Settings.MealLevelsLow.Value, Settings.MealLevelsHigh.Value, love / 100f) * 0.7692308f);
+        Birdsight.RaiseLevels(player, Mathf.Lerp(Settings.MealLevelsLow.Value, Settings.MealLevelsHigh.Value, love / 100f) * Birdsight.Pace);
     }
 }

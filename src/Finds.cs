@@ -44,7 +44,7 @@ namespace Birdheim
             double normal = Math.Sqrt(-2.0 * Math.Log(1.0 - UnityEngine.Random.value * 0.999999)) *
                             Math.Cos(2.0 * Math.PI * UnityEngine.Random.value);
             double after = soonest + Math.Min(spread * Math.Exp(Spread * normal), dayLength * 6);
-            return fed ? after * 0.5 : after;
+            return fed ? after * FedSooner : after;
         }
 
         public struct Find
@@ -165,8 +165,8 @@ namespace Birdheim
 
             foreach (var species in Species.All)
             {
-                var fish = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(species.Prefab) : null;
-                if (fish != null) AddSource(entries, fish, 3f, "bird " + species.Prefab);
+                var bird = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(species.Prefab) : null;
+                if (bird != null) AddSource(entries, bird, 3f, "bird " + species.Prefab);
             }
 
             s_tables[biome] = entries.Values.ToList();
@@ -230,7 +230,7 @@ namespace Birdheim
             bool isFish = fish || shared.m_itemType == ItemDrop.ItemData.ItemType.Fish;
             if (!isFish && shared.m_itemType is not (ItemDrop.ItemData.ItemType.Material or ItemDrop.ItemData.ItemType.Consumable))
                 return;
-            if (!shared.m_teleportable || shared.m_value > 0 || (!isFish && shared.m_weight > 1f)) return;
+            if (!shared.m_teleportable || shared.m_value > 0 || (!isFish && shared.m_weight > MostWeight)) return;
 
             // The heavier the item, the rarer the find.
             float rel = Light / (Light + Mathf.Max(0f, shared.m_weight));

@@ -188,23 +188,22 @@ namespace Birdheim
 			Vector3 oldCourse = Course - wind;
 			Vector3 forward = oldCourse.sqrMagnitude > 0.0025f ? oldCourse.normalized : oldHeading;
 			float oldPitch = Mathf.Asin(Mathf.Clamp(forward.y, -1f, 1f));
-			float oldWanted = Mathf.Asin(Mathf.Clamp(aim.y, -1f, 1f));
+			float aimPitch = Mathf.Asin(Mathf.Clamp(aim.y, -1f, 1f));
 			float oldYaw = Mathf.Atan2(forward.x, forward.z);
 
 			// Above the wind's speed the heading over the ground counts.
-			Vector3 grd = new Vector3(Course.x, 0f, Course.z);
-			float closure = grd.sqrMagnitude > 4f ? Mathf.Clamp01((oldSpeed - wind.magnitude * 1.2f) / 3f) : 0f;
-			float oldAirHead = oldYaw + Mathf.DeltaAngle(oldYaw * Mathf.Rad2Deg, Mathf.Atan2(grd.x, grd.z) * Mathf.Rad2Deg) * Mathf.Deg2Rad * closure;
+			Vector3 groundCourse = new Vector3(Course.x, 0f, Course.z);
+			float closure = groundCourse.sqrMagnitude > 4f ? Mathf.Clamp01((oldSpeed - wind.magnitude * 1.2f) / 3f) : 0f;
+			float oldAirHead = oldYaw + Mathf.DeltaAngle(oldYaw * Mathf.Rad2Deg, Mathf.Atan2(groundCourse.x, groundCourse.z) * Mathf.Rad2Deg) * Mathf.Deg2Rad * closure;
 			// Pitched straight up or down the heading means nothing.
-			float oldDir = Mathf.Abs(aim.y) > 0.999f ? oldAirHead : Mathf.Atan2(aim.x, aim.z);
-			float oldDelta = Mathf.DeltaAngle(oldAirHead * Mathf.Rad2Deg, oldDir * Mathf.Rad2Deg) * Mathf.Deg2Rad;
+			float aimYaw = Mathf.Abs(aim.y) > 0.999f ? oldAirHead : Mathf.Atan2(aim.x, aim.z);
+			float yawError = Mathf.DeltaAngle(oldAirHead * Mathf.Rad2Deg, aimYaw * Mathf.Rad2Deg) * Mathf.Deg2Rad;
 			// Wing axes: the wing's own up in the flight plane, and
 			// horizontal across the nose.
 			Vector3 wing = Vector3.up - Vector3.Dot(Vector3.up, oldHeading) * oldHeading;
 			if (wing.sqrMagnitude <= 1e-6f)
 			{
-				Vector3 trail = Vector3.Cross(oldHeading, Vector3.right);
-				wing = trail.normalized;
+				wing = Vector3.Cross(oldHeading, Vector3.right).normalized;
 			}
 			else
 			{
@@ -212,7 +211,7 @@ namespace Birdheim
 			}
 			Vector3 across = Vector3.Cross(Vector3.up, oldHeading);
 			across = across.sqrMagnitude > 1e-6f ? across.normalized : Vector3.Cross(wing, oldHeading);
-			Vector3 drag = gravity - Vector3.Dot(gravity, oldHeading) * oldHeading;
+			Vector3 wantedLift = gravity - Vector3.Dot(gravity, oldHeading) * oldHeading;
 
 			bool looping = controls.LoopAxis.sqrMagnitude > 0.25f;
 			Vector3 steerUp = wing;
@@ -227,15 +226,15 @@ namespace Birdheim
 				float oldTrail = Mathf.Atan2(forward.y, Vector3.Dot(forward, spin));
 				float wantTrail = Mathf.Atan2(aim.y, Vector3.Dot(aim, spin));
 				float move = Mathf.DeltaAngle(oldTrail * Mathf.Rad2Deg, wantTrail * Mathf.Rad2Deg) * Mathf.Deg2Rad;
-				float oldWanting = -Mathf.Asin(Mathf.Clamp(Vector3.Dot(forward, face), -1f, 1f));
+				float offLoopPlane = -Mathf.Asin(Mathf.Clamp(Vector3.Dot(forward, face), -1f, 1f));
 				steerUp = -spin * Mathf.Sin(oldTrail) + Vector3.up * Mathf.Cos(oldTrail);
 				steerUp -= Vector3.Dot(steerUp, oldHeading) * oldHeading;
 				steerUp = steerUp.sqrMagnitude > 1e-4f ? steerUp.normalized : wing;
 				steerWing = face - Vector3.Dot(face, oldHeading) * oldHeading;
 				steerWing = steerWing.sqrMagnitude > 1e-4f ? steerWing.normalized : across;
 				wantPitch = Mathf.Clamp(move * TurnGain * 2f, -MaxTurnRate * 1.5f, MaxTurnRate * 1.5f);
-				wantYaw = Mathf.Clamp(oldWanting * TurnGain, -MaxTurnRate, MaxTurnRate);
-				drag = steerWing * (wantYaw * oldSpeed) + steerUp * (wantPitch * oldSpeed) - drag;
+				wantYaw = Mathf.Clamp(offLoopPlane * TurnGain, -MaxTurnRate, MaxTurnRate);
+				wantedLift = steerWing * (wantYaw * oldSpeed) + steerUp * (wantPitch * oldSpeed) - wantedLift;
 			}
 			else
 			{
@@ -244,13 +243,13 @@ namespace Birdheim
 				{
 					// Too slow: the nose is held down to gain speed.
 					float shortfall = Mathf.Min((floor - oldSpeed) * ProtectGain, 40f * Mathf.Deg2Rad);
-					oldWanted = Mathf.Min(oldWanted, oldPitch + 0.1f) - shortfall;
-					oldWanted = Mathf.Max(oldWanted, -60f * Mathf.Deg2Rad);
+					aimPitch = Mathf.Min(aimPitch, oldPitch + 0.1f) - shortfall;
+					aimPitch = Mathf.Max(aimPitch, -60f * Mathf.Deg2Rad);
 				}
-				float pitchStep = oldWanted - oldPitch;
-				wantYaw = Mathf.Clamp(oldDelta * TurnGain, -MaxTurnRate, MaxTurnRate);
+				float pitchStep = aimPitch - oldPitch;
+				wantYaw = Mathf.Clamp(yawError * TurnGain, -MaxTurnRate, MaxTurnRate);
 				wantPitch = Mathf.Clamp(pitchStep * TurnGain, -MaxTurnRate, MaxTurnRate);
-				drag = across * (wantYaw * oldSpeed * Mathf.Cos(oldPitch)) + wing * (wantPitch * oldSpeed) - drag;
+				wantedLift = across * (wantYaw * oldSpeed * Mathf.Cos(oldPitch)) + wing * (wantPitch * oldSpeed) - wantedLift;
 			}
 			float liftPerRadian = LiftSlope * LiftScale * (controls.Dive ? DiveLift : 1f);
 			float stallLift = Mathf.Min(oldSpeed * oldSpeed * liftPerRadian * (StallAngle + ZeroLiftAngle), MaxLoad * Gravity * LiftScale);
@@ -299,32 +298,32 @@ namespace Birdheim
 				thrust = FlapThrust / (1f + fade * fade * fade * fade) * boost * LiftScale / Mathf.Max(1f, Load);
 				hover = HoverLift * Gravity * Mathf.Clamp01(1f - oldSpeed / HoverFade) * LiftScale / Mathf.Max(1f, Load);
 			}
-			Vector3 lift = drag;
+			Vector3 lift = wantedLift;
 			float maxLift = stallLift + hover;
 			Stalled = false;
 			if (lift.magnitude > maxLift)
 			{
 				lift = lift.normalized * maxLift;
-				Stalled = maxLift < 0.9f * Gravity && Vector3.Dot(drag, Vector3.up) > 0f;
+				Stalled = maxLift < 0.9f * Gravity && Vector3.Dot(wantedLift, Vector3.up) > 0f;
 			}
 			Vector3 spanwise = Vector3.Cross(wing, oldHeading);
-			float spent = Vector3.Dot(lift, wing);
-			float planted = Vector3.Dot(lift, spanwise);
-			Vector3 spread = wing * Mathf.Max(spent, 0.35f * Mathf.Abs(planted) + 1f) + spanwise * planted;
+			float liftUp = Vector3.Dot(lift, wing);
+			float liftSide = Vector3.Dot(lift, spanwise);
+			Vector3 spread = wing * Mathf.Max(liftUp, 0.35f * Mathf.Abs(liftSide) + 1f) + spanwise * liftSide;
 			Vector3 liftDir = spread.normalized;
 			if (looping)
 			{
-				spread = steerUp * Mathf.Max(Vector3.Dot(drag, steerUp), 0.5f * Gravity) + steerWing * Vector3.Dot(drag, steerWing);
+				spread = steerUp * Mathf.Max(Vector3.Dot(wantedLift, steerUp), 0.5f * Gravity) + steerWing * Vector3.Dot(wantedLift, steerWing);
 				liftDir = spread.normalized;
 			}
-			float maxBody = Mathf.Min(BellyLoad * Gravity * LiftScale, BellyShare * stallLift);
+			float bellyMax = Mathf.Min(BellyLoad * Gravity * LiftScale, BellyShare * stallLift);
 			bool belly = false;
-			if (LoopsBody(dt, controls.Dive, oldHeading, liftDir, drag, looping, maxBody, out float body))
+			if (LoopsBody(dt, controls.Dive, oldHeading, liftDir, wantedLift, looping, bellyMax, out float bodyLift))
 			{
 				// The body rolls on its own: lift goes along its up, and a
 				// negative share is lift on the belly.
-				belly = body < 0f;
-				lift = m_bodyUp * (belly ? body : Mathf.Min(body, maxLift));
+				belly = bodyLift < 0f;
+				lift = m_bodyUp * (belly ? bodyLift : Mathf.Min(bodyLift, maxLift));
 				liftDir = m_bodyUp;
 				Stalled = false;
 			}
@@ -335,33 +334,33 @@ namespace Birdheim
 			Lift = lift.magnitude;
 			float excess = belly ? Lift : Mathf.Max(0f, Lift - hover);
 			AngleOfAttack = oldSpeed > 0.5f ? Mathf.Clamp((belly ? -1f : 1f) * excess / (oldSpeed * oldSpeed * liftPerRadian + 1e-3f) - ZeroLiftAngle, -0.3f, StallAngle + 0.2f) : 0f;
-			float drag2 = ParasiteDrag * (controls.Flare ? FlareDrag : controls.Dive ? DiveDrag : 1f) * oldSpeed * oldSpeed + InducedDrag * (belly ? BellyDrag : 1f) * excess * excess / Mathf.Max(oldSpeed * oldSpeed, 4f);
+			float drag = ParasiteDrag * (controls.Flare ? FlareDrag : controls.Dive ? DiveDrag : 1f) * oldSpeed * oldSpeed + InducedDrag * (belly ? BellyDrag : 1f) * excess * excess / Mathf.Max(oldSpeed * oldSpeed, 4f);
 			if (!flap && !burst && !controls.Dive && !controls.Flare && !LoopBody)
 			{
-				drag2 *= GlideDrag;
+				drag *= GlideDrag;
 			}
 			ThrustNow = thrust;
-			DragNow = drag2;
+			DragNow = drag;
 			// Slow flight blends the pose toward an upright takeoff.
 			float blend = Mathf.Clamp01((oldSpeed - 2f) / 5f);
 			Vector3 flapDir = VectorMath.Flat(aim);
 			flapDir = flapDir.sqrMagnitude > 1e-4f ? flapDir.normalized : VectorMath.Flat(Nose).normalized;
 			Vector3 takeoff = flapDir + Vector3.up * 0.3f;
-			Vector3 breathDir = VectorMath.Slerp(takeoff.normalized, Nose, blend);
+			Vector3 thrustDir = VectorMath.Slerp(takeoff.normalized, Nose, blend);
 			Vector3 bodyUp = VectorMath.Slerp(Vector3.up, liftDir, blend);
 			Vector3 pulse = Vector3.zero;
 			if (flap)
 			{
 				Vector3 inflow = bodyUp * ((belly ? 0f : Mathf.Min(Lift, hover)) * (boost - 1f));
 				lift += inflow;
-				pulse = inflow + breathDir * (thrust * (boost - 1f) / boost);
+				pulse = inflow + thrustDir * (thrust * (boost - 1f) / boost);
 			}
 			// Flapping at a standstill: only the hover lifts.
 			if (oldSpeed < 0.5f & flap)
 			{
 				lift = Vector3.up * Mathf.Min(hover * boost, 1.2f * Gravity);
 			}
-			Vector3 push = gravity + lift - oldHeading * drag2 + breathDir * thrust;
+			Vector3 push = gravity + lift - oldHeading * drag + thrustDir * thrust;
 			if (controls.Flare)
 			{
 				push -= new Vector3(airVelocity.x, 0f, airVelocity.z) * FlareBrake;
@@ -387,7 +386,7 @@ namespace Birdheim
 			{
 				// A half sine over the push, adding up to m_pushSize.
 				float pushLength = WingbeatPeriod * 0.45f;
-				Vector3 pushDir = bodyUp * 0.8f + breathDir * 0.45f;
+				Vector3 pushDir = bodyUp * 0.8f + thrustDir * 0.45f;
 				push += pushDir.normalized * (m_pushSize * LiftScale / Mathf.Max(1f, Load) * Mathf.PI / (2f * pushLength) * Mathf.Sin(Mathf.PI * m_pushTime / pushLength));
 				m_pushTime += dt;
 				if (m_pushTime >= pushLength)
@@ -399,11 +398,10 @@ namespace Birdheim
 			// Your beats pass.
 			PulseVelocity = PulseVelocity * Mathf.Exp(-dt / PulseMemory) + pulse * dt;
 			Position += Velocity * dt;
-			float nose2 = AngleOfAttack + (controls.Flare ? 0.35f : 0f);
-			Vector3 normal = nose2 >= 0f ? liftDir : -liftDir;
-			Vector3 drive = VectorMath.RotateTowards(oldHeading, normal, Mathf.Min(Mathf.Abs(nose2), 0.8f));
-			Vector3 take2 = flapDir + Vector3.up * 0.35f;
-			Vector3 level = VectorMath.Slerp(take2.normalized, drive, blend);
+			float noseAngle = AngleOfAttack + (controls.Flare ? 0.35f : 0f);
+			Vector3 normal = noseAngle >= 0f ? liftDir : -liftDir;
+			Vector3 drive = VectorMath.RotateTowards(oldHeading, normal, Mathf.Min(Mathf.Abs(noseAngle), 0.8f));
+			Vector3 level = VectorMath.Slerp((flapDir + Vector3.up * 0.35f).normalized, drive, blend);
 			Nose = level.normalized;
 			Up = Vector3.Cross(Nose, Vector3.Cross(bodyUp, Nose)).normalized;
 			if (Up.sqrMagnitude < 0.5f)

@@ -14,7 +14,7 @@ namespace Birdheim
 		public static void Ping(Camera camera)
 		{
 			Player player = Player.m_localPlayer;
-			if ((Object)camera == (Object)null || (Object)player == (Object)null || ZRoutedRpc.instance == null)
+			if (camera == null || player == null || ZRoutedRpc.instance == null)
 			{
 				return;
 			}
@@ -38,7 +38,7 @@ namespace Birdheim
 		public static bool Where(Vector3 from, Vector3 direction, out Vector3 point)
 		{
 			direction.Normalize();
-			float sea = (Object)ZoneSystem.instance != (Object)null ? ZoneSystem.instance.m_waterLevel : 30f;
+			float sea = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
 			float hitDistance = Reach;
 			if (Physics.Raycast(from, direction, out RaycastHit hit, Reach, Perches.SolidMask, QueryTriggerInteraction.Ignore))
 			{
@@ -62,18 +62,18 @@ namespace Birdheim
 			WorldGenerator land = WorldGenerator.instance;
 			if (land != null)
 			{
-				for (float E = Step; E <= Reach; E += Step)
+				for (float distance = Step; distance <= Reach; distance += Step)
 				{
-					Vector3 vector = from + direction * E;
-					if (!(vector.y > Mathf.Max(land.GetHeight(vector.x, vector.z), sea)))
+					Vector3 probe = from + direction * distance;
+					if (!(probe.y > Mathf.Max(land.GetHeight(probe.x, probe.z), sea)))
 					{
-						float low = E - Step;
-						float high = E;
+						float low = distance - Step;
+						float high = distance;
 						for (int i = 0; i < 8; i++)
 						{
 							float middle = 0.5f * (low + high);
-							Vector3 vector2 = from + direction * middle;
-							if (vector2.y > Mathf.Max(land.GetHeight(vector2.x, vector2.z), sea))
+							Vector3 middlePoint = from + direction * middle;
+							if (middlePoint.y > Mathf.Max(land.GetHeight(middlePoint.x, middlePoint.z), sea))
 							{
 								low = middle;
 							}
