@@ -174,7 +174,7 @@ namespace Birdheim
             {
                 int at = milestone.Level;
                 if (before >= at || after < at) continue;
-                string text = Loc.L(milestone.News, new object[] { Bond.Name(player) });
+                string text = Loc.L(milestone.News, Bond.Name(player));
                 MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center, text, 0, null, false, false);
                 MessageHud.instance?.QueueUnlockMsg(Icons.Feather(), string.Format("{0} {1}", Loc.L(DisplayName), at), text);
                 BirdheimPlugin.Log.LogInfo(string.Format("told: {0} {1}: {2}", DisplayName, at, text));

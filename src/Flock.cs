@@ -83,7 +83,7 @@ internal static class Flock
     private static int s_letGo;
     private static float s_letGoAt;
 
-    public static bool Busy => s_pending != null || (bool)Companion.Local && Companion.Local.GoingHome;
+    public static bool Busy => s_pending != null || Companion.Local && Companion.Local.GoingHome;
 
     // Actions still in flight, including a late request that is still followed.
     public static bool Unresolved =>
@@ -169,12 +169,12 @@ internal static class Flock
         Player player = Player.m_localPlayer;
         BirdHouse house = bird.Home;
         if (!player || house == null || !house.Valid || s_pending != null) { bird.EndHome(); return; }
-        HousedBird walker = new()
+        HousedBird coming = new()
         {
             Name = Bond.Name(player), Species = (bird.Kind ?? Bond.SpeciesOf(player)).Prefab, Strength = Bond.Strength,
             Cargo = Cargo.Snapshot(), Gear = Gear.Snapshot(), Seat = bird.HomeSeat
         };
-        Send(player, house, walker, bird.HomeTake);
+        Send(player, house, coming, bird.HomeTake);
     }
 
     // 'Let go' is two keystrokes: first to choose (nothing is changed), then to mean it.
@@ -331,11 +331,11 @@ internal static class Flock
 
         if (s_pending != null && Time.time - s_pending.SentAt > AnswerWait)
         {
-            bool rehome = s_pending.Homing;
-            bool inside = s_pending.Coming != null && !rehome;
+            bool homing = s_pending.Homing;
+            bool inside = s_pending.Coming != null && !homing;
             BirdheimPlugin.Log.LogWarning("a bird house did not answer");
             s_late = s_pending; s_pending = null;
-            if (!rehome) Bond.Tell(player, Loc.L("flock.the_bird_house_does_not_answer"));
+            if (!homing) Bond.Tell(player, Loc.L("flock.the_bird_house_does_not_answer"));
             if (inside) Companion.Local?.EndHome();
         }
 
@@ -387,19 +387,19 @@ internal static class Flock
         {
             ZPackage package = new(encoded);
             if (package.ReadInt() != HomingFormat) return null;
-            Homing walker = new() { At = package.ReadVector3() };
-            walker.Bird = new HousedBird
+            Homing homing = new() { At = package.ReadVector3() };
+            homing.Bird = new HousedBird
             {
                 Name = package.ReadString(), Species = Legacy.Name(package.ReadString()), Strength = package.ReadSingle()
             };
             byte[] cargo = package.ReadByteArray();
-            walker.Bird.Cargo = cargo.Length != 0 ? cargo : null;
+            homing.Bird.Cargo = cargo.Length != 0 ? cargo : null;
             if (package.GetPos() < package.Size())
             {
                 byte[] worn = package.ReadByteArray();
-                walker.Bird.Gear = worn.Length != 0 ? worn : null;
+                homing.Bird.Gear = worn.Length != 0 ? worn : null;
             }
-            return walker;
+            return homing;
         }
         catch (System.Exception error)
         {
@@ -440,7 +440,7 @@ internal static class Flock
         // Houses with no loaded component: their ZDOs.
         if (ZDOMan.instance != null)
         {
-            int hash = "Birdheim_BirdHouse".GetStableHashCode();
+            int hash = HousePiece.Hash;
             foreach (ZDO zdo in ZDOMan.instance.m_objectsByID.Values)
             {
                 int prefab = zdo.GetPrefab();
@@ -474,8 +474,8 @@ internal static class Flock
     // A flying bird settles in a house near the player with room, the house it was flying to first.
     private static void BringHome(Player player)
     {
-        Homing walker = HomingOf(player);
-        if (walker == null || s_pending != null || s_late != null) return;
+        Homing homing = HomingOf(player);
+        if (homing == null || s_pending != null || s_late != null) return;
         BirdHouse home = null;
         float limit = 60f;
         float best = limit;
@@ -485,40 +485,40 @@ internal static class Flock
             if (!PrivateArea.CheckAccess(house.transform.position, 0f, false, false)) continue;
             float distance = Vector3.Distance(player.transform.position, house.transform.position);
             if (distance >= limit) continue;
-            if (SameHouse(house.transform.position, walker.At)) distance -= 1000f; // its own journey's end wins
+            if (SameHouse(house.transform.position, homing.At)) distance -= 1000f; // its own journey's end wins
             if (distance >= best) continue;
             best = distance;
             home = house;
         }
         if (home == null) return;
-        Send(player, home, walker.Bird, 0, false, true);
+        Send(player, home, homing.Bird, 0, false, true);
     }
 
     private static void HomeAt(Player player)
     {
-        Homing walker = HomingOf(player);
-        if (walker == null) return;
+        Homing homing = HomingOf(player);
+        if (homing == null) return;
         SaveHoming(player, null);
         List<Note> notes = Notes(player);
         if (notes.RemoveAll(note => note.Id == 0) > 0) SaveNotes(player, notes);
-        Bond.Tell(player, Loc.L("flock.has_flown_home_to_the_bird", walker.Bird.Name));
+        Bond.Tell(player, Loc.L("flock.has_flown_home_to_the_bird", homing.Bird.Name));
     }
 
     // The house a bird was flying to is gone: another one is looked for, or the bird comes back.
     private static void Rehome(Player player, List<Note> notes)
     {
-        Homing walker = HomingOf(player);
-        if (walker == null) return;
+        Homing homing = HomingOf(player);
+        if (homing == null) return;
         SaveHoming(player, null);
         notes.RemoveAll(note => note.Id == 0);
         SaveNotes(player, notes);
-        if (FarHouseWithRoom(player, player.transform.position, out Vector3 at)) SendFarHome(player, walker.Bird, at);
+        if (FarHouseWithRoom(player, player.transform.position, out Vector3 at)) SendFarHome(player, homing.Bird, at);
         else if (!Bond.HasBird(player))
         {
-            Bond.TakeOut(player, walker.Bird, player.transform.position + Vector3.up * 3f);
-            Bond.Tell(player, Loc.L("flock.comes_back_to_you", walker.Bird.Name));
+            Bond.TakeOut(player, homing.Bird, player.transform.position + Vector3.up * 3f);
+            Bond.Tell(player, Loc.L("flock.comes_back_to_you", homing.Bird.Name));
         }
-        else Bond.Tell(player, Loc.L("flock.found_no_bird_house_and_flies", walker.Bird.Name));
+        else Bond.Tell(player, Loc.L("flock.found_no_bird_house_and_flies", homing.Bird.Name));
     }
 
     private static List<Note> Notes(Player player, string key)

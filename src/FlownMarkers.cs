@@ -95,13 +95,13 @@ static class FlownMarkers
             if (s_fliers.Count == 0) return;
             for (var i = 0; i < playerList.Count; i++)
             {
-                var became = playerList[i];
-                if (!s_fliers.TryGetValue(became.m_characterID.UserID, out var flier) || !Fresh(flier)) continue;
+                var info = playerList[i];
+                if (!s_fliers.TryGetValue(info.m_characterID.UserID, out var flier) || !Fresh(flier)) continue;
 
-                flier.Bird = became.m_position;
+                flier.Bird = info.m_position;
                 flier.HaveBird = true;
-                became.m_position = flier.Body;
-                playerList[i] = became;
+                info.m_position = flier.Body;
+                playerList[i] = info;
             }
         }
     }

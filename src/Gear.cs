@@ -235,7 +235,7 @@ namespace Birdheim
             if (Cargo.Frozen) return Loc.L("common.not_now");
             if (KindOf(item) == GearKind.None) return Loc.L("common.not_for_birds");
             if (!Settings.GearEnabled.Value) return Loc.L("gear.gear_is_off");
-            if (!Unlocked(player)) return Loc.L("gear.from_bird_bond", new object[] { Settings.GearFrom.Value });
+            if (!Unlocked(player)) return Loc.L("gear.from_bird_bond", Settings.GearFrom.Value);
             return null;
         }
 

@@ -152,30 +152,30 @@ namespace Birdheim
         {
             if (!GearLook.Charm(kind.Gear, out Mesh mesh, out Material material)) return;
 
-            GameObject holder = kind.Template;
-            Transform model = holder.transform.Find(ModelName);
+            GameObject template = kind.Template;
+            Transform model = template.transform.Find(ModelName);
             if (model == null)
             {
-                foreach (Renderer old in holder.GetComponentsInChildren<Renderer>(true)) old.enabled = false;
-                foreach (Collider old in holder.GetComponentsInChildren<Collider>(true)) old.enabled = false;
-                var group = holder.GetComponent<LODGroup>();
+                foreach (Renderer old in template.GetComponentsInChildren<Renderer>(true)) old.enabled = false;
+                foreach (Collider old in template.GetComponentsInChildren<Collider>(true)) old.enabled = false;
+                var group = template.GetComponent<LODGroup>();
                 if (group != null) Object.DestroyImmediate(group);
-                model = new GameObject(ModelName) { layer = holder.layer }.transform;
-                model.SetParent(holder.transform, false);
+                model = new GameObject(ModelName) { layer = template.layer }.transform;
+                model.SetParent(template.transform, false);
                 model.gameObject.AddComponent<MeshFilter>();
                 model.gameObject.AddComponent<MeshRenderer>();
-                holder.AddComponent<BoxCollider>();
+                template.AddComponent<BoxCollider>();
             }
 
             MeshFilter filter = model.GetComponent<MeshFilter>();
-            var row = model.GetComponent<MeshRenderer>();
-            if (filter.sharedMesh == null || row.sharedMaterial == null || row.sharedMaterial.mainTexture == null)
+            var renderer = model.GetComponent<MeshRenderer>();
+            if (filter.sharedMesh == null || renderer.sharedMaterial == null || renderer.sharedMaterial.mainTexture == null)
             {
                 string which = kind.Gear == GearKind.Shield ? "buckler" :
                                kind.Gear == GearKind.Leaf ? "leaf" : "talon";
                 filter.sharedMesh = Sparrow.LoadMesh($"charm_{which}.bin", "Birdheim_item_" + which, "Birdheim.gear.");
-                var sprite = Sparrow.LoadTexture("gear.rgba", false, "Birdheim.gear.");
-                row.sharedMaterial = new Material(material) { name = "Birdheim_GearItem", mainTexture = sprite };
+                var texture = Sparrow.LoadTexture("gear.rgba", false, "Birdheim.gear.");
+                renderer.sharedMaterial = new Material(material) { name = "Birdheim_GearItem", mainTexture = texture };
             }
             Mesh shown = filter.sharedMesh;
             if (shown == null) return;
@@ -184,17 +184,17 @@ namespace Birdheim
             model.localPosition = -shown.bounds.center * LyingScale;  // centred
             model.localRotation = Quaternion.identity;
 
-            var cover = holder.GetComponent<BoxCollider>();
+            var cover = template.GetComponent<BoxCollider>();
             cover.enabled = true;
             cover.center = Vector3.zero;
             Vector3 size = shown.bounds.size * LyingScale;
             cover.size = new Vector3(Mathf.Max(size.x, 0.04f), Mathf.Max(size.y, 0.04f), Mathf.Max(size.z, 0.04f));
 
             // An icon already taken for this mod is kept.
-            ItemDrop.ItemData.SharedData shared = holder.GetComponent<ItemDrop>().m_itemData.m_shared;
+            ItemDrop.ItemData.SharedData shared = template.GetComponent<ItemDrop>().m_itemData.m_shared;
             Sprite existing = shared.m_icons != null && shared.m_icons.Length != 0 ? shared.m_icons[0] : null;
             if (existing != null && existing.texture != null && existing.texture.name.StartsWith("Birdheim_Icon_")) return;
-            Sprite icon = PieceIcons.Take(holder);
+            Sprite icon = PieceIcons.Take(template);
             if (icon != null) shared.m_icons = new Sprite[] { icon };
         }
 
@@ -227,8 +227,8 @@ namespace Birdheim
             recipe.m_amount = 1;
             recipe.m_enabled = Settings.GearEnabled.Value;
             recipe.m_minStationLevel = 1;
-            GameObject workbench = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(Station) : null;
-            if (workbench != null) recipe.m_craftingStation = workbench.GetComponent<CraftingStation>();
+            GameObject station = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(Station) : null;
+            if (station != null) recipe.m_craftingStation = station.GetComponent<CraftingStation>();
             string cost = kind.Cost.Value + "|" + Settings.GearUpgradeCost.Value;
             if (kind.CostFrom != cost)
             {

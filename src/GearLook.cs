@@ -108,17 +108,17 @@ internal sealed class GearLook : MonoBehaviour
         string line;
         while ((line = reader.ReadLine()) != null)
         {
-            var value = line.Split(' ');
-            float N(int i) => float.Parse(value[i], CultureInfo.InvariantCulture);
-            if (value[0] == "anchor" && value.Length >= 7)
-                s_fits[value[1]] = new Fit
+            var fields = line.Split(' ');
+            float N(int i) => float.Parse(fields[i], CultureInfo.InvariantCulture);
+            if (fields[0] == "anchor" && fields.Length >= 7)
+                s_fits[fields[1]] = new Fit
                 {
                     At = new Vector3(N(2), N(3), N(4)),
                     Pitch = N(5), Scale = N(6)
                 };
-            else if (value[0] == "hang" && value.Length >= 12 && s_fits.TryGetValue(value[1], out var fit))
+            else if (fields[0] == "hang" && fields.Length >= 12 && s_fits.TryGetValue(fields[1], out var fit))
             {
-                var charm = Array.IndexOf(s_charms, value[2]);
+                var charm = Array.IndexOf(s_charms, fields[2]);
                 if (charm < 0) continue;
                 fit.Origin[charm] = new Vector3(N(3), N(4), N(5));
                 // The charm's turn, given as its up and forward directions.
@@ -179,9 +179,9 @@ internal sealed class GearLook : MonoBehaviour
 
     public static void Refresh()
     {
-        foreach (IMonoUpdater m in RandomFlyingBird.Instances)
+        foreach (IMonoUpdater updater in RandomFlyingBird.Instances)
         {
-            if (m is not RandomFlyingBird bird || bird.m_nview == null || !bird.m_nview.IsValid()) continue;
+            if (updater is not RandomFlyingBird bird || bird.m_nview == null || !bird.m_nview.IsValid()) continue;
             if (bird.m_nview.GetZDO().GetLong("Birdheim_owner", 0) == 0) continue;
             Attach(bird.gameObject);
         }

@@ -212,7 +212,7 @@ namespace Birdheim
                 return;
             }
             bush.m_pickEffector.Create(bush.transform.position, Quaternion.identity, null, 1f);
-            bush.m_nview.InvokeRPC(ZNetView.Everybody, "RPC_SetPicked", new object[] { true });
+            bush.m_nview.InvokeRPC(ZNetView.Everybody, "RPC_SetPicked", true);
             s_picked += taken;
             Bond.Spend(Settings.HerbTripCost.Value);
         }

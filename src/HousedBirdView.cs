@@ -67,10 +67,10 @@ sealed class HousedBirdView : MonoBehaviour, Hoverable, Interactable
         foreach (var c in model.GetComponentsInChildren<Component>(true)) if (c is Collider or Animator) Object.DestroyImmediate(c);
 
         // The interaction shape: a trigger, so it stops nothing.
-        var box = go.AddComponent<SphereCollider>();
-        box.isTrigger = true;
-        box.center = new Vector3(0f, 0.45f, 0f);
-        box.radius = 0.5f;
+        var trigger = go.AddComponent<SphereCollider>();
+        trigger.isTrigger = true;
+        trigger.center = new Vector3(0f, 0.45f, 0f);
+        trigger.radius = 0.5f;
 
         go.transform.localScale = Vector3.one * Scale;
 
@@ -248,7 +248,7 @@ sealed class HousedBirdView : MonoBehaviour, Hoverable, Interactable
     public string GetHoverName() => m_name;
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
-        if (hold || user != (Humanoid)Player.m_localPlayer || !Mine || House == null || !House.Valid) return false;
+        if (hold || user != Player.m_localPlayer || !Mine || House == null || !House.Valid) return false;
         if (alt) Flock.AskLetGo(Player.m_localPlayer, House, Id);
         else Flock.AskTake(Player.m_localPlayer, House, Id);
         return true;

@@ -68,8 +68,8 @@ namespace Birdheim
                             darkness = Mathf.Max(darkness, pixels[sampleY * width + sampleX].a);
                         }
                     }
-                    int cornerX = x - rim, cornerY = y - rim;
-                    var under = (cornerX < 0 || cornerX >= width || cornerY < 0 || cornerY >= height) ? new Color32() : pixels[cornerY * width + cornerX];
+                    int sourceX = x - rim, sourceY = y - rim;
+                    var under = (sourceX < 0 || sourceX >= width || sourceY < 0 || sourceY >= height) ? new Color32() : pixels[sourceY * width + sourceX];
                     float feather = under.a / 255f;
                     float ring = darkness / 255f * (1f - feather), both = feather + ring;
                     output[y * newWidth + x] = both <= 0f ? new Color32() :

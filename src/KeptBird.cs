@@ -11,12 +11,12 @@ namespace Birdheim
         // How close to its resting point the bird must be to count as arrived.
         public const float ArriveFrom = 120f;
 
-        // The local player's bird, when it is valid and either not staying or in a state other than the first.
+        // The local player's bird, when it is valid and either not staying or not perched.
         public static bool Kept(out Companion bird)
         {
             bird = Companion.Local;
             return bird != null && bird.NView != null && bird.NView.IsValid()
-                && (!bird.Staying || bird.State != 0);
+                && (!bird.Staying || bird.State != Companion.Mode.Perched);
         }
 
         public static bool KeptAlone
@@ -27,8 +27,8 @@ namespace Birdheim
         // Inside the area around the player's body, or inside the area loaded around the reference position.
         public static bool InLoadedArea(Vector3 point)
         {
-            Vector3? player = TwoAreas.Local;
-            if (player.HasValue && TwoAreas.InBodyArea(point, player.Value)) return true;
+            Vector3? centre = TwoAreas.Local;
+            if (centre.HasValue && TwoAreas.InBodyArea(point, centre.Value)) return true;
 
             return InReferenceArea(point);
         }

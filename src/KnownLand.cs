@@ -113,10 +113,10 @@ namespace Birdheim
                 for (int row = land_y - distance; row <= land_y + distance; row++)
                 {
                     if (row < 0 || row >= size) continue;
-                    bool inner_row = row == land_y - distance || row == land_y + distance;
+                    bool edgeRow = row == land_y - distance || row == land_y + distance;
 
                     for (int column = land_x - distance; column <= land_x + distance;
-                         column += inner_row ? 1 : 2 * distance)
+                         column += edgeRow ? 1 : 2 * distance)
                     {
                         if (column < 0 || column >= size || !Walked(map, column, row)) continue;
 

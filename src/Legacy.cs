@@ -155,12 +155,12 @@ namespace Birdheim
         {
             List<(ZDOID Id, int Old, int New, T Value)> move = new List<(ZDOID, int, int, T)>();
 
-            foreach (KeyValuePair<ZDOID, BinarySearchDictionary<int, T>> zdo in store)
+            foreach (KeyValuePair<ZDOID, BinarySearchDictionary<int, T>> stored in store)
             {
-                foreach (KeyValuePair<int, T> entry in zdo.Value)
+                foreach (KeyValuePair<int, T> entry in stored.Value)
                 {
                     if (keys.TryGetValue(entry.Key, out int now))
-                        move.Add((zdo.Key, entry.Key, now, entry.Value));
+                        move.Add((stored.Key, entry.Key, now, entry.Value));
                 }
             }
 

@@ -134,11 +134,11 @@ namespace Birdheim
             if (resource != null)
             {
                 using (resource)
-                using (StreamReader stream = new StreamReader(resource, Encoding.UTF8))
+                using (StreamReader reader = new StreamReader(resource, Encoding.UTF8))
                 {
                     try
                     {
-                            result = FlatJson(stream.ReadToEnd());
+                            result = FlatJson(reader.ReadToEnd());
                     }
                     catch (Exception e)
                     {

@@ -44,7 +44,7 @@ namespace Birdheim
         }
 
         // The course's pitch in the vertical plane of this yaw, all the way round.
-        public static float Round(Vector3 course, float yaw)
+        public static float CoursePitch(Vector3 course, float yaw)
         {
             return Mathf.Atan2(course.y, Vector3.Dot(course, Vector3.Cross(Axis(yaw), Vector3.up))) * Mathf.Rad2Deg;
         }
@@ -54,8 +54,8 @@ namespace Birdheim
         public static float Pitch(float pitch, float change, Vector3 course, float yaw, ref bool looping)
         {
             float speed = course.magnitude;
-            float round = speed > 0.5f ? Round(course, yaw) : pitch;
-            float off = Mathf.DeltaAngle(round, pitch);
+            float coursePitch = speed > 0.5f ? CoursePitch(course, yaw) : pitch;
+            float off = Mathf.DeltaAngle(coursePitch, pitch);
 
             // How much room the change has: up to Lead from the course while looping, otherwise up
             // to the limits, or past Top when climbing fast on a steep course.
@@ -63,7 +63,7 @@ namespace Birdheim
                 ? change > 0f ? Lead - off : Lead + off
                 : change > 0f
                     ? Mathf.Max(Top - pitch,
-                        speed >= MinSpeed && round >= SteepEnough && round < 150f ? Lead - off : 0f)
+                        speed >= MinSpeed && coursePitch >= SteepEnough && coursePitch < 150f ? Lead - off : 0f)
                     : pitch - Bottom;
 
             // Ease off as the allowance is reached.
@@ -73,14 +73,14 @@ namespace Birdheim
             if (Over(pitch))
                 looping = true;
 
-            off = Mathf.DeltaAngle(round, pitch);
+            off = Mathf.DeltaAngle(coursePitch, pitch);
 
             if (looping && !Over(pitch) && (speed < 0.5f
-                || (round >= Bottom && round <= Top && Mathf.Abs(off) < 20f)))
+                || (coursePitch >= Bottom && coursePitch <= Top && Mathf.Abs(off) < 20f)))
                 looping = false;
 
             if (looping && Mathf.Abs(off) > Lead)
-                pitch = Mathf.Repeat(round + Mathf.Sign(off) * Lead + 180f, 360f) - 180f;
+                pitch = Mathf.Repeat(coursePitch + Mathf.Sign(off) * Lead + 180f, 360f) - 180f;
 
             return pitch;
         }
