@@ -223,10 +223,10 @@ namespace Birdheim
             // rounds to 1027, so s_x0 is 990. cx and cy keep their fractions for the range test
             // further down.
             float cy = body.z / pixel + mapSize / 2f;
-            int x0 = Mathf.RoundToInt(cx);
-            int y0 = Mathf.RoundToInt(cy);
-            s_x0 = x0 - cells;
-            s_y0 = y0 - cells;
+            int centreX = Mathf.RoundToInt(cx);
+            int centreY = Mathf.RoundToInt(cy);
+            s_x0 = centreX - cells;
+            s_y0 = centreY - cells;
             s_size = size;
 
             int count = size * size;

@@ -429,7 +429,7 @@ namespace Birdheim
         private static void HookCloth()
         {
             if (s_beforeCloth != null) return;
-            s_beforeCloth = (MagicaCloth2.MagicaManager.UpdateMethod)BeforeCloth;
+            s_beforeCloth = BeforeCloth;
             // s_beforeCloth goes first in the combination, so it runs before any handlers that
             // were already attached.
             MagicaCloth2.MagicaManager.beforeLateUpdateDelegate = s_beforeCloth + MagicaCloth2.MagicaManager.beforeLateUpdateDelegate;

@@ -32,14 +32,14 @@ namespace Birdheim
     private static IEnumerable<CodeInstruction> ReplaceReferencePosition(
       IEnumerable<CodeInstruction> code, MethodInfo with, MethodBase original)
     {
-      MethodInfo body = AccessTools.Method(typeof(ZNet), nameof(ZNet.GetReferencePosition));
+      MethodInfo referencePosition = AccessTools.Method(typeof(ZNet), nameof(ZNet.GetReferencePosition));
 
       List<CodeInstruction> result = new List<CodeInstruction>(code);
       int replaced = 0;
 
       foreach (CodeInstruction instruction in result)
       {
-        if (!instruction.Calls(body))
+        if (!instruction.Calls(referencePosition))
           continue;
 
         instruction.opcode = OpCodes.Call;
@@ -62,7 +62,7 @@ namespace Birdheim
       int replaced = 0;
       MethodInfo transform = AccessTools.PropertyGetter(typeof(Component), nameof(Component.transform));
       MethodInfo position = AccessTools.PropertyGetter(typeof(Transform), nameof(Transform.position));
-      MethodInfo body = AccessTools.Method(typeof(Minimap_FollowTheBird), nameof(Minimap_FollowTheBird.MapPosition));
+      MethodInfo mapPosition = AccessTools.Method(typeof(Minimap_FollowTheBird), nameof(Minimap_FollowTheBird.MapPosition));
 
       List<CodeInstruction> result = new List<CodeInstruction>(code);
 
@@ -72,7 +72,7 @@ namespace Birdheim
           continue;
 
         result[i].opcode = OpCodes.Call;
-        result[i].operand = body;
+        result[i].operand = mapPosition;
 
         result[i + 1].opcode = OpCodes.Nop;
         result[i + 1].operand = null;
@@ -208,14 +208,14 @@ namespace Birdheim
         if (!IsCompanion(__instance.m_nview))
           return true;
 
-        Companion alight = __instance.GetComponent<Companion>();
-        if (alight != null)
+        Companion companion = __instance.GetComponent<Companion>();
+        if (companion != null)
         {
-          if (alight.IsControlled)
+          if (companion.IsControlled)
             BirdFlight.Stop(BirdFlight.End.Crash);
 
-          else if (alight.State == Companion.Mode.Perched)
-            alight.TakeOff(alight.GoingHome ? Companion.Goal.ToRoost: Companion.Goal.Escape, true);
+          else if (companion.State == Companion.Mode.Perched)
+            companion.TakeOff(companion.GoingHome ? Companion.Goal.ToRoost: Companion.Goal.Escape, true);
         }
 
         return false;
@@ -503,19 +503,19 @@ namespace Birdheim
       private static IEnumerable<CodeInstruction> Transpiler(
         IEnumerable<CodeInstruction> code, MethodBase __originalMethod)
       {
-        MethodInfo get = AccessTools.Method(typeof(Player), nameof(Player.GetCurrentBiomeData));
-        MethodInfo body = AccessTools.Method(typeof(Minimap_UpdateBiome), nameof(Below));
+        MethodInfo currentBiome = AccessTools.Method(typeof(Player), nameof(Player.GetCurrentBiomeData));
+        MethodInfo below = AccessTools.Method(typeof(Minimap_UpdateBiome), nameof(Below));
 
         List<CodeInstruction> result = new List<CodeInstruction>(code);
         int replaced = 0;
 
         foreach (CodeInstruction instruction in result)
         {
-          if (!instruction.Calls(get))
+          if (!instruction.Calls(currentBiome))
             continue;
 
           instruction.opcode = OpCodes.Call;
-          instruction.operand = body;
+          instruction.operand = below;
           replaced += 1;
         }
 
@@ -550,7 +550,7 @@ namespace Birdheim
         IEnumerable<CodeInstruction> code, MethodBase __originalMethod)
       {
         MethodInfo freeFly = AccessTools.Method(typeof(GameCamera), nameof(GameCamera.InFreeFly));
-        MethodInfo body = AccessTools.Method(typeof(DrawnAroundTheView), nameof(ViewAway));
+        MethodInfo viewAway = AccessTools.Method(typeof(DrawnAroundTheView), nameof(ViewAway));
 
         List<CodeInstruction> result = new List<CodeInstruction>(code);
         int replaced = 0;
@@ -560,7 +560,7 @@ namespace Birdheim
           if (!instruction.Calls(freeFly))
             continue;
 
-          instruction.operand = body;
+          instruction.operand = viewAway;
           replaced += 1;
         }
 

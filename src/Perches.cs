@@ -80,8 +80,8 @@ namespace Birdheim
                     Bounds bounds = new Bounds(renderer.transform.TransformPoint(local.center), Vector3.zero);
                     for (int corner = 0; corner < 8; corner++)
                     {
-                        Vector3 extra = new Vector3((corner & 1) == 0 ? -1f : 1f, (corner & 2) == 0 ? -1f : 1f, (corner & 4) == 0 ? -1f : 1f);
-                        bounds.Encapsulate(renderer.transform.TransformPoint(local.center + Vector3.Scale(local.extents, extra)));
+                        Vector3 signs = new Vector3((corner & 1) == 0 ? -1f : 1f, (corner & 2) == 0 ? -1f : 1f, (corner & 4) == 0 ? -1f : 1f);
+                        bounds.Encapsulate(renderer.transform.TransformPoint(local.center + Vector3.Scale(local.extents, signs)));
                     }
                     leaves = bounds;
                     found = true;
@@ -184,8 +184,8 @@ namespace Birdheim
             float from = Mathf.Max(focus.y, player.y) + RoofReach;
             for (int attempt = 0; attempt < samples; attempt++)
             {
-                Vector2 angle = Random.insideUnitCircle.normalized * Random.Range(minRadius, maxRadius);
-                if (TopSurface(new Vector3(focus.x + angle.x, from, focus.z + angle.y), RoofReach + Mathf.Max(30f, below + 10f), out RaycastHit hit))
+                Vector2 offset = Random.insideUnitCircle.normalized * Random.Range(minRadius, maxRadius);
+                if (TopSurface(new Vector3(focus.x + offset.x, from, focus.z + offset.y), RoofReach + Mathf.Max(30f, below + 10f), out RaycastHit hit))
                 {
                     Perch perch = new Perch { Point = hit.point, Normal = hit.normal, On = hit.collider, Valid = true };
                     perch.Kind = KindOf(hit.collider);

@@ -50,7 +50,7 @@ namespace Birdheim
             var sun = Shader.GetGlobalVector(s_sunDir);
             var sunColor = Shader.GetGlobalColor(s_sunColor);
             var ambientColor = Shader.GetGlobalColor(s_ambientColor);
-            float saredWetness = Shader.GetGlobalFloat(s_wet);
+            float savedWetness = Shader.GetGlobalFloat(s_wet);
 
             var mutedLights = new List<(Light light, int mask)>();
             try
@@ -213,7 +213,7 @@ namespace Birdheim
                 Shader.SetGlobalVector(s_sunDir, sun);
                 Shader.SetGlobalColor(s_sunColor, sunColor);
                 Shader.SetGlobalColor(s_ambientColor, ambientColor);
-                Shader.SetGlobalFloat(s_wet, saredWetness);
+                Shader.SetGlobalFloat(s_wet, savedWetness);
                 foreach ((Light light, int mask) in mutedLights)
                 {
                     if (light != null)

@@ -69,7 +69,7 @@ namespace Birdheim
             m_doze = Mathf.MoveTowards(m_doze, sleepy ? 1f : 0f, dt * (sleepy ? 0.25f : 1.5f));
 
             float preen = 0f;
-            float foot = 0f;
+            float pitch = 0f;
             float lean = 0f;
             float bob = 0f;
             Vector3 puff = Vector3.one;
@@ -86,7 +86,7 @@ namespace Birdheim
                 switch (m_move)
                 {
                     case Move.Preen:
-                        foot = (22f + 6f * Mathf.Max(0f, Mathf.Sin(local * Mathf.PI * 2f * 3.5f))) * envelope;
+                        pitch = (22f + 6f * Mathf.Max(0f, Mathf.Sin(local * Mathf.PI * 2f * 3.5f))) * envelope;
                         preen = m_side * 55f * envelope;
 
                         lean = m_side * 12f * envelope;
@@ -115,13 +115,13 @@ namespace Birdheim
             float drowsy = Mathf.SmoothStep(0f, 1f, m_doze);
             const float nodDeg = 14f;
             const float lower = 0.02f;
-            const float swell2 = 0.06f;
+            const float dozeSwell = 0.06f;
             const float flatten = 0.08f;
-            foot += nodDeg * drowsy;
+            pitch += nodDeg * drowsy;
             bob -= lower * drowsy;
-            puff = Vector3.Scale(puff, new Vector3(1f + swell2 * drowsy, 1f - flatten * drowsy, 1f + swell2 * drowsy));
+            puff = Vector3.Scale(puff, new Vector3(1f + dozeSwell * drowsy, 1f - flatten * drowsy, 1f + dozeSwell * drowsy));
 
-            Turn = Quaternion.Euler(foot, preen, lean);
+            Turn = Quaternion.Euler(pitch, preen, lean);
             Lift = bob * m_size;
             Puff = puff;
         }
