@@ -37,23 +37,23 @@ namespace Birdheim
 
     public static void Clear() { s_of.Clear(); }
 
-    public static Perch Pick(Ship ship, Vector3 player, Vector3 not)
+    public static Perch Pick(Ship ship, Vector3 player, Vector3 avoid)
     {
       Spot[] spots = Of(ship);
       Transform at = ship.transform;
       Collider on = Hull(ship);
-      float span = 0f;
+      float totalWeight = 0f;
       Perch pick = default;
       foreach (Spot spot in spots)
       {
-        Vector3 w = at.TransformPoint(spot.Local);
-        if (Vector3.Distance(w, player) < 1.6f) continue;
-        if (Vector3.Distance(w, not) < 0.5f) continue;
-        if (Floating.GetLiquidLevel(w, 1f, LiquidType.All) > w.y - 0.2f) continue;
-        if (Physics.CheckSphere(w + at.up * 0.45f, 0.25f, Perches.SolidMask, QueryTriggerInteraction.Ignore)) continue;
-        span += spot.Weight;
-        if (Random.value * span > spot.Weight) continue;
-        pick = new Perch {Point = w, Normal = at.up, On = on, Kind = spot.Kind, Valid = true};
+        Vector3 point = at.TransformPoint(spot.Local);
+        if (Vector3.Distance(point, player) < 1.6f) continue;
+        if (Vector3.Distance(point, avoid) < 0.5f) continue;
+        if (Floating.GetLiquidLevel(point, 1f, LiquidType.All) > point.y - 0.2f) continue;
+        if (Physics.CheckSphere(point + at.up * 0.45f, 0.25f, Perches.SolidMask, QueryTriggerInteraction.Ignore)) continue;
+        totalWeight += spot.Weight;
+        if (Random.value * totalWeight > spot.Weight) continue;
+        pick = new Perch {Point = point, Normal = at.up, On = on, Kind = spot.Kind, Valid = true};
       }
       if (pick.Valid) pick.Board(ship);
       return pick;
@@ -73,7 +73,7 @@ namespace Birdheim
     {
       s_made.Clear();
       Transform transform = ship.transform;
-      Bounds size = default;
+      Bounds bounds = default;
       bool any = false;
       int mask = 0;
 
@@ -88,19 +88,19 @@ namespace Birdheim
           Vector3 corner = b.center + Vector3.Scale(b.extents, new Vector3(
               (i & 1) == 0 ? -1f : 1f, (i & 2) == 0 ? -1f : 1f, (i & 4) == 0 ? -1f : 1f));
           Vector3 local = transform.InverseTransformPoint(corner);
-          if (!any) { size = new Bounds(local, Vector3.zero); any = true; }
-          else size.Encapsulate(local);
+          if (!any) { bounds = new Bounds(local, Vector3.zero); any = true; }
+          else bounds.Encapsulate(local);
         }
       }
       if (!any) return System.Array.Empty<Spot>();
 
       Spot bow = default, stern = default;
-      for (float z = size.max.z; z >= size.min.z; z -= 0.1f)
+      for (float z = bounds.max.z; z >= bounds.min.z; z -= 0.1f)
       {
-        if (!Top(ship, mask, size, new Vector3(0f, 0f, z), out Vector3 deck)) continue;
-        if (z > size.max.z - 1.2f && (bow.Kind == null || deck.y > bow.Local.y))
+        if (!Top(ship, mask, bounds, new Vector3(0f, 0f, z), out Vector3 deck)) continue;
+        if (z > bounds.max.z - 1.2f && (bow.Kind == null || deck.y > bow.Local.y))
           bow = new Spot {Kind = "bow", Local = deck, Weight = 2.5f};
-        if (z < size.min.z + 1.2f && (stern.Kind == null || deck.y > stern.Local.y))
+        if (z < bounds.min.z + 1.2f && (stern.Kind == null || deck.y > stern.Local.y))
           stern = new Spot {Kind = "stern", Local = deck, Weight = 1.5f};
       }
       if (bow.Kind != null) s_made.Add(bow);
@@ -109,12 +109,12 @@ namespace Birdheim
       // Scanning in from each side, the first hit is the rail, if it stands above the water line.
       foreach (float along in new[] {0.3f, 0.7f})
       {
-        float z = Mathf.Lerp(size.min.z, size.max.z, along);
+        float z = Mathf.Lerp(bounds.min.z, bounds.max.z, along);
         foreach (float side in new[] {-1f, 1f})
         {
-          for (float x = size.max.x; x > 0.3f; x -= 0.05f)
+          for (float x = bounds.max.x; x > 0.3f; x -= 0.05f)
           {
-            if (!Top(ship, mask, size, new Vector3(side * x, 0f, z), out Vector3 deck))
+            if (!Top(ship, mask, bounds, new Vector3(side * x, 0f, z), out Vector3 deck))
               continue;
             if (deck.y <= WaterLine)
               break;
@@ -146,11 +146,11 @@ namespace Birdheim
       return s_made.ToArray();
     }
 
-    private static bool Top(Ship ship, int mask, Bounds size, Vector3 at, out Vector3 top)
+    private static bool Top(Ship ship, int mask, Bounds bounds, Vector3 at, out Vector3 top)
     {
       Transform transform = ship.transform;
-      Vector3 above = transform.TransformPoint(new Vector3(at.x, size.max.y + 1f, at.z));
-      int n = Physics.RaycastNonAlloc(above, -transform.up, s_hits, size.size.y + 2f,
+      Vector3 above = transform.TransformPoint(new Vector3(at.x, bounds.max.y + 1f, at.z));
+      int n = Physics.RaycastNonAlloc(above, -transform.up, s_hits, bounds.size.y + 2f,
           mask, QueryTriggerInteraction.Ignore);
       float best = float.MaxValue;
       top = default;

@@ -183,20 +183,20 @@ namespace Birdheim
         // The body lifts by the mean gap and each leg makes up the rest, bounded to between
         // 0.4 of a leg shorter and 0.8 of a leg longer.
         float gap = 0.5f * (gapLeft + gapRight);
-        float mine = m_legLength * scale;
+        float leg = m_legLength * scale;
         lift = gap;
-        stretchLeft = Mathf.Clamp(gap - gapLeft, -0.4f * mine, 0.8f * mine);
-        stretchRight = Mathf.Clamp(gap - gapRight, -0.4f * mine, 0.8f * mine);
+        stretchLeft = Mathf.Clamp(gap - gapLeft, -0.4f * leg, 0.8f * leg);
+        stretchRight = Mathf.Clamp(gap - gapRight, -0.4f * leg, 0.8f * leg);
         m_lastSurfaceLeft = surfaceLeft;
         m_lastSurfaceRight = surfaceRight;
         m_lastFootLeft = footLeft.y;
         m_lastFootRight = footRight.y;
       }
-      float keep = m_fresh ? 1f : 1f - Mathf.Exp(-dt * Ease);
+      float blend = m_fresh ? 1f : 1f - Mathf.Exp(-dt * Ease);
       m_fresh = false;
-      m_lift = Mathf.Lerp(m_lift, lift, keep);
-      m_extendLeft = Mathf.Lerp(m_extendLeft, stretchLeft, keep);
-      m_extendRight = Mathf.Lerp(m_extendRight, stretchRight, keep);
+      m_lift = Mathf.Lerp(m_lift, lift, blend);
+      m_extendLeft = Mathf.Lerp(m_extendLeft, stretchLeft, blend);
+      m_extendRight = Mathf.Lerp(m_extendRight, stretchRight, blend);
       transform.position += Vector3.up * m_lift;
       Stretch(m_extendLeft, m_extendRight);
     }

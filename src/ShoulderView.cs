@@ -58,16 +58,16 @@ namespace Birdheim
             if (m_readTimer <= 0f)
             {
                 m_readTimer = 0.2f;
-                ZDO z = m_nview.GetZDO();
-                m_on = z.GetBool("Birdheim_shoulder", false);
-                m_right = z.GetBool("Birdheim_shoulderRight", false);
-                m_owner = z.GetLong("Birdheim_owner", 0L);
+                ZDO zdo = m_nview.GetZDO();
+                m_on = zdo.GetBool("Birdheim_shoulder", false);
+                m_right = zdo.GetBool("Birdheim_shoulderRight", false);
+                m_owner = zdo.GetLong("Birdheim_owner", 0L);
                 if (m_player == null || m_player.GetPlayerID() != m_owner)
                 {
                     m_player = FindPlayer(m_owner);
                 }
 
-                ZDOID ship = z.GetZDOID("Birdheim_ship");
+                ZDOID ship = zdo.GetZDOID("Birdheim_ship");
                 if (ship != m_shipId || m_ship == null)
                 {
                     m_shipId = ship;
@@ -76,8 +76,8 @@ namespace Birdheim
                         : null;
                     m_ship = found != null ? found.transform : null;
                 }
-                m_shipAt = z.GetVec3("Birdheim_shipAt", Vector3.zero);
-                m_shipYaw = z.GetFloat("Birdheim_shipYaw", 0f);
+                m_shipAt = zdo.GetVec3("Birdheim_shipAt", Vector3.zero);
+                m_shipYaw = zdo.GetFloat("Birdheim_shipYaw", 0f);
             }
 
             // Aboard a ship: held at its stored spot, turning with the ship.

@@ -231,9 +231,9 @@ namespace Birdheim
                 return null;
 
             List<AudioClip> made = new List<AudioClip>();
-            foreach (string name2 in clips)
+            foreach (string clipName in clips)
             {
-                AudioClip clip = LoadClip(name2);
+                AudioClip clip = LoadClip(clipName);
                 if (clip != null)
                     made.Add(clip);
             }
@@ -252,13 +252,13 @@ namespace Birdheim
             zsfx.m_closedCaptionToken = "";
             zsfx.m_secondaryCaptionToken = "";
 
-            AudioSource source3 = sfx.GetComponent<AudioSource>();
-            if (source3 != null)
+            AudioSource audioSource = sfx.GetComponent<AudioSource>();
+            if (audioSource != null)
             {
-                source3.volume = volume;
-                source3.maxDistance = reach;
-                source3.rolloffMode = AudioRolloffMode.Linear;
-                source3.minDistance = Mathf.Min(source3.minDistance, 2f);
+                audioSource.volume = volume;
+                audioSource.maxDistance = reach;
+                audioSource.rolloffMode = AudioRolloffMode.Linear;
+                audioSource.minDistance = Mathf.Min(audioSource.minDistance, 2f);
             }
             return sfx;
         }

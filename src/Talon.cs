@@ -125,10 +125,10 @@ namespace Birdheim
     {
       if (Fair(s_target, player))
       {
-        if ((s_target == s_lastHit && Time.time - s_lastHitAt < 8f) || Hunts(s_target, player))
+        if ((s_target == s_lastHit && Time.time - s_lastHitAt < HitCounts) || Hunts(s_target, player))
           return s_target;
       }
-      if (Fair(s_lastHit, player) && Time.time - s_lastHitAt < 8f)
+      if (Fair(s_lastHit, player) && Time.time - s_lastHitAt < HitCounts)
         return s_lastHit;
       Character nearest = null;
       float best = 15f;
@@ -152,7 +152,7 @@ namespace Birdheim
 
     private static bool Hunts(Character c, Player player)
     {
-      if (!(c.GetBaseAI() is MonsterAI ai) || ai.GetTargetCreature() != (Character)player || !ai.IsAlerted())
+      if (!(c.GetBaseAI() is MonsterAI ai) || ai.GetTargetCreature() != player || !ai.IsAlerted())
         return false;
       return true;
     }
@@ -163,17 +163,17 @@ namespace Birdheim
     {
       Vector3 from = bird.Body;
       Vector3 aim = s_target.GetCenterPoint(); // the middle of the thing
-      float horizontal = Vector3.Distance(from, aim);
+      float distance = Vector3.Distance(from, aim);
 
       // the thing is led by how far it moves during the stoop, so the dive does not
       // arrive at an empty patch of ground
-      float stoopSeconds = Mathf.Max(horizontal / Settings.TalonStoopSpeed.Value, MinStrike);
+      float stoopSeconds = Mathf.Max(distance / Settings.TalonStoopSpeed.Value, MinStrike);
       aim += s_target.GetVelocity() * stoopSeconds;
-      horizontal = Vector3.Distance(from, aim);
+      distance = Vector3.Distance(from, aim);
 
-      if (horizontal > Reach(level))
+      if (distance > Reach(level))
       {
-        s_trace = $"out of reach ({horizontal:0.0} m of {Reach(level):0.0})";
+        s_trace = $"out of reach ({distance:0.0} m of {Reach(level):0.0})";
         return;
       }
       if (Physics.Linecast(from, aim, Perches.SolidMask, QueryTriggerInteraction.Ignore))
@@ -198,7 +198,7 @@ namespace Birdheim
       s_waitingSince = -1f;
       s_strikes++;
       // the length of the stoop: how hard it hits (Struck) scales with it
-      float stoop = horizontal;
+      float stoop = distance;
       bird.GearCaw(); // the stoop cry
       bird.Strike(aim, stoopSeconds, () => Struck(player, bird, target, stoop));
 
@@ -208,7 +208,7 @@ namespace Birdheim
         ArrowGuard.FreezeOnDive = false;
         (Console.instance as Terminal)?.TryRunCommand("hb_pause 1", false, false);
       }
-      BirdheimPlugin.Log.LogInfo($"talon: {Bond.Name(player)} stoops {horizontal:0.0} m ({horizontal / stoopSeconds:0} m/s) on a {target.m_name}: from {from:F1} at {aim:F1}, it stands at {target.GetCenterPoint():F1}");
+      BirdheimPlugin.Log.LogInfo($"talon: {Bond.Name(player)} stoops {distance:0.0} m ({distance / stoopSeconds:0} m/s) on a {target.m_name}: from {from:F1} at {aim:F1}, it stands at {target.GetCenterPoint():F1}");
     }
 
     // the stoop landing: a miss if the thing is gone, dead or too far from the bird; else a
@@ -233,11 +233,11 @@ namespace Birdheim
       float stoopBonus = Mathf.Lerp(0.7f, 1.2f, Mathf.Clamp01(stoop / 10f));
       float damage = Damage(Gear.Piece) * stoopBonus;
       // the stagger multiplier is chosen so this hit drains the wanted share of the bar
-      float maxHealth = target.GetMaxHealth() * target.m_staggerDamageFactor; // the bar, as against its health
+      float staggerBar = target.GetMaxHealth() * target.m_staggerDamageFactor; // the bar, as against its health
       float wanted = Stagger(level);
       HitData hit = new HitData();
       hit.m_damage.m_pierce = damage;
-      hit.m_staggerMultiplier = damage > 0f ? Mathf.Min(99f, wanted * maxHealth / damage) : 0f;
+      hit.m_staggerMultiplier = damage > 0f ? Mathf.Min(99f, wanted * staggerBar / damage) : 0f;
       hit.m_point = aim;
       hit.m_dir = (aim - bird.transform.position).normalized;
       hit.m_pushForce = 2f;

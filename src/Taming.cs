@@ -275,18 +275,18 @@ internal static class Taming
             return;
         }
 
-        string kind = Loc.L((Species.Of(bird.gameObject) ?? Species.Crow).TheNoun);
+        string noun = Loc.L((Species.Of(bird.gameObject) ?? Species.Crow).TheNoun);
         long id = player.GetPlayerID();
         long claim = zdo.GetLong(ClaimKey, 0L);
         if (claim != 0L && claim != id)
         {
-            Bond.Tell(player, Loc.L("taming.trusts_someone_else", kind));
+            Bond.Tell(player, Loc.L("taming.trusts_someone_else", noun));
             return;
         }
 
         if (!zdo.GetBool(ReadyKey))
         {
-            Bond.Tell(player, Loc.L("taming.does_not_trust_you_yet", kind, zdo.GetInt(TrustKey), Settings.SeedsToTame.Value));
+            Bond.Tell(player, Loc.L("taming.does_not_trust_you_yet", noun, zdo.GetInt(TrustKey), Settings.SeedsToTame.Value));
             return;
         }
 
@@ -505,9 +505,9 @@ internal static class Taming
                 continue;
             }
 
-            long layer = drop.m_nview.GetZDO().GetLong(DroppedKey, 0L);
+            long laidBy = drop.m_nview.GetZDO().GetLong(DroppedKey, 0L);
             float distance = VectorMath.Flat(drop.transform.position - from).magnitude;
-            if (layer == 0L || (claim != 0L && layer != claim) || distance >= nearest
+            if (laidBy == 0L || (claim != 0L && laidBy != claim) || distance >= nearest
                 || !kind.EatsName(Utils.GetPrefabName(drop.gameObject)) || Taken(drop, bird))
             {
                 continue;
@@ -706,7 +706,7 @@ internal static class Taming
     // Eaten by a kind near, or by any kind when none is near.
     private static bool Eaten(string prefab, List<Species> near)
     {
-        foreach (Species kind in near.Count > 0 ? near : (IEnumerable<Species>)Species.All)
+        foreach (Species kind in near.Count > 0 ? near : Species.All)
         {
             if (kind.EatsName(prefab))
             {

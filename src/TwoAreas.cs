@@ -22,7 +22,7 @@ internal static class TwoAreas
 
     public static void Set(Vector3? centre)
     {
-        Vector2s? zone = centre.HasValue ? ZoneSystem.GetZone(centre.Value) : (Vector2s?)null;
+        Vector2s? zone = centre.HasValue ? ZoneSystem.GetZone(centre.Value) : null;
         bool moved = zone != s_zone;
         Local = centre;
         s_zone = zone;

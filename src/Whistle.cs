@@ -14,20 +14,20 @@ internal static class Whistle
     private const string Rpc = "Birdheim_Whistle";
     private const int Rate = 44100;
 
-    private static ZRoutedRpc s_on;
+    private static ZRoutedRpc s_registeredOn;
     private static readonly Dictionary<Call, AudioClip> s_clips = new Dictionary<Call, AudioClip>();
 
     // Every frame: once per routed RPC system.
     public static void Register()
     {
         ZRoutedRpc rpc = ZRoutedRpc.instance;
-        if (rpc == null || rpc == s_on)
+        if (rpc == null || rpc == s_registeredOn)
         {
             return;
         }
 
         rpc.m_functions[Rpc.GetStableHashCode()] = new RoutedMethod<Vector3, int>(Heard);
-        s_on = rpc;
+        s_registeredOn = rpc;
     }
 
     public static void Blow(Player player, Call call)
@@ -109,12 +109,12 @@ internal static class Whistle
 
     public static void Unload()
     {
-        if (s_on != null && s_on == ZRoutedRpc.instance)
+        if (s_registeredOn != null && s_registeredOn == ZRoutedRpc.instance)
         {
-            s_on.m_functions.Remove(Rpc.GetStableHashCode());
+            s_registeredOn.m_functions.Remove(Rpc.GetStableHashCode());
         }
 
-        s_on = null;
+        s_registeredOn = null;
         foreach (AudioClip clip in s_clips.Values)
         {
             if (clip != null)
