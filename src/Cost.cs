@@ -55,7 +55,7 @@ internal static class Cost
             if (entry.Calls == 0)
                 continue;
             yield return
-                $"{pair.Key}: {entry.Calls / seconds:F0}/s, mean {entry.Ticks * msPerTick / entry.Calls:F3} msPerTick, worst {entry.Max * msPerTick:F2} msPerTick, {entry.Ticks * msPerTick / seconds:F2} msPerTick/s";
+                $"{pair.Key}: {entry.Calls / seconds:F0}/s, mean {entry.Ticks * msPerTick / entry.Calls:F3} ms, worst {entry.Max * msPerTick:F2} ms, {entry.Ticks * msPerTick / seconds:F2} ms/s";
         }
 
         yield return $"over {seconds:F1} s";

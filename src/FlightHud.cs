@@ -241,12 +241,12 @@ namespace Birdheim
             float flat = new Vector2(v.x, v.z).magnitude;
             float climb = v.magnitude > .5f ? Mathf.Asin(Mathf.Clamp(v.y / v.magnitude, -1f, 1f)) * Mathf.Rad2Deg : 0f;
             s_readout.text =
-                $"<color=#ffcc55>{flight.Speed:F1}</color> flight/s  ({flight.Speed * 3.6f:F0} km/h)\n" +
+                $"<color=#ffcc55>{flight.Speed:F1}</color> m/s  ({flight.Speed * 3.6f:F0} km/h)\n" +
                 $"flat {flat:F1}   climb {v.y:+0.0;-0.0} m/s  ({climb:+0;-0} deg)\n" +
                 $"height {Companion.HeightAboveGround(bird.Body):F1} m   clear {Companion.Clearance(bird.Body):F1} m\n" +
                 $"to body {Vector3.Distance(bird.Body, BirdFlight.Origin):F0} m of {BirdFlight.Range:F0} m   unknown {BirdFlight.IntoUnknown:F0} of {BirdFlight.UnknownReach:F0} m\n" +
                 $"aoa {flight.AngleOfAttack * Mathf.Rad2Deg:F1} deg   lift {flight.Lift / 9.81f:F2} g\n" +
-                $"thrust {flight.ThrustNow:F2}   drag {flight.DragNow:F2} flight/s2\n" +
+                $"thrust {flight.ThrustNow:F2}   drag {flight.DragNow:F2} m/s2\n" +
                 $"strength {Bond.Strength:F1} s   -{BirdFlight.Effort:F2}/s\n" +
                 $"{Flag(flight.Stalled, "stall")}  {Flag(bird.State == Companion.Mode.ControlledPerched, "sitting")}  {Flag(flight.StrongBeat || flight.Pushing, "beat")}";
         }
